@@ -95,3 +95,46 @@ public class VerbundPcRoh
     public DateTime? Zuletzt { get; set; }
     public bool Ich { get; set; }
 }
+
+/// <summary>Der Mehrplatz-Zustand dieses PCs; steht in verbund.pflege, nicht im Datenbestand.</summary>
+public class VerbundZustand
+{
+    public bool Aktiv { get; set; }
+    /// <summary>https-Adresse des Servers.</summary>
+    public string Server { get; set; } = "";
+    public string PcId { get; set; } = "";
+    public string Token { get; set; } = "";
+    public string PcName { get; set; } = "";
+    /// <summary>Die höchste schon abgeholte Server-Version.</summary>
+    public long Stand { get; set; }
+    public DateTime? Eingeschaltet { get; set; }
+    public DateTime? LetzterAbgleich { get; set; }
+    /// <summary>Der zuletzt mit dem Server abgestimmte Stand je Satz, Schlüssel „Art/Sid".</summary>
+    public Dictionary<string, VerbundBasis> Basis { get; set; } = new();
+}
+
+/// <summary>Ein Satz, wie er zuletzt mit dem Server abgestimmt war.</summary>
+public class VerbundBasis
+{
+    public long Version { get; set; }
+    /// <summary>Der Satz als JSON; null bei einer Löschung.</summary>
+    public string? Json { get; set; }
+    public string Hash { get; set; } = "";
+    public bool Geloescht { get; set; }
+}
+
+/// <summary>Wer gerade an welchem PC angemeldet ist; wird in jeder Runde neu gebaut.</summary>
+public class VerbundPerson
+{
+    public string PcId { get; set; } = "";
+    public string Pc { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Rolle { get; set; } = "";
+    public string Ansicht { get; set; } = "";
+    public Guid? PatientId { get; set; }
+    public DateTime? Zuletzt { get; set; }
+    public bool Ich { get; set; }
+
+    /// <summary>„Name (PC)", ohne PC nur der Name.</summary>
+    public string Anzeige => string.IsNullOrWhiteSpace(Pc) ? Name : $"{Name} ({Pc})";
+}

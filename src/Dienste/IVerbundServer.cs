@@ -13,7 +13,7 @@ namespace PflegeApp.Dienste;
 /// <summary>Die Aufrufe gegen den Verbund-Server.</summary>
 public interface IVerbundServer
 {
-    System.Threading.Tasks.Task<(string pcBlob, string nameBlob)> PcRegistrieren(string nameBlob);
+    System.Threading.Tasks.Task<(string pcId, string token)> PcRegistrieren(string nameBlob);
 
     System.Threading.Tasks.Task<VerbundAbruf> Abgleich(long seit, string werBlob,
         IList<(string art, string sid)> sperrenVerlaengern, int max);
@@ -27,7 +27,7 @@ public interface IVerbundServer
 
     System.Threading.Tasks.Task EinladungZurueck();
 
-    System.Threading.Tasks.Task<(string daten, string pcBlob, string nameBlob)> Beitreten(string id, string nameBlob);
+    System.Threading.Tasks.Task<(string daten, string pcId, string token)> Beitreten(string id, string nameBlob);
 
     System.Threading.Tasks.Task<List<VerbundPcRoh>> Pcs();
 

@@ -27,20 +27,10 @@ public static partial class Selbsttest
     public static bool Laeuft { get; private set; }
 
     /// <summary>
-    /// Failure count. Together with _bindungsfehler it decides the exit code in Starten: both must
-    /// be zero for exit code 0.
-    /// </summary>
-    private static int _fehler;
-    /// <summary>
     /// Binding errors seen by the listener registered in Starten. The probe step in Ablauf restores
     /// its earlier value after counting on purpose.
     /// </summary>
     private static int _bindungsfehler;
-    /// <summary>
-    /// Only reported in the final result line as the number of images. Old PNG files in the output
-    /// folder are deleted at start, so the folder holds just this run's images.
-    /// </summary>
-    private static int _bildNummer;
 
     /// <summary>
     /// The same account is used for setup, every login check and the login after restoring a

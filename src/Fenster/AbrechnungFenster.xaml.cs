@@ -594,3 +594,12 @@ public partial class AbrechnungFenster : Window
         Vorschau(Druck.Vorlagen.Rechnungsliste(liste, ueberschrift), ueberschrift, null!);
     }
 }
+
+/// <summary>Eine Zeile der Beträge im Rechnungsentwurf.</summary>
+public class BetragZeile
+{
+    public string Text { get; set; } = "";
+    public string Wert { get; set; } = "";
+    public FontWeight Gewicht { get; set; } = FontWeights.Normal;
+    public System.Windows.Media.Brush? Farbe { get; set; }
+}

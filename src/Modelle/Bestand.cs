@@ -92,6 +92,19 @@ public class DruckEintrag
     public int Seiten { get; set; }
 }
 
+/// <summary>Eine Änderung im Änderungsprotokoll: wer, wann, an welchem PC, was.</summary>
+public class AenderungEintrag
+{
+    public DateTime Zeitpunkt { get; set; } = DateTime.Now;
+    public string Benutzer { get; set; } = "";
+    public string Pc { get; set; } = "";
+    public string Bereich { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Was { get; set; } = "";
+    /// <summary>Der geänderte Datensatz, wenn er eine Id hat.</summary>
+    public Guid? BezugId { get; set; }
+}
+
 /// <summary>Wer wann Dienst hat.</summary>
 public class DienstEintrag
 {

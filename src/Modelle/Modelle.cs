@@ -329,6 +329,41 @@ public static class Geld
     }
 }
 
+/// <summary>Uhrzeiten als Text „HH:mm".</summary>
+public static class Zeit
+{
+    /// <summary>
+    /// Liest eine Uhrzeit, wie sie getippt wurde: "07:30", "7:30", "7.30", "0730", "730", "7",
+    /// auch mit " Uhr". Leer oder unlesbar gibt false und 00:00.
+    /// </summary>
+    public static bool Lesen(string? text, out TimeSpan zeit)
+    {
+        zeit = TimeSpan.Zero;
+        var t = (text ?? "").Trim();
+        if (t.EndsWith("Uhr", StringComparison.OrdinalIgnoreCase)) t = t[..^3].Trim();
+        if (t.Length == 0) return false;
+        string h, m;
+        int trenner = t.IndexOfAny(new[] { ':', '.' });
+        if (trenner >= 0) { h = t[..trenner]; m = t[(trenner + 1)..]; }
+        else if (t.Length <= 2) { h = t; m = "0"; }
+        else if (t.Length <= 4) { h = t[..^2]; m = t[^2..]; }
+        else return false;
+        if (h.Length == 0 || m.Length == 0 || !h.All(char.IsDigit) || !m.All(char.IsDigit)) return false;
+        int stunde = int.Parse(h), minute = int.Parse(m);
+        if (stunde > 23 || minute > 59) return false;
+        zeit = new TimeSpan(stunde, minute, 0);
+        return true;
+    }
+
+    /// <summary>"HH:mm"; ab 24 Stunden geht es wieder bei 00:00 los.</summary>
+    public static string Text(TimeSpan zeit)
+    {
+        int minuten = (int)zeit.TotalMinutes % 1440;
+        if (minuten < 0) minuten += 1440;
+        return $"{minuten / 60:00}:{minuten % 60:00}";
+    }
+}
+
 /// <summary>IBAN-Prüfung nach ISO 13616 (Prüfziffer).</summary>
 public static class Iban
 {

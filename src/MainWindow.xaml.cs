@@ -36,7 +36,7 @@ public partial class MainWindow : Window
     /// message is only stored here and shown later in Window_Loaded, once the window is visible and
     /// can own a message box.
     /// </summary>
-    public MainWindow(Datenbestand daten, string meldung)
+    public MainWindow(Datenbestand daten, string? meldung)
     {
         InitializeComponent();
         _daten = daten;
@@ -1100,7 +1100,7 @@ public partial class MainWindow : Window
     /// do nothing while it is null.
     /// </summary>
     private ICollectionView? _ansicht;
-    private readonly string _ladeMeldung;
+    private readonly string? _ladeMeldung;
     /// <summary>
     /// The patient last written to the log as opened, so selecting the same patient again adds no
     /// new entry.
@@ -1354,7 +1354,7 @@ public partial class MainWindow : Window
     // Was in der Liste links aktuell zu sehen ist (für die Drucken-Knöpfe).
     private string FilterBeschreibung()
     {
-        // Text for printed lists, for example "SGB XI, nur aktive, Suche „berg“".
+        // Text for printed lists, for example "Ambulant, nur aktive, Suche „berg“".
         var teile = new List<string>();
         teile.Add(FilterBox.SelectedItem is string vart && !string.IsNullOrEmpty(vart) && vart != "Alle"
             ? vart : "alle Versorgungsarten");

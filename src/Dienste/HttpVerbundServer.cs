@@ -176,7 +176,7 @@ public class HttpVerbundServer : IVerbundServer
 
     // ---- das Gespräch ------------------------------------------------------------------------------------
 
-    private async Task<JsonElement> Senden(string aktion, object inhalt)
+    internal async Task<JsonElement> Senden(string aktion, object inhalt)
     {
         string fehler;
         // An address rejected by HandyServer.AdresseOk fails before any request, with status 0
@@ -243,32 +243,32 @@ public class HttpVerbundServer : IVerbundServer
     // ---- Lesen, ohne zu stolpern -------------------------------------------------------------------------
     // Ein fehlendes oder anders geartetes Feld ist kein Fehler, sondern das leere Gegenstück.
 
-    private static IEnumerable<JsonElement> Liste(JsonElement e, string name)
+    internal static IEnumerable<JsonElement> Liste(JsonElement e, string name)
         => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array
             ? v.EnumerateArray().ToList() : new List<JsonElement>();
 
     /// <summary>
     /// Only JSON strings count; a number or null in the field yields an empty string.
     /// </summary>
-    private static string Text(JsonElement e, string name)
+    internal static string Text(JsonElement e, string name)
         => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString() ?? "" : "";
 
     /// <summary>
     /// Fractional or out-of-range numbers also give 0.
     /// </summary>
-    private static long Lang(JsonElement e, string name)
+    internal static long Lang(JsonElement e, string name)
         => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n)
             ? n : 0;
 
     /// <summary>
     /// Only literal true counts; false, a missing field or "true" as a string give false.
     /// </summary>
-    private static bool Wahr(JsonElement e, string name)
+    internal static bool Wahr(JsonElement e, string name)
         => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
 
     // Der Server schreibt Zeitpunkte in UTC und ohne Zeitzone; das Gerät hier denkt lokal.
-    private static DateTime? Zeitpunkt(JsonElement e, string name)
+    internal static DateTime? Zeitpunkt(JsonElement e, string name)
     {
         // Only text in the exact year-month-day hours:minutes:seconds form is read, taken as UTC
         // and returned in local time; empty or differently formatted text gives null.

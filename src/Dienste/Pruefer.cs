@@ -258,11 +258,11 @@ namespace PflegeApp.Dienste
                     {
                         Stufe = Dringlichkeit.Wichtig,
                         Titel = $"Fahrtenbuch {fahrzeug.Kennzeichen}: {luecken.Count} Lücke(n) im Kilometerstand",
-                        Text = $"Zusammen {Fahrtenbuecher.KmText(luecken.Sum(l => l.Differenz))} km nicht eingetragen, z. B. " +
-                               $"{erste.Differenz} km zwischen {erste.Frueher.Datum:dd.MM.} ({erste.Frueher.Fahrer}) " +
-                               $"und {erste.Spaeter.Datum:dd.MM.} ({erste.Spaeter.Fahrer}). " +
+                        Text = $"Zusammen {Fahrtenbuecher.KmText(luecken.Sum(l => l.Km))} km nicht eingetragen, z. B. " +
+                               $"{erste.Km} km zwischen {erste.Von.Datum:dd.MM.} ({erste.Von.Fahrer}) " +
+                               $"und {erste.Bis.Datum:dd.MM.} ({erste.Bis.Fahrer}). " +
                                "Fürs Finanzamt muss das Fahrtenbuch lückenlos sein – bitte nachfragen und nachtragen (Fahrtenbuch, Strg+B).",
-                        Datum = erste.Spaeter.Datum.Date
+                        Datum = erste.Bis.Datum.Date
                     });
                 }
 

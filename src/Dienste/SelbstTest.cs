@@ -15,6 +15,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using PflegeApp.Dienste;
+using PflegeApp.Fenster;
 using PflegeApp.Modelle;
 
 namespace PflegeApp.Dienste;
@@ -456,18 +457,248 @@ public static partial class Selbsttest
         Ausdrucke(daten!);
 
         // ---------------- Seitenprüfung aller Fenster ----------------
-        AlleFenster(daten!);
+        Selbsttest.daten = daten!;
+        Schritt("Anmeldefenster", () =>
+        {
+            // Die Anmeldung ist das erste Fenster jeden Starts. Es wird hier
+            // geladen und wieder geschlossen, ohne eine Anmeldung vorzugeben.
+            var fenster = new AnmeldeFenster();
+            Zeigen(fenster, 0, 0);
+            Bild(fenster, "fenster_anmeldung");
+            // As in every step, the picture is taken before Close, while the window is still
+            // shown.
+            fenster.Close();
+        });
+        Schritt("Hauptfenster, Tourenplan, Quittieren, Dienstplan und Dienstplan-Einstellungen", Fenster);
+        Schritt("Fenster: Touren, Abrechnung, Leistungen, Sicherung, Ausfall, Mitarbeiter, Einstellungen, Benutzer, Plantafel, Aufnahme",
+            () => Ausfuehren(daten!, () => DatenSpeicher.Speichern(daten!)));
+        Schritt("Touren haben eigene Farben (Dienstplan, Ausdruck, Handy)", () =>
+        {
+            // The colour checks work on fresh sample data, so changing and clearing colours below
+            // never touches daten.
+            Datenbestand beispiel = Beispieldaten.Erzeugen();
+            DienstplanEinstellungen plan = beispiel.Dienstplanung;
+            List<Tour> aktive = plan.Touren.Where(t => t.Aktiv).ToList();
+            // Needs at least two active tours, each with a non-empty chosen colour.
+            Pruefe(aktive.Count > 1 && aktive.All(t => !string.IsNullOrEmpty(t.FarbeWahl)),
+                "jede Tour hat eine eigene Farbe");
+            // Colours are compared ignoring case, so "#AABBCC" and "#aabbcc" count as the same
+            // colour.
+            Pruefe(aktive.Select(t => t.FarbeWahl).Distinct(StringComparer.OrdinalIgnoreCase).Count() == aktive.Count,
+                "keine zwei Touren mit derselben Farbe");
+            // Prints each active tour's short code with the name paired with its colour in
+            // Farbtafel; if no entry matches, FirstOrDefault gives the default pair and nothing is
+            // printed after the code.
+            Zeile("   " + string.Join(" · ", aktive.Select(t =>
+                t.Kuerzel + " " + Tour.Farbtafel.FirstOrDefault(f => f.Item2 == t.FarbeWahl).Item1)));
+            Tour erste = aktive[0];
+            // The duty type with the tour's short code must carry the tour's colour; the
+            // null-conditional makes a missing type fail the check instead of throwing.
+            Pruefe(plan.Art(erste.Kuerzel)?.Farbe == erste.FarbeWahl,
+                "Dienst " + erste.Kuerzel + " hat die Farbe seiner Tour");
+            Tour? frueh = plan.Touren.FirstOrDefault(t => t.Kuerzel == "F1");
+            Tour? mittag = plan.Touren.FirstOrDefault(t => t.Kuerzel == "M1");
+            // The split duty F1M1 is only checked when tours F1 and M1 both exist, and it must
+            // take the colour of F1.
+            if (frueh != null && mittag != null)
+            {
+                Pruefe(plan.Art("F1M1")?.Farbe == frueh.FarbeWahl, "Teildienst F1M1 in der Farbe von F1");
+            }
+            // A valid hex colour set on the tour is expected to show at once through plan.Art,
+            // with no refresh step in between.
+            erste.FarbeWahl = "#123456";
+            Pruefe(plan.Art(erste.Kuerzel)?.Farbe == "#123456", "geänderte Farbe kommt sofort im Dienstplan an");
+            // "rot" is not accepted as a choice: the chosen colour is expected to be cleared to ""
+            // and Farbe to fall back to LageFarbe.
+            erste.FarbeWahl = "rot";
+            Pruefe(erste.FarbeWahl == "" && erste.Farbe == erste.LageFarbe,
+                "ungültige Farbe: zurück zur Farbe nach Lage");
+            // The free colour must differ, ignoring case, from every colour chosen so far.
+            string freieFarbe = Tour.FreieFarbe(plan.Touren);
+            Pruefe(!plan.Touren.Any(t => string.Equals(t.FarbeWahl, freieFarbe, StringComparison.OrdinalIgnoreCase)),
+                "eine neue Tour bekommt eine noch freie Farbe");
+            // Clearing every colour and setting Regeln.Stand to 4 makes the data look older;
+            // Vervollstaendigen is then expected to raise Stand to at least 5 and hand out colours
+            // again.
+            foreach (Tour tour in plan.Touren)
+            {
+                tour.FarbeWahl = "";
+            }
+            plan.Regeln.Stand = 4;
+            DatenSpeicher.Vervollstaendigen(beispiel);
+            Pruefe(plan.Regeln.Stand >= 5 && plan.Touren.All(t => !string.IsNullOrEmpty(t.FarbeWahl)),
+                "alte Daten: Farben werden einmalig verteilt");
+            // aktive still holds the same Tour objects as before, so its count is the number of
+            // distinct colours expected; this comparison uses the default comparer, not the
+            // case-insensitive one used above.
+            Pruefe(plan.Touren.Where(t => t.Aktiv).Select(t => t.FarbeWahl).Distinct().Count() == aktive.Count,
+                "auch dabei keine doppelte Farbe");
+            // The copy must keep every tour's colour in the same order as the original.
+            Pruefe(plan.Kopie().Touren.Select(t => t.FarbeWahl).SequenceEqual(plan.Touren.Select(t => t.FarbeWahl)),
+                "Farben bleiben beim Kopieren der Einstellungen erhalten");
+        });
+        Schritt("Handy → Büro sofort: Notizen/Werte abholen, „Wer ist wo“ live", () =>
+        {
+            // Notes, vital values and status are expected in the conflict-free set, so they are
+            // taken even while windows are open, and receipts are not.
+            Pruefe(HandyAbgleich.OhneKonflikt.Contains("notiz") && HandyAbgleich.OhneKonflikt.Contains("vital")
+                   && HandyAbgleich.OhneKonflikt.Contains("status") && !HandyAbgleich.OhneKonflikt.Contains("quittung"),
+                "Notizen, Werte und Status kommen auch bei offenen Fenstern, Quittungen warten");
+            Datenbestand beispiel = Beispieldaten.Erzeugen();
+            DateTime liveHeute = DateTime.Today;
+            // Only today's assignments with both a staff member and a patient that are neither
+            // cancelled nor done are used.
+            List<TourEinsatz> einsaetze = Tourenplaner.Plane(beispiel, liveHeute)
+                .Where(x => x.Mitarbeiter != null && x.Patient != null
+                            && x.Status != EinsatzStatus.FaelltAus && !x.IstErledigt)
+                .ToList();
+            Pruefe(einsaetze.Count > 0, "Testdaten haben heute Einsätze mit Mitarbeiter");
+            // If there are none, the failed check is reported and the step ends here, because
+            // einsaetze[0] below would throw.
+            if (einsaetze.Count == 0)
+            {
+                return;
+            }
+            TourEinsatz liveEinsatz = einsaetze[0];
+            var liveKraft = liveEinsatz.Mitarbeiter;
+            // A phone access for the first assignment's staff member is added, so every message
+            // below is handled as if sent from that member's phone.
+            var zugang = new HandyZugang { MitarbeiterId = liveKraft.Id, LoginId = "selbsttestlive0001" };
+            beispiel.Handy.Zugaenge.Add(zugang);
+            var liveId = HandyAbgleich.EinsatzId(liveEinsatz.Besuch.Id, liveEinsatz.Datum);
+
+            // Builds a status message in JSON with version 1, a message id, the assignment id, the
+            // kind and a time made of today's date, "T" and the given time; Status("start",
+            // "09:12", "s1") gives a start at 09:12 today with id s1.
+            string Status(string was, string uhrzeit, string id) =>
+                "{\"v\":1,\"id\":\"" + id + "\",\"einsatzId\":\"" + liveId + "\",\"was\":\"" + was
+                + "\",\"zeit\":\"" + liveHeute.ToString("yyyy-MM-dd") + "T" + uhrzeit + "\"}";
+
+            var ergebnis = new AbgleichErgebnis();
+            // The same ergebnis collects the counts of every following status call, so the later
+            // checks for Unlesbar == 1 and Doppelt == 1 depend on this shared result.
+            HandyAbgleich.MeldungVerarbeiten(beispiel, zugang, "status", Status("start", "09:12", "s1"), DateTime.Now, ergebnis);
+            Pruefe(ergebnis.Status == 1 && ergebnis.Geaendert, "Status vom Handy wird gezählt und zeigt die Übersicht neu");
+            LiveStatus? live = beispiel.Handy.Live.FirstOrDefault(l => l.EinsatzId == liveId);
+            // The live entry must hold the start with today at 09:12 and the patient's display
+            // name.
+            Pruefe(live != null && live.Was == "start" && live.Zeit == liveHeute.AddHours(9).AddMinutes(12)
+                   && live.Patient == liveEinsatz.Patient.Anzeigename,
+                "Start mit Uhrzeit und Patient gemerkt");
+            // The overview is computed at 09:20, eight minutes after the start, so the staff
+            // member is expected to be shown at the patient.
+            UnterwegsZeile? unterwegs = UnterwegsListe.Berechnen(beispiel, einsaetze, liveHeute.AddHours(9).AddMinutes(20))
+                .FirstOrDefault(z => z.MitarbeiterId == liveKraft.Id);
+            Pruefe(unterwegs != null && unterwegs.Jetzt.StartsWith("beim Patienten: " + liveEinsatz.Patient.Anzeigename),
+                "Übersicht zeigt, bei wem die Kraft gerade ist (" + unterwegs?.Jetzt + ")");
+            Zeile("   " + unterwegs?.Tour + " · " + unterwegs?.Jetzt + " · " + unterwegs?.Fortschritt + " · " + unterwegs?.Handy);
+            // The stop at 09:40 is sent first and a start at 08:00 after it; the live entry must
+            // keep the stop, so the message time decides and not the order of arrival.
+            HandyAbgleich.MeldungVerarbeiten(beispiel, zugang, "status", Status("stopp", "09:40", "s2"), DateTime.Now, ergebnis);
+            HandyAbgleich.MeldungVerarbeiten(beispiel, zugang, "status", Status("start", "08:00", "s3"), DateTime.Now, ergebnis);
+            // Single also checks that there is exactly one live entry for this assignment, and
+            // throws otherwise.
+            live = beispiel.Handy.Live.Single(l => l.EinsatzId == liveId);
+            Pruefe(live.Was == "stopp" && live.Zeit.Hour == 9, "später gesendeter älterer Start überschreibt nichts Neueres");
+            // At 09:45, after the stop, the line is expected to name where the staff member was
+            // until 09:40 rather than being at the patient.
+            unterwegs = UnterwegsListe.Berechnen(beispiel, einsaetze, liveHeute.AddHours(9).AddMinutes(45))
+                .First(z => z.MitarbeiterId == liveKraft.Id);
+            Pruefe(!unterwegs.Jetzt.StartsWith("beim Patienten") && unterwegs.Jetzt.Contains("bis 09:40"),
+                "nach dem Beenden: zuletzt wo, als Nächstes wohin (" + unterwegs.Jetzt + ")");
+            // An unknown status kind is counted as unreadable and not entered.
+            HandyAbgleich.MeldungVerarbeiten(beispiel, zugang, "status", Status("tanzen", "10:00", "s4"), DateTime.Now, ergebnis);
+            Pruefe(ergebnis.Unlesbar == 1, "unbekannter Status wird nicht eingetragen");
+            // Repeats the first message exactly, including the id s1, so it is expected to be
+            // counted as a duplicate.
+            HandyAbgleich.MeldungVerarbeiten(beispiel, zugang, "status", Status("start", "09:12", "s1"), DateTime.Now, ergebnis);
+            Pruefe(ergebnis.Doppelt == 1, "dieselbe Meldung zweimal wird nur einmal eingetragen");
+            // A fresh result is used, so the note count and the status line only reflect this one
+            // note.
+            var notizErgebnis = new AbgleichErgebnis();
+            HandyAbgleich.MeldungVerarbeiten(beispiel, zugang, "notiz",
+                "{\"v\":1,\"id\":\"n1\",\"patientId\":\"" + liveEinsatz.Patient.Id + "\",\"text\":\"Bitte Verbandsmaterial bestellen\"}",
+                DateTime.Now, notizErgebnis);
+            Pruefe(notizErgebnis.Notizen == 1 && notizErgebnis.EingangText == "1 Notiz",
+                "Notiz eingetragen, Statuszeile „" + notizErgebnis.EingangText + "“");
+            // The note must appear among the checks for today on the sample data, with its title
+            // and text.
+            Pruefe(Pruefer.PruefeAlle(beispiel, liveHeute)
+                    .Any(h => h.Titel.StartsWith("Notiz vom Handy") && h.Text.Contains("Verbandsmaterial")),
+                "Notiz erscheint unter „Dringend und wichtig“");
+            // The overview is computed at 09:45 and must contain at least one line in its
+            // on-the-road card.
+            UebersichtDaten uebersicht = Uebersicht.Berechnen(beispiel, liveHeute.AddHours(9).AddMinutes(45), true, true, "Test");
+            Pruefe(uebersicht.Unterwegs.Count > 0,
+                $"Übersicht hat die Karte „Unterwegs“ ({uebersicht.Unterwegs.Count} Zeilen)");
+        });
+        Schritt("Blanko-Start: Patienten weg, Mitarbeiter und Touren bleiben", Blankostart);
+        MehrplatzTesten(daten!);
+        BesetzungTesten(daten!);
+        BueroTesten(daten!);
 
         // ---------------- Fahrtenbuch ----------------
-        Fahrtenbuch(daten);
+        Schritt("Fahrtenbuch: km-Kette, Prüfung, Ändern und Stornieren", () => Fahrtenbuch(daten!));
+        Schritt("Fahrtenbuch-Fenster und Fahrt-Maske", () => Fahrtenfenster(daten!));
+        Schritt("Fahrtenbuch drucken", () => Fahrtenbuchdruck(daten!));
 
         // ---------------- Handy-Verbindung ----------------
+        Schritt("Handy: Anmeldecode, Büro-Schlüssel und Verschlüsselung", Handyeinstieg);
         Handy(daten);
 
         // ---------------- Teildienste und Tourenpartner ----------------
-        Teildienste();
+        Schritt("Teildienste und Tourenpartner", Teildienste);
 
         // Runs last, after all other sections.
         DienstplanMitDatei();
+    }
+
+    /// <summary>
+    /// Die Dienstplan-Schritte. Die ersten arbeiten auf daten, in dem der Vormonat, der laufende
+    /// und der nächste Monat schon geplant sind; die letzten bauen sich eigene Daten.
+    /// </summary>
+    private static void Dienstplan(Datenbestand daten)
+    {
+        DateTime monat = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+        Schritt("Schichten: Zeiten, Nacht, geteilter Dienst und Verfügbarkeit", () => Regeln(daten));
+        Schritt($"Dienstplan {monat:MMMM yyyy}: geplant und geprüft", () => Dienstplanung(daten, monat));
+
+        var touren = new Tourentest { e = daten.Dienstplanung, daten = daten, monat = monat, ende = monat.AddMonths(1).AddDays(-1) };
+        Schritt("Touren als Dienste: Kürzel, Teildienste und Tage", touren.TourenPruefen);
+        Selbsttest.daten = daten;
+        Schritt("Dienstplan mit Touren: jede Tour besetzt, Tourenplan folgt dem Dienstplan", Tourenpruefung);
+        Schritt("Touren: Wochentage, Umbenennen und Tourenliste", TourenDruck);
+
+        var test = new Monatstest { daten = daten, naechster = monat.AddMonths(1), monat = monat };
+        Schritt($"Dienstplan {monat.AddMonths(1):MMMM yyyy} planen", test.NaechsterMonatPlanen);
+        Schritt("Dienstplan: vorhandene Dienste bleiben beim Lücken-Füllen", test.VorhandeneDiensteBleiben);
+        Schritt("Dienstplan: größerer Betrieb mit 45 Mitarbeitern", test.GrosserBetrieb);
+        Schritt("Dienstplan: Einspringer für eine Lücke", test.Einspringer);
+        Schritt("Dienstplan: Bedarf aus dem Tourenplan", test.BedarfAusTouren);
+        Schritt("Dienstplan: Urlaubskonto", test.Urlaubskonto);
+
+        Schritt("Feiertage, Arbeitstage und Monatssoll", Feiertagstest);
+        DienstplanRhythmus();
+        DienstplanMehrPersonal();
+    }
+
+    /// <summary>
+    /// Die Handy-Schritte in fester Reihenfolge: Paket, Meldungen, Büroseite. Die späteren
+    /// entfallen, wenn der erste keinen Fahrer oder Zugang liefert.
+    /// </summary>
+    private static void Handy(Datenbestand daten)
+    {
+        HandyKrypto.Ableitung? ableitung = null;
+        Mitarbeiter? fahrer = null;
+        HandyZugang? zugang = null;
+        DateTime heute = DateTime.Today;
+        Schritt("Handy: Paket bauen, prüfen, verschlüsseln", () =>
+        {
+            ableitung = HandyKrypto.Ableiten(HandyTestCode);
+            (fahrer, zugang) = Handy(ableitung, daten, heute);
+        });
+        if (ableitung == null || fahrer == null || zugang == null) return;
+        Schritt("Handy: Meldungen und Abgleich", () => Meldungen(ableitung!, daten, fahrer!, zugang!, heute));
+        Schritt("Handy: Büroseite mit angemeldetem Handy", () => BuroHandy(daten, fahrer!, zugang!));
     }
 }

@@ -40,9 +40,9 @@ public static partial class Selbsttest
         Pruefe(daten.Fahrzeuge.Count == 5 && eins != null && zwei != null, "5 Dienstautos");
         var anzahl = daten.Fahrten.Count(f => f.Datum >= heute.AddDays(-14));
         Pruefe(anzahl >= 30, $"Fahrten der letzten 14 Tage ({anzahl})");
-        // Only trips whose ZweckArt is "Dienst" must have a non-empty Ziele; other purposes may
+        // Only trips whose Art is Fahrtarten.Dienst must have a non-empty Ziele; other purposes may
         // leave it empty.
-        Pruefe(daten.Fahrten.Where(f => f.ZweckArt == "Dienst").All(f => f.Ziele.Length > 0),
+        Pruefe(daten.Fahrten.Where(f => f.Art == Fahrtarten.Dienst).All(f => f.Ziele.Length > 0),
             "jede Dienstfahrt hat Ziele (besuchte Patienten)");
 
         // ▸ Die absichtliche Lücke und ihre Prüfung
@@ -51,12 +51,12 @@ public static partial class Selbsttest
         var luecken = Fahrtenbuecher.Luecken(daten, zwei, heute.AddDays(-31), heute);
         // Exactly one gap is expected for the second car in the last 31 days, and its km value
         // must be 23.
-        Pruefe(luecken.Count == 1 && luecken[0].km == 23, "absichtliche Lücke von 23 km wird gefunden");
+        Pruefe(luecken.Count == 1 && luecken[0].Km == 23, "absichtliche Lücke von 23 km wird gefunden");
         Pruefe(daten.Fahrzeuge.Where(f => f != zwei).All(f =>
             Fahrtenbuecher.Luecken(daten, f, heute.AddDays(-31), heute).Count == 0), "sonst keine Lücken");
         // The same gap must also appear among the general hints from Pruefer.PruefeAlle under the
-        // name FahrtenLuecke.
-        Pruefe(Pruefer.PruefeAlle(daten, heute).Any(h => h.Verfahren == "FahrtenLuecke"), "Lücke steht in den Hinweisen");
+        // title "Lücke(n) im Kilometerstand".
+        Pruefe(Pruefer.PruefeAlle(daten, heute).Any(h => h.Titel.Contains("Lücke(n) im Kilometerstand")), "Lücke steht in den Hinweisen");
         // This runs before the test trip is added, so exactly one cancelled and two edited trips
         // must already come from the seeded data.
         Pruefe(daten.Fahrten.Count(f => f.Storniert) == 1 && daten.Fahrten.Count(f => f.Verlauf.Count > 0) == 2, "eine stornierte, eine geänderte Fahrt");
@@ -109,18 +109,18 @@ public static partial class Selbsttest
         Pruefe(fehler.Count == 0, "gültige Fahrt ohne Fehler " + string.Join(" ", fehler));
 
         // Die Technik-Zeilen: Überschneidung, rückwärts, Zukunft, Uhrzeit, Lücke, Ziele
-        Pruefe(Fahrtenbuecher.Pruefen(daten, bausatz(f => { f.KmStart = km - 10; f.KmEnde = km + 5; })).fehler.Any(t => t.Contains("überschneidet")), "überschneidende Kilometer sind ein Fehler");
+        Pruefe(Fahrtenbuecher.Pruefen(daten, bausatz(f => { f.KmStart = km - 10; f.KmEnde = km + 5; })).Fehler.Any(t => t.Contains("überschneiden sich")), "überschneidende Kilometer sind ein Fehler");
         // With KmStart = km and KmEnde = km − 1 the odometer would run backwards, which must be
         // reported as an error.
-        Pruefe(Fahrtenbuecher.Pruefen(daten, bausatz(f => { f.KmEnde = km - 1; })).fehler.Any(t => t.Contains("Tachostand rückwärts")), "km Ende kleiner als Beginn");
-        Pruefe(Fahrtenbuecher.Pruefen(daten, bausatz(f => f.Datum = heute.AddDays(1))).fehler.Any(t => t.Contains("nicht in der Zukunft")), "Fahrt in der Zukunft");
-        Pruefe(Fahrtenbuecher.Pruefen(daten, bausatz(f => f.Ende = "")).fehler.Any(t => t.Contains("Uhrzeit fehlt")), "Uhrzeit fehlt");
+        Pruefe(Fahrtenbuecher.Pruefen(daten, bausatz(f => { f.KmEnde = km - 1; })).Fehler.Any(t => t.Contains("kleiner als am Anfang")), "km Ende kleiner als Beginn");
+        Pruefe(Fahrtenbuecher.Pruefen(daten, bausatz(f => f.Datum = heute.AddDays(1))).Fehler.Any(t => t.Contains("in der Zukunft gehen nicht")), "Fahrt in der Zukunft");
+        Pruefe(Fahrtenbuecher.Pruefen(daten, bausatz(f => f.Ende = "")).Fehler.Any(t => t.Contains("Uhrzeit von und bis eintragen")), "Uhrzeit fehlt");
         // Starting at km + 50 leaves 50 km open after the last reading; this must be reported
         // among the hints, not the errors.
-        Pruefe(Fahrtenbuecher.Pruefen(daten, bausatz(f => { f.KmStart = km + 50; f.KmEnde = km + 90; })).hinweise.Any(t => t.Contains("schließt ab")), "Lücke wird als Hinweis gemeldet");
+        Pruefe(Fahrtenbuecher.Pruefen(daten, bausatz(f => { f.KmStart = km + 50; f.KmEnde = km + 90; })).Hinweise.Any(t => t.Contains("Lücke von 50 km")), "Lücke wird als Hinweis gemeldet");
         // An empty Ziele only yields a hint from Pruefen, whereas the seeded business trips are
         // required above to have destinations.
-        Pruefe(Fahrtenbuecher.Pruefen(daten, bausatz(f => f.Ziele = "")).hinweise.Any(t => t.Contains("keine Ziele")), "Ziele fehlen → Hinweis");
+        Pruefe(Fahrtenbuecher.Pruefen(daten, bausatz(f => f.Ziele = "")).Hinweise.Any(t => t.Contains("„Ziele“ ausfüllen")), "Ziele fehlen → Hinweis");
 
         // Eine neue Fahrt speichern und ändern
         daten.Fahrten.Add(neu);
@@ -141,7 +141,7 @@ public static partial class Selbsttest
         Pruefe(Fahrtenbuecher.Aenderbar(neu), "neue Fahrt ist änderbar");
         // The first non-cancelled trip in the list is expected to be older than seven days, as the
         // label states, and must no longer be editable.
-        var alte = daten.Fahrten.FirstOrDefault(f => f.StorniertText.Length == 0);
+        var alte = daten.Fahrten.FirstOrDefault(f => !f.Storniert);
         Pruefe(alte != null && !Fahrtenbuecher.Aenderbar(alte!), "Fahrt von vor über 7 Tagen ist nicht mehr änderbar");
 
         // ▸ Stornieren: die Fahrt zählt nicht mehr, bleibt aber stehen
@@ -159,7 +159,7 @@ public static partial class Selbsttest
         // The JSON round trip must keep the trip count, the total driven km and the number of
         // cancelled trips, including neu's cancelled state.
         var wieder = JsonSerializer.Deserialize<List<Fahrt>>(json)!;
-        Pruefe(wieder.Count == daten.Fahrten.Count && wieder.Sum(f => f.KmGefahren) == daten.Fahrten.Sum(f => f.KmGefahren)
+        Pruefe(wieder.Count == daten.Fahrten.Count && wieder.Sum(f => f.Km) == daten.Fahrten.Sum(f => f.Km)
             && wieder.Count(f => f.Storniert) == daten.Fahrten.Count(f => f.Storniert), "Fahrten speichern und laden");
         // Removing the test trip restores the list for the window and print checks that follow.
         daten.Fahrten.Remove(neu);

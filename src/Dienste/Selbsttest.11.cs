@@ -229,14 +229,33 @@ public static partial class Selbsttest
         {
             var index = new Planindex(daten);
             // First throws if no employee has exactly this name.
-            Mitarbeiter person = daten.Mitarbeiter.First(m => m.Name == "Hanna Beispiel");
+            Mitarbeiter person = daten.Mitarbeiter.First(m => m.Name == "Greta Hoffmann");
             // Five days ahead, so from 27 December on this already counts the coming year.
             int jahr = DateTime.Today.AddDays(5).Year;
             int urlaub = Dienstplaner.UrlaubImJahr(index, person, jahr);
-            Zeile($"   Hanna Beispiel: {urlaub} Urlaubstage im Jahr {jahr}, Saldo {Dienstplaner.Differenz(Dienstplaner.SaldoJahr(index, person, monat))} Std.");
+            Zeile($"   Greta Hoffmann: {urlaub} Urlaubstage im Jahr {jahr}, Saldo {Dienstplaner.Differenz(Dienstplaner.SaldoJahr(index, person, monat))} Std.");
             // Only workdays are counted; the expected range is 1 to 12.
             Pruefe(urlaub >= 1 && urlaub <= 12, "Urlaubstage gezählt (nur Arbeitstage)");
         }
+    }
+
+    private sealed partial class Monatstest
+    {
+        /// <summary>Der Datenbestand, den die Schritte planen und prüfen.</summary>
+        internal Datenbestand daten = null!;
+        /// <summary>Der Erste des nächsten Monats.</summary>
+        internal DateTime naechster;
+        /// <summary>Der Erste des laufenden Monats.</summary>
+        internal DateTime monat;
+        /// <summary>Das Ergebnis des letzten Planens in NaechsterMonatPlanen.</summary>
+        internal PlanErgebnis ergebnis = null!;
+
+        /// <summary>Der eigene Betrieb von GrosserBetrieb.</summary>
+        private struct GrossDaten { public Datenbestand gross; }
+
+        /// <summary>Setzt den Bedarf einer Schicht im Betrieb von GrosserBetrieb.</summary>
+        private static void BedarfSetzen(string schicht, int werktag, int wochenende, int fkWerktag, int fkWochenende, ref GrossDaten betrieb)
+            => Selbsttest.BedarfSetzen(schicht, werktag, wochenende, fkWerktag, fkWochenende, betrieb.gross.Dienstplanung.Bedarf);
     }
 
     private sealed partial class Tourentest

@@ -16,12 +16,17 @@ namespace PflegeApp.Dienste;
 public static partial class Selbsttest
 {
     /// <summary>
+    /// Der gemeinsame Datenbestand der drei Schritte; Ablauf setzt ihn vor dem ersten.
+    /// </summary>
+    private static Datenbestand daten = null!;
+
+    /// <summary>
     /// Each of the two blocks builds its own Planindex from daten, so the second block sees the
     /// plan as it stands at that point.
     /// </summary>
     private static void Tourenpruefung()
     {
-        var e = daten.Einstellungen;
+        var e = daten.Dienstplanung;
         // The checked month is fixed, while the hand-entered shift and the sick-leave checks below
         // use DateTime.Today.
         var monat = new DateTime(2026, 1, 1);
@@ -101,7 +106,7 @@ public static partial class Selbsttest
             Pruefe(mitVortag == 0 || gleicherTag * 10 >= mitVortag * 4, "oft dieselbe Person wie am Vortag (Bezugspflege, mindestens 40 %)");
 
             // Teildienst von Hand: bleibt unangetastet
-            var anna = daten.Mitarbeiter.First(m => m.Qualifikation == Qualifikation.Fachkraft);
+            var anna = daten.Mitarbeiter.First(m => m.IstFachkraft);
             // The check passes only if daten holds a non-automatic M1S1 entry for the first
             // Fachkraft two days from today.
             var handTag = DateTime.Today.AddDays(2);
@@ -153,7 +158,7 @@ public static partial class Selbsttest
 
     private static void TourenDruck()
     {
-        foreach (var t in daten.Einstellungen.Touren)
+        foreach (var t in daten.Dienstplanung.Touren)
         {
             var pruefung = Tourenverwaltung.Pruefen(daten, t);
             // Pruefen must return one entry per weekday, and these are joined with " | " for the
@@ -163,15 +168,15 @@ public static partial class Selbsttest
         }
 
         // Umbenennen nimmt alles mit.
-        var f1 = daten.Einstellungen.FindeTour("S1")!;
+        var f1 = daten.Dienstplanung.FindeTour("S1")!;
         // The settings are copied before the rename and handed to Umbenennen. Only after that are
         // the route object's code and the route lookup updated with TourenNeu.
-        var vorher = daten.Einstellungen.Kopie();
+        var vorher = daten.Dienstplanung.Kopie();
         var dienstVorher = Tourenverwaltung.ImDienstplan(daten, "S1");
         var einsätzeVorher = Tourenverwaltung.Einsaetze(daten, "S1").Count;
         Tourenverwaltung.Umbenennen(daten, "S1", "S9", vorher);
         f1.Kuerzel = "S9";
-        daten.Einstellungen.TourenNeu();
+        daten.Dienstplanung.TourenNeu();
         // dienstVorher > 0 keeps the comparison from passing as 0 == 0 when S1 has no roster
         // entries.
         Pruefe(Tourenverwaltung.ImDienstplan(daten, "S9") == dienstVorher && dienstVorher > 0,
@@ -182,17 +187,17 @@ public static partial class Selbsttest
         Pruefe(daten.Dienstplan.Any(x => x.Schicht == "M1S9"), "Teildienst M1S1 heißt jetzt M1S9");
         // A fresh copy is needed because the settings now hold S9. Renaming back restores S1, so
         // the later steps see the original data.
-        vorher = daten.Einstellungen.Kopie();
+        vorher = daten.Dienstplanung.Kopie();
         Tourenverwaltung.Umbenennen(daten, "S9", "S1", vorher);
         f1.Kuerzel = "S1";
-        daten.Einstellungen.TourenNeu();
+        daten.Dienstplanung.TourenNeu();
         Pruefe(Tourenverwaltung.ImDienstplan(daten, "S1") == dienstVorher && daten.Dienstplan.Any(x => x.Schicht == "M1S1"), "zurück umbenannt");
 
         // A4 and Seitenrand set the page format; the facility name, "Touren" and the footer prefix
         // go into the header and footer of each page.
-        var liste = new Druck.KopfFussPaginator(Druck.Vorlagen.Tourenliste(daten, daten.Einstellungen.Touren.ToList()), A4, Seitenrand,
+        var liste = new Druck.KopfFussPaginator(Druck.Vorlagen.Tourenliste(daten, daten.Dienstplanung.Touren.ToList()), A4, Seitenrand,
             daten.Einrichtung.Name, "Touren", "Selbsttest · Seite");
-        Pruefe(liste.PageCount >= daten.Einstellungen.Touren.Count, "Tourenliste: eine Seite je Tour");
+        Pruefe(liste.PageCount >= daten.Dienstplanung.Touren.Count, "Tourenliste: eine Seite je Tour");
         Zeile($"   Tourenliste: {liste.PageCount} Seite(n)");
         // Only the first page is saved as an image, and only if there is one.
         if (liste.PageCount > 0) SeiteSpeichern(liste.GetPage(0), "druck_Tourenliste");

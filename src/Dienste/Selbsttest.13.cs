@@ -23,7 +23,7 @@ public static partial class Selbsttest
 {
     /// <summary>
     /// Only the billing, catalogue and backup windows receive `speichern`. Any exception ends the
-    /// whole run: later blocks are skipped, and only the trace line records the failure.
+    /// whole run: later blocks are skipped, and Fehler records the failure.
     /// </summary>
     public static void Ausfuehren(Datenbestand daten, Action speichern)
     {
@@ -405,7 +405,7 @@ public static partial class Selbsttest
         {
             // Sections 3 to 8 don't set `_schritt`, so a failure there is reported under the last
             // step name that was set.
-            Trace.WriteLine($"[Selbsttest FEHLER bei {_schritt}] {ex}");
+            Fehler("Oberfläche", ex);
         }
         finally
         {

@@ -53,10 +53,10 @@ public static partial class Selbsttest {
 
             // The name number is taken from the list count before the add, so names run Person 01
             // to Person 22 in the order of the calls above.
-            void P(string q, double s, bool sp) { leute.Add(new Mitarbeiter { Name = "Person " + (leute.Count + 1).ToString("00"), Qualifikation = q, Wochenstunden = s, Springer = sp, Verfuegbar = "Di, Mi, Do" }); }
+            void P(string q, double s, bool sp) { leute.Add(new Mitarbeiter { Name = "Person " + (leute.Count + 1).ToString("00"), Qualifikation = q, Wochenstunden = s, Springer = sp }); d.Mitarbeiter.Add(leute[^1]); }
 
             var touren = new List<Tour>();
-            void T(string k, string b, string e, string anf) { touren.Add(new Tour { Kuerzel = k, Beginn = b, Ende = e, Anforderung = anf }); }
+            void T(string k, string b, string e, string anf) { touren.Add(new Tour { Kuerzel = k, Beginn = b, Ende = e, Anforderung = anf }); einst.Touren.Add(touren[^1]); }
             // 14 tours: F1–F7 from 06:00 to 13:00 (F1 and F2 need a Fachkraft), M1–M2 from 10:00
             // to 14:00, and S1–S5 from 14:30 to 21:30 (S1 needs a Fachkraft).
             for (int i = 1; i <= 7; i++) T("F" + i, "06:00", "13:00", i <= 2 ? "Pflegefachkraft" : "Pflegekraft");
@@ -103,8 +103,8 @@ public static partial class Selbsttest {
             // One stopwatch covers both months; RhythmusPruefen requires the total to stay under
             // 30 seconds.
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            var e1 = Dienstplaner.Planen(d, monat1, ersetzen: false);
-            var e2 = Dienstplaner.Planen(d, monat2, ersetzen: false);
+            var e1 = Dienstplaner.Planen(d, monat1, nurLuecken: false);
+            var e2 = Dienstplaner.Planen(d, monat2, nurLuecken: false);
             sw.Stop();
             // Only the second month's summary is printed.
             foreach (string z in e2.Zusammenfassung().Split('\n')) Zeile("   " + z);
@@ -248,8 +248,8 @@ public static partial class Selbsttest {
     /// <summary>Dienstplan ambulant mit mehr Personal als Touren; außerdem: per Hand geleerte Felder
     /// bekommen beim Lücken-Füllen wieder einen Dienst, alle übrigen Dienste bleiben.</summary>
     private static void DienstplanMehrPersonal() {
-        // The first step lives in MehrPersonalZusatzdienste. The second builds its own data below.
-        Schritt("Dienstplan ambulant, mehr Personal als Touren: Zusatzdienste (ZA, Doku) statt Minusstunden", MehrPersonalZusatzdienste);
+        // The first step lives in MehrPersonal. The second builds its own data below.
+        Schritt("Dienstplan ambulant, mehr Personal als Touren: Zusatzdienste (ZA, Doku) statt Minusstunden", MehrPersonal);
         Schritt("Dienstplan: geleerte Felder bekommen beim Lücken-Füllen wieder einen Dienst", () => {
             var d = new Datenbestand();
             DatenSpeicher.Vervollstaendigen(d);
@@ -260,7 +260,7 @@ public static partial class Selbsttest {
                 Name = $"Leer {i:00}", Qualifikation = i <= 5 ? "Pflegefachkraft" : "Pflegehilfskraft",
                 Wochenstunden = 35, Dienste = "Früh und Spät (keine Nacht)"
             }).ToList();
-            // Unlike the rhythm test, these people are added to d.Mitarbeiter.
+            // As in the rhythm test, these people are added to d.Mitarbeiter.
             foreach (var m in leute) d.Mitarbeiter.Add(m);
             // Four early tours from 06:15 to 11:00, each tied through Mit to a midday tour from
             // 11:00 to 13:45, plus S1 and S2: 10 tours for 12 people.
@@ -276,7 +276,7 @@ public static partial class Selbsttest {
 
             DateTime monat = new(2027, 3, 1), ende = monat.AddMonths(1).AddDays(-1);
             // The first run fills the month. The cells are cleared only afterwards.
-            Dienstplaner.Planen(d, monat, ersetzen: false);
+            Dienstplaner.Planen(d, monat, nurLuecken: false);
             var index = new Planindex(d);
 
             // ein paar Felder leeren (wie jemand sie per Hand ausgeräumt hätte)
@@ -298,9 +298,9 @@ public static partial class Selbsttest {
                 .Where(x => einst.Art(x.Schicht)?.IstDienst == true)
                 .Select(x => (x.MitarbeiterId, x.Datum, x.Schicht)).ToList();
 
-            // The second run uses ersetzen true, and the index is rebuilt because the old one was
+            // The second run uses nurLuecken true, and the index is rebuilt because the old one was
             // built before this run.
-            var e = Dienstplaner.Planen(d, monat, ersetzen: true);
+            var e = Dienstplaner.Planen(d, monat, nurLuecken: true);
             index = new Planindex(d);
 
             // 1) die geleerten Felder haben wieder einen Dienst bekommen
@@ -344,9 +344,9 @@ public static partial class Selbsttest {
             Pruefe(DienstplanImport.IstAlteDatei(inhalt), "Datei erkannt");
             var imp = DienstplanImport.Einlesen(d, inhalt);
             Zeile("   " + imp.Text);
-            // Plans the imported month without ersetzen and compares the old and new plans in the
+            // Plans the imported month without nurLuecken and compares the old and new plans in the
             // report.
-            var plan = Dienstplaner.Planen(d, imp.Monat, ersetzen: false);
+            var plan = Dienstplaner.Planen(d, imp.Monat, nurLuecken: false);
             var bericht = DienstplanBericht.Erstellen(d, imp, plan);
             // UTF8Encoding(true) writes a byte-order mark at the start of the report file.
             File.WriteAllText(Path.Combine(_ausgabe, "dienstplantest.txt"), bericht.Text, new UTF8Encoding(true));

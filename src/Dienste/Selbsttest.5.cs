@@ -120,10 +120,10 @@ namespace PflegeApp.Dienste
                 p.SachleistungProzent = 60;
                 Pruefe(!Fristenwaechter.BrauchtBeratungsbesuch(p), "Kombinationsleistung: kein Pflicht-Beratungsbesuch");
                 // March falls in the first half-year; the key has the form year-H1 or year-H2.
-                Pruefe(Fristenwaechter.Halbjahr(new DateTime(2027, 3, 1)).schluessel == "2027-H1", "Halbjahr richtig erkannt");
+                Pruefe(Fristenwaechter.Halbjahr(new DateTime(2027, 3, 1)).Kennung == "2027-H1", "Halbjahr richtig erkannt");
             });
 
-            Schritt("Büro: Nachrichten, gelesen/ungelesen, Startseite je Benutzer", NachrichtenTesten);
+            Schritt("Büro: Nachrichten, gelesen/ungelesen, Startseite je Benutzer", BueroNachrichten);
 
             // From here the shared data set is used; everything added is removed again in the
             // finally block.

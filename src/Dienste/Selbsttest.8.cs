@@ -246,7 +246,7 @@ public static partial class Selbsttest
         // An entry counts as tour plus extra duty when its code resolves to a shift type whose
         // second row starts with "+", as "+ZA" does.
         Schichtart? TourMitZusatz(DienstEintrag x) =>
-            plan.Art(x.Kuerzel) is { } art && art.Zeilen.Item2 != null && art.Zeilen.Item2.StartsWith("+") ? art : null;
+            plan.Art(x.Schicht) is { } art && art.Zeilen.Item2 != null && art.Zeilen.Item2.StartsWith("+") ? art : null;
         // The "+" is stripped to look up the extra duty on its own; a duty of 7 or more hours
         // counts as full-day, and a missing type or missing hours never counts.
         bool GanztaegigerZusatz(Schichtart a) => plan.Art(a.Zeilen.Item2.TrimStart('+'))?.Stunden >= 7;

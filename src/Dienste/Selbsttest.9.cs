@@ -51,9 +51,9 @@ public static partial class Selbsttest
         // The backup is removed right away so the test leaves no file behind.
         if (File.Exists(sicherung)) File.Delete(sicherung);
 
-        // With dienstplanAuchLeeren false the roster stays. The result's summary is indented for
+        // With dienstplanLeeren false the roster stays. The result's summary is indented for
         // the log by turning each line break into a break plus three spaces.
-        var e = BlankoStart.Ausfuehren(daten, dienstplanAuchLeeren: false);
+        var e = BlankoStart.Ausfuehren(daten, dienstplanLeeren: false);
         Zeile("   " + e.Zusammenfassung().Replace("\n", "\n   "));
 
         // e.Patienten > 0 keeps the check from passing on data that had no patients to remove.
@@ -119,7 +119,7 @@ public static partial class Selbsttest
         // equals the entry count before the reset.
         var mehr = Beispieldaten.Erzeugen();
         int vorher = mehr.Dienstplan.Count;
-        var e2 = BlankoStart.Ausfuehren(mehr, dienstplanAuchLeeren: true);
+        var e2 = BlankoStart.Ausfuehren(mehr, dienstplanLeeren: true);
         Pruefe(mehr.Dienstplan.Count == 0 && e2.Dienste == vorher
             && mehr.Mitarbeiter.Count > 0 && mehr.Dienstplanung.Touren.Count > 0,
             "Dienstplan auf Wunsch geleert, Mitarbeiter und Touren bleiben");

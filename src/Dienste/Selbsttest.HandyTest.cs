@@ -109,10 +109,10 @@ public static partial class Selbsttest
         Pruefe(andere.Count > 0 && andere.All(n => !inhalt.Contains(n)), $"keine fremden Patienten im Paket ({andere.Count} geprüft)");
 
         // Medikamentenplan, einzeln abschaltbar
-        var plan = daten.Patienten.FirstOrDefault(p => p.Medikamente.Count(m => m.Anzeigen) > 1 && eigene.Contains(p.Id));
+        var plan = daten.Patienten.FirstOrDefault(p => p.Medikamente.Count(m => !string.IsNullOrWhiteSpace(m.Name)) > 1 && eigene.Contains(p.Id));
         if (plan is not null)
         {
-            var medikament = plan.Medikamente.First(m => m.Anzeigen).Name;
+            var medikament = plan.Medikamente.First(m => !string.IsNullOrWhiteSpace(m.Name)).Name;
             Pruefe(inhalt.Contains(medikament), "Medikamentenplan ist dabei (eingeschaltet)");
             // The switch is turned back on right after the build, like the record switch above.
             daten.Handy.Medikamente = false;
@@ -225,7 +225,7 @@ public static partial class Selbsttest
         Warten();
         // The check uses at least rather than equal, so the list may hold more rows than there are
         // active employees.
-        Pruefe(f.PersonenListe.Items.Count >= daten.Mitarbeiter.Count(m => !m.Inaktiv), "alle aktiven Mitarbeiter in der Liste");
+        Pruefe(f.PersonenListe.Items.Count >= daten.Mitarbeiter.Count(m => m.Aktiv), "alle aktiven Mitarbeiter in der Liste");
         // Exactly three open messages are expected, the ones Meldungen added.
         Pruefe(f.MeldungsListe.Items.Count == 3, "3 offene Meldungen");
         Bild(f, "fenster_handy");

@@ -250,11 +250,16 @@ public static class Tourenverwaltung
         foreach (var eintrag in daten.Dienstplan)
         {
             // Each part is mapped once, from the old parts, so swapping A to B and B to A ends
-            // with both names swapped. The entry is rewritten as the plain concatenation of the
-            // mapped parts. Entries without a renamed part keep their text exactly.
-            var teile = alteEinstellungen.TourenVon(eintrag.Schicht);
+            // with both names swapped. An entry with a non-tour part (ZA/S1) keeps its pieces in
+            // written order and only the tour pieces are mapped; otherwise it is rewritten as the
+            // plain concatenation of the mapped parts. Entries without a renamed part keep their
+            // text exactly.
+            var art = alteEinstellungen.Art(eintrag.Schicht);
+            var teile = art?.TourTeile ?? new List<string>();
             if (teile.Any(t => neueNamen.ContainsKey(t)))
-                eintrag.Schicht = string.Concat(teile.Select(Um));
+                eintrag.Schicht = string.IsNullOrWhiteSpace(art.Nebenteil)
+                    ? string.Concat(teile.Select(Um))
+                    : string.Join("/", eintrag.Schicht.Split(new[] { '/', '+', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(Um));
         }
     }
 

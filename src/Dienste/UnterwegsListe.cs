@@ -17,6 +17,8 @@ public sealed class UnterwegsZeile
     public string Tour { get; init; } = "";
     public Brush TourPinsel { get; init; } = Brushes.Gainsboro;
     public string Mitarbeiter { get; init; } = "";
+    /// <summary>Die Person der Zeile.</summary>
+    public Guid MitarbeiterId { get; init; }
     /// <summary>Was <em>gerade</em> ist – mit Uhrzeit.</summary>
     public string Jetzt { get; init; } = "";
     /// <summary>Farbe der „Was jetzt gerade ist“-Zeile – nach der Lage der Person, nicht fest.</summary>
@@ -111,6 +113,7 @@ public static class UnterwegsListe
                 Tour = touren.Count == 0 ? "–" : string.Join(", ", touren),
                 TourPinsel = tour?.Pinsel ?? Brushes.Gainsboro,
                 Mitarbeiter = person.Name,
+                MitarbeiterId = person.Id,
                 Jetzt = jetztText, JetztFarbe = farbe, Symbol = symbol,
                 Fortschritt = $"{erledigt} von {einsaetze.Count} erledigt",
                 Handy = handy,

@@ -28,7 +28,7 @@ public sealed class Verbund
     public const string Satzformat = "pa-satz";
     /// <summary>Voller 16-Byte-GCM-Tag, 12-Byte-Nonce.</summary>
     private const int TagLaenge = 16, NonceLaenge = 12;
-    private const string CodeZeichen = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+    internal const string CodeZeichen = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
 
     private readonly Datenbestand _daten;
     private readonly Tresordatei _tresor;
@@ -148,7 +148,7 @@ public sealed class Verbund
     }
 
     /// <summary>Setzt einen Verbund als aktiv (für Tests).</summary>
-    public static void TestAktivSetzen(Verbund verbund) => Aktiv = verbund;
+    public static void TestAktivSetzen(Verbund? verbund) => Aktiv = verbund;
 
     /// <summary>Stopp: den Zustand sichern (auch ohne Netz – beim nächsten Mal geht alles dort weiter, wo es aufgehört hat).</summary>
     public static void Anhalten()

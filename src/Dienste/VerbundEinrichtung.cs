@@ -104,7 +104,7 @@ public static class VerbundEinrichtung
     /// im Speicher; gespeichert wird erst mit <see cref="AnschlussSpeichern"/>.</summary>
     public static async Task<(Datenbestand Daten, Tresordatei Tresor, VerbundZustand Zustand, VerbundBeitritt Blob)>
         Anschliessen(string adresse, string code, string pcName,
-            Func<string, string, IVerbundServer> fabrik, IProgress<string>? fortschritt)
+            Func<string, string, IVerbundServer> fabrik, IProgress<string>? fortschritt = null)
     {
         fortschritt?.Report("Code prüfen …");
         // Beitreten runs against a server object without id or token. It returns the id, token,

@@ -67,7 +67,7 @@ public static partial class Vorlagen
         // bold, otherwise it is grey and normal weight.
         if (!string.IsNullOrWhiteSpace(d.SicherungText))
             doc.Blocks.Add(Absatz("Datensicherung: " + d.SicherungText,
-                d.SicherungWarnung ? Rot : Grau, size: 11.5, bold: d.SicherungWarnung));
+                d.SicherungWarnung ? Rot : Grau, groesse: 11.5, fett: d.SicherungWarnung));
 
         // ------------------------------------------------ Wichtigste Hinweise
         doc.Blocks.Add(Ueberschrift("Dringend und wichtig"));
@@ -123,7 +123,7 @@ public static partial class Vorlagen
         doc.Blocks.Add(Ueberschrift("Vollständigkeit der Akten"));
         // The record summary is printed even when OffenePunkte is empty; only the detail table
         // depends on there being items.
-        doc.Blocks.Add(Absatz(d.AktenText, size: 13, bold: true));
+        doc.Blocks.Add(Absatz(d.AktenText, groesse: 13, fett: true));
 
         if (d.OffenePunkte.Count > 0)
             doc.Blocks.Add(Tabelle(["Was fehlt", "Anzahl", "Bei wem"], [2.6, 1, 5.4],
@@ -187,9 +187,9 @@ public static partial class Vorlagen
 
         doc.Blocks.Add(Ueberschrift("Gesundheit"));
         doc.Blocks.Add(LeereFelder(["Hausarzt (Name, Telefon)", "Allergien"]));
-        doc.Blocks.Add(Absatz("Diagnosen", bold: true));
+        doc.Blocks.Add(Absatz("Diagnosen", fett: true));
         doc.Blocks.Add(LeereTabelle(["Diagnose", "ICD-10", "Seit"], [5, 1.4, 1.4], 4));
-        doc.Blocks.Add(Absatz("Medikamente", bold: true));
+        doc.Blocks.Add(Absatz("Medikamente", fett: true));
         doc.Blocks.Add(LeereTabelle(["Medikament", "Stärke", "Mo", "Mi", "Ab", "Na", "Hinweis"],
             [3, 1.5, 0.8, 0.8, 0.8, 0.8, 2.5], 6));
 
@@ -241,14 +241,14 @@ public static partial class Vorlagen
         // first page.
         if (offen.Count > 0)
         {
-            doc.Blocks.Add(Absatz("Achtung: Noch nicht zugeteilte Einsätze!", Rot, 13, bold: true));
+            doc.Blocks.Add(Absatz("Achtung: Noch nicht zugeteilte Einsätze!", Rot, 13, fett: true));
             doc.Blocks.Add(Tabelle(["Zeit", "Patient", "Leistung", "Grund"], [0.8, 2.2, 2.6, 4],
                 offen.Select(x => (string[])[x.Uhrzeit, x.PatientName, x.Leistung, x.Grund]), 3));
         }
 
         if (ausfall.Count > 0)
         {
-            doc.Blocks.Add(Absatz("Fällt aus", Grau, 13, bold: true));
+            doc.Blocks.Add(Absatz("Fällt aus", Grau, 13, fett: true));
             doc.Blocks.Add(Tabelle(["Zeit", "Patient", "Leistung", "Grund"], [0.8, 2.2, 2.6, 4],
                 ausfall.Select(x => (string[])[x.Uhrzeit, x.PatientName, x.Leistung, x.Grund]), 3));
         }
@@ -294,7 +294,7 @@ public static partial class Vorlagen
                     x.PatientName,
                     Verbinde(x.Adresse, x.Zugang == "–" ? "" : x.Zugang),
                     // Grund nur hinter Leistung, wenn der Einsatz wirklich abweicht – sonst doppelt
-                    string.IsNullOrEmpty(x.Grund) || x.Status == EinsatzStatus.Normal
+                    string.IsNullOrEmpty(x.Grund) || x.Status == EinsatzStatus.Geplant
                         ? x.Leistung : x.Leistung + " – " + x.Grund,
                     x.Dauer.ToString(),
                     "☐"]),

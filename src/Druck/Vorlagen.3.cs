@@ -38,7 +38,7 @@ public static partial class Vorlagen
             ("Erstellt am / von", Verbinde(Datum(pl.Erstellt), pl.ErstelltVon)),
             ("Letzte Evaluation", Datum(pl.LetzteEvaluation)),
             ("Nächste Evaluation", Datum(pl.NaechsteEvaluation))));
-        doc.Blocks.Add(Absatz("Was bewegt Sie im Augenblick? Was brauchen Sie? Was können wir für Sie tun?", Grau, 12, bold: true));
+        doc.Blocks.Add(Absatz("Was bewegt Sie im Augenblick? Was brauchen Sie? Was können wir für Sie tun?", Grau, 12, fett: true));
         doc.Blocks.Add(Absatz(Oder(pl.Eingangsfrage)));
         // Topic fields are numbered 1 to 6: Feld takes the 1-based number, while Themenfelder is
         // indexed from 0, so it must hold at least six entries.
@@ -47,13 +47,13 @@ public static partial class Vorlagen
             doc.Blocks.Add(Absatz(Pflegeplanung.Themenfelder[feld - 1], Primaer, 12.5, true));
             doc.Blocks.Add(Absatz(Oder(pl.Feld(feld))));
         }
-        doc.Blocks.Add(Absatz("Risikomatrix", bold: true));
+        doc.Blocks.Add(Absatz("Risikomatrix", fett: true));
         // The two booleans print as "ja"/"nein"; the width array gives relative column widths, one
         // per header.
         doc.Blocks.Add(Tabelle(new[] { "Risiko", "Ja", "Weitere Einschätzung", "Begründung / Themenfeld" },
             new[] { 1.6, 0.6, 1.6, 4.0 },
             pl.Risiken.Select(r => new[] { r.Name, r.Ja ? "ja" : "nein", r.WeitereEinschaetzung ? "ja" : "nein", r.Begruendung })));
-        doc.Blocks.Add(Absatz("Maßnahmenplan", bold: true));
+        doc.Blocks.Add(Absatz("Maßnahmenplan", fett: true));
         // With no measures only the table is replaced by a placeholder; the signature lines below
         // are still printed.
         if (pl.Massnahmen.Count == 0)
@@ -179,7 +179,7 @@ public static partial class Vorlagen
                 }
             }
             doc.Blocks.Add(tabelle);
-            doc.Blocks.Add(Absatz("Zusammenfassung", bold: true));
+            doc.Blocks.Add(Absatz("Zusammenfassung", fett: true));
             // Counts per pair of service and payer: three entries of the same service for the same
             // payer give one row with "3", and groups appear in order of first occurrence.
             doc.Blocks.Add(Tabelle(new[] { "Leistung", "Kostenträger", "Anzahl" }, new[] { 4.0, 2.5, 1.0 },

@@ -214,7 +214,7 @@ public static partial class Vorlagen
     }
 
     public static FlowDocument Rechnungen(IEnumerable<Rechnung> rechnungen,
-        Einrichtung einrichtung, AbrechnungsEinstellungen einstellungen, bool entwurf)
+        Einrichtung einrichtung, AbrechnungsEinstellungen einstellungen, bool entwurf = false)
     {
         var dokument = Neu();
         // erste stays true until the first invoice is handled, so the last argument to

@@ -70,7 +70,7 @@ public static partial class Vorlagen
         kopf.Rows.Add(zk);
         // Gaps are keyed by the trip after them. ToDictionary throws on a duplicate key, so each
         // trip may follow at most one gap.
-        var luckeVor = luecken.ToDictionary(l => l.Danach.Id, l => l);
+        var luckeVor = luecken.ToDictionary(l => l.Bis.Id, l => l);
         // Only non-cancelled trips take a number, so active, cancelled, active is printed as 1, –,
         // 2.
         int lfd = 0;
@@ -81,7 +81,7 @@ public static partial class Vorlagen
             if (!f.Storniert && luckeVor.TryGetValue(f.Id, out var lu))
             {
                 var zl = new TableRow { Background = RotHell };
-                var z = FahrtZelle($"Lücke im Kilometerstand: {Fahrtenbuecher.KmText(lu.Km)} km zwischen km {lu.Davor.KmEnde} und km {f.KmStart} sind nicht eingetragen.", true, false, Rot, TextAlignment.Left);
+                var z = FahrtZelle($"Lücke im Kilometerstand: {Fahrtenbuecher.KmText(lu.Km)} km zwischen km {lu.Von.KmEnde} und km {f.KmStart} sind nicht eingetragen.", true, false, Rot, TextAlignment.Left);
                 z.ColumnSpan = 11;
                 zl.Cells.Add(z);
                 kopf.Rows.Add(zl);
@@ -130,9 +130,9 @@ public static partial class Vorlagen
         zeile.Inlines.Add(new Run("Summe " + zeitraumText + ": ") { FontWeight = FontWeights.SemiBold });
         // The business share uses 100.0, which makes the division floating point, and is shown
         // only when the total is above zero. For example, 300 of 400 km gives "75.0 %".
-        zeile.Inlines.Add(new Run($"{aktive.Count} Fahrten, {Fahrtenbuecher.KmText(summe.gesamt)} km – " +
-            $"Dienstfahrten {Fahrtenbuecher.KmText(summe.dienst)} km" + (summe.gesamt > 0 ? $" ({100.0 * summe.dienst / summe.gesamt:0.0} %)" : "") +
-            $", Wohnung–Arbeit {Fahrtenbuecher.KmText(summe.wA)} km, Privatfahrten {Fahrtenbuecher.KmText(summe.privat)} km."));
+        zeile.Inlines.Add(new Run($"{aktive.Count} Fahrten, {Fahrtenbuecher.KmText(summe.Gesamt)} km – " +
+            $"Dienstfahrten {Fahrtenbuecher.KmText(summe.Dienst)} km" + (summe.Gesamt > 0 ? $" ({100.0 * summe.Dienst / summe.Gesamt:0.0} %)" : "") +
+            $", Wohnung–Arbeit {Fahrtenbuecher.KmText(summe.Arbeitsweg)} km, Privatfahrten {Fahrtenbuecher.KmText(summe.Privat)} km."));
         if (luecken.Count > 0)
         {
             zeile.Inlines.Add(new LineBreak());

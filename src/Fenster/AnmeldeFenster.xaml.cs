@@ -112,7 +112,7 @@ public partial class AnmeldeFenster : Window
     private void Anschliessen_Click(object sender, RoutedEventArgs e)
     {
         EinrichtenFehler.Text = "";
-        var fenster = new AnschliessenFenster(istErstmalig: false) { Owner = this };
+        var fenster = new AnschliessenFenster(ersetzen: false, server: "") { Owner = this };
         // On cancel the setup panel stays as it is; on success it is replaced by the login panel,
         // and the result text is shown above the login fields.
         if (fenster.ShowDialog() != true) return;

@@ -188,7 +188,7 @@ public partial class AufnahmeAssistent : Window
         TabellenUebernehmen();
         // Renders the record as currently entered, before Abschliessen trims names or drops empty
         // rows.
-        DruckVorlage vorlage = Vorlagen.Akte(_patient, AkteBereich.Alles);
+        var vorlage = Vorlagen.Akte(_patient, AkteBereich.Alles);
         new DruckVorschauFenster(vorlage, "Aufnahme – Patientenakte", _patient, _daten) { Owner = this }.ShowDialog();
     }
 

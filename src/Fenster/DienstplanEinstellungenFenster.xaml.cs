@@ -209,7 +209,7 @@ public partial class DienstplanEinstellungenFenster : Window
                 // The limit of 10.01 lets a shift of exactly 10 hours pass.
                 if (s.Stunden > 10.01) { fehler = $"„{s.Name}“: {s.Stunden:0.##} Std. Arbeitszeit – mehr als 10 Std. am Tag sind nicht erlaubt (§ 3 ArbZG)."; return false; }
                 // Pausenpflicht nach § 4 ArbZG
-                if (s.Bloecke().Any(b => b.Ende - b.Beginn > 360) && s.PauseMinuten < 30)
+                if (s.Bloecke().Any(b => b.Bis - b.Von > 360) && s.PauseMinuten < 30)
                 { fehler = $"„{s.Name}“: mehr als 6 Std. am Stück – mindestens 30 Min. Pause (§ 4 ArbZG)."; return false; }
                 // Both pause rules must hold; e.g. 9.5 hours with a 30-minute pause passes the
                 // 6-hour rule but fails here.

@@ -907,6 +907,20 @@ namespace PflegeApp.Fenster
             if (_planScroll != null) _planScroll.ScrollChanged += (s, args) => _besetzungScroll?.ScrollToHorizontalOffset(args.HorizontalOffset);
         }
 
+        /// <summary>Das erste Element vom Typ T unterhalb von wurzel, der Tiefe nach gesucht; sonst null.</summary>
+        private static T Finde<T>(DependencyObject wurzel) where T : DependencyObject
+        {
+            // Depth-first with children in index order, so a match inside an earlier child wins.
+            if (wurzel == null) return null;
+            for (int n = 0; n < VisualTreeHelper.GetChildrenCount(wurzel); n++)
+            {
+                var kind = VisualTreeHelper.GetChild(wurzel, n);
+                if (kind is T treffer) return treffer;
+                if (Finde<T>(kind) is T tiefer) return tiefer;
+            }
+            return null;
+        }
+
         private void ProblemListe_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (_auswahlSperre || ProblemListe.SelectedItem is not DienstplanProblem p) return;

@@ -309,7 +309,7 @@ public partial class FahrtenbuchFenster : Window
         LueckenText.Text = luecken.Count == 0
             ? ""
             : "⚠ Lücken im Kilometerstand (fehlt eine Fahrt?): "
-              + string.Join("; ", luecken.Take(5).Select(l => $"{l.Fehlt} km zwischen {l.Davor.Datum:dd.MM.} ({l.Davor.Fahrer}) und {l.Danach.Datum:dd.MM.} ({l.Danach.Fahrer})"))
+              + string.Join("; ", luecken.Take(5).Select(l => $"{l.Km} km zwischen {l.Von.Datum:dd.MM.} ({l.Von.Fahrer}) und {l.Bis.Datum:dd.MM.} ({l.Bis.Fahrer})"))
               + (luecken.Count > 5 ? $" … und {luecken.Count - 5} weitere" : "");
         // Buttons depend on the selection restored above, so they are set last.
         Knoepfe();

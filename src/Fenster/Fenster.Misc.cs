@@ -53,7 +53,7 @@ public partial class LeistungAuswahlFenster : Window
         Datenbestand daten,
         string abrechnung,
         string leistung,
-        string kostentraeger,
+        string kostentraeger = "",
         string? titel = null)
     {
         InitializeComponent();
@@ -139,7 +139,7 @@ public partial class LeistungAuswahlFenster : Window
         // plain amount.
         if (leistung.Art == "pro Stunde (€)") return Geld.Text(leistung.Wert) + " / Std.";
         if (leistung.Art == "Punkte")
-            return punktwert > 0 ? $"{leistung.Wert:0} Punkte = {Geld.Text(Leistungskatalog.Preis(leistung, punktwert))}" : $"{leistung.Wert:0} Punkte";
+            return punktwert > 0 ? $"{leistung.Wert:0} Punkte = {Geld.Text(Leistungskatalog.Preis(leistung, punktwert, 0))}" : $"{leistung.Wert:0} Punkte";
         return Geld.Text(leistung.Wert);
     }
 

@@ -205,7 +205,7 @@ public partial class HandyFenster : Window
         var h = _daten.Handy;
         var srv = (ServerFeld.Text ?? "").Trim();
         // An empty or blank address falls back to the default server address.
-        h.Server = srv.Length == 0 ? "https://pflege-server.example/api.php" : srv;
+        h.Server = srv.Length == 0 ? HandyEinstellungen.StandardServer : srv;
         h.BueroSchluessel = (SchluesselFeld.Password ?? "").Trim();
     }
 

@@ -70,7 +70,7 @@ public partial class PdlUebersicht : UserControl
         // flag must already be set.
         _wahlSetzen = true;
         SchwerpunktWahl.ItemsSource = Startseiten.Alle
-            .Select(s => new SchwerpunktEintrag { Wert = s.Wert, Text = s.Text })
+            .Select(s => new SchwerpunktEintrag { Wert = s.Wert, Text = s.Anzeige })
             .ToList();
         SchwerpunktWahl.SelectedIndex = 0; // Gesamtübersicht, bis der Benutzer anmeldet
         _wahlSetzen = false;

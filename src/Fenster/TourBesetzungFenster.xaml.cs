@@ -683,7 +683,7 @@ namespace PflegeApp.Fenster
             var vorlage = Druck.Vorlagen.TourBesetzungWoche(_daten, _montag);
             new Druck.DruckVorschauFenster(vorlage,
                 $"Touren-Besetzung KW {System.Globalization.ISOWeek.GetWeekOfYear(_montag)}",
-                bearbeitenSeite: null, daten: _daten, ersteller: null, querformat: true)
+                patient: null, daten: _daten, speichern: null, querformat: true)
             { Owner = this }.ShowDialog();
         }
 

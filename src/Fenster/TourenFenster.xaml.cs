@@ -830,7 +830,7 @@ public partial class TourenFenster : Window
         {
             // Receives the old-to-new map together with the stored settings; visit assignments
             // were already moved while editing.
-            Tourenverwaltung.Umbenennen(_daten, umbenannt, _alteEinstellungen);
+            Tourenverwaltung.Umbenennen(_daten, umbenannt, _alteEinstellungen, einsaetze: false);
         }
         foreach (var tour in _touren)
         {

@@ -125,7 +125,7 @@ namespace PflegeApp.Fenster
                                 (l.BesetztFachkraft < l.BedarfFachkraft ? $" (Fachkräfte {l.BesetztFachkraft} von {l.BedarfFachkraft})" : "")));
             }
             // Wichtige Dinge des Tages.
-            var wichtig = Ereignisse.Am(_daten, Datum, mitGesetzlichen: true);
+            var wichtig = Ereignisse.Am(_daten, Datum, nurWichtige: true);
             if (wichtig.Count > 0)
             {
                 // At most five events are listed; with 7 events the line shows five and " · (+2)".

@@ -205,7 +205,7 @@ public partial class VerbundFenster : Window
         {
             VerbundZustand z = await VerbundEinrichtung.Einschalten(
                 _daten, Sitzung.Datei, Sitzung.Schluessel, h.Server, h.BueroSchluessel, pcName,
-                holeName: () => Sitzung.Name,
+                wer: () => Sitzung.Name,
                 VerbundEinrichtung.HttpFabrik(h.Server), fortschritt);
             // The new state is persisted with the session key before the owner starts the sync
             // with it.
@@ -327,14 +327,14 @@ public partial class VerbundFenster : Window
             PcTabelle.ItemsSource = liste
                 .Select(x => new PcZeile
                 {
-                    PcId = x.roh.PcId,
-                    Name = (string.IsNullOrWhiteSpace(x.name) ? "(ohne Namen)" : x.name)
-                           + (x.roh.Ich ? " – dieser PC" : ""),
-                    Zuletzt = x.roh.Zuletzt?.ToString("dd.MM.yyyy HH:mm") ?? "",
-                    Angelegt = x.roh.Angelegt?.ToString("dd.MM.yyyy") ?? "",
-                    Zustand = !x.roh.Aktiv ? "gesperrt" : online.Contains(x.roh.PcId) ? "online" : "",
-                    Ich = x.roh.Ich,
-                    Aktiv = x.roh.Aktiv
+                    PcId = x.Pc.PcId,
+                    Name = (string.IsNullOrWhiteSpace(x.Name) ? "(ohne Namen)" : x.Name)
+                           + (x.Pc.Ich ? " – dieser PC" : ""),
+                    Zuletzt = x.Pc.Zuletzt?.ToString("dd.MM.yyyy HH:mm") ?? "",
+                    Angelegt = x.Pc.Angelegt?.ToString("dd.MM.yyyy") ?? "",
+                    Zustand = !x.Pc.Aktiv ? "gesperrt" : online.Contains(x.Pc.PcId) ? "online" : "",
+                    Ich = x.Pc.Ich,
+                    Aktiv = x.Pc.Aktiv
                 })
                 .ToList();
         }

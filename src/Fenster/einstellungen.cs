@@ -169,7 +169,7 @@ namespace PflegeApp.Fenster
         {
             if (MessageBox.Show(this,
                 "Alle aktuellen Daten werden durch die erfundenen Testpatienten ersetzt.\n\n" +
-                "Eine Sicherung der bisherigen Datei bleibt als „daten_sicherung.json“ im Datenordner.\n\n" +
+                "Eine Sicherung der bisherigen Datei bleibt als „daten_sicherung.pflege“ im Datenordner.\n\n" +
                 "Fortfahren?",
                 "Testdaten neu laden", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 return;

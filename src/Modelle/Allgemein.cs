@@ -165,6 +165,18 @@ public class MitarbeiterAuswahl
     public string Text { get; set; } = "";
 }
 
+/// <summary>
+/// Eine Zeile in einer Auswahlliste von Monaten.
+/// </summary>
+public class MonatAuswahl
+{
+    /// <summary>Der Erste des Monats.</summary>
+    public DateTime Erster { get; set; }
+
+    /// <summary>Angezeigter Text, z. B. "März 2026".</summary>
+    public string Text { get; set; } = "";
+}
+
 /// <summary>Ein interner Hinweis.</summary>
 public class Nachricht
 {

@@ -103,6 +103,10 @@ public class DienstplanEinstellungen
         return feiertag ? tour.So : tour.FaehrtAm(tag.DayOfWeek);
     }
 
+    /// <summary>Wie oben; ob der Tag ein Feiertag ist, sagt das Bundesland der Regeln.</summary>
+    public bool FaehrtAm(Tour tour, DateTime tag)
+        => FaehrtAm(tour, tag, PflegeApp.Dienste.Feiertage.Ist(tag, Regeln?.Bundesland));
+
     /// <summary>Die aktiven Touren als Dienste. Frühe vor Mittleren vor Späten,
     /// kürzere Kürzel vor längeren.</summary>
     public List<Schichtart> TourDienste()

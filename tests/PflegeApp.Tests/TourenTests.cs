@@ -1,0 +1,254 @@
+/*
+ * Tests of the tour rules and of the tour and roster services: colours and day parts of a tour,
+ * the day plan, tour staffing, renaming, holidays by state, roster planning, rule check, gaps and
+ * the import of an old roster file. Nothing here touches a brush, so no WPF type is loaded.
+ */
+using PflegeApp.Dienste;
+using PflegeApp.Modelle;
+using Xunit;
+
+namespace PflegeApp.Tests;
+
+public class TourenTests
+{
+    // Monday of a week well after every "today", so no deadline or admission date interferes.
+    private static readonly DateTime Montag = Dienstplaner.Montag(DateTime.Today.AddDays(60));
+
+    /// <summary>Touren F1 und S1 an allen Tagen, ein fester Dienst ZA und zwei Pflegefachkräfte.</summary>
+    private static (Datenbestand Daten, Tour F1, Tour S1, Mitarbeiter Anna, Mitarbeiter Ben) Betrieb()
+    {
+        var daten = new Datenbestand();
+        var f1 = new Tour { Kuerzel = "F1", Beginn = "06:30", Ende = "12:30", PauseMinuten = 30 };
+        var s1 = new Tour { Kuerzel = "S1", Beginn = "16:00", Ende = "21:00" };
+        daten.Dienstplanung.Touren.Add(f1);
+        daten.Dienstplanung.Touren.Add(s1);
+        daten.Dienstplanung.Schichtarten.Add(new Schichtart { Name = "Zusatz", Kuerzel = "ZA", Typ = "Dienst", Beginn = "09:00", Ende = "13:00", Planen = false });
+        var anna = new Mitarbeiter { Name = "Anna", Qualifikation = "Pflegefachkraft" };
+        var ben = new Mitarbeiter { Name = "Ben", Qualifikation = "Pflegefachkraft" };
+        daten.Mitarbeiter.Add(anna);
+        daten.Mitarbeiter.Add(ben);
+        return (daten, f1, s1, anna, ben);
+    }
+
+    private static void Dienst(Datenbestand daten, Mitarbeiter m, DateTime tag, string schicht, bool automatisch = false)
+        => daten.Dienstplan.Add(new DienstEintrag { MitarbeiterId = m.Id, Datum = tag, Schicht = schicht, Automatisch = automatisch });
+
+    private static string? SchichtVon(Datenbestand daten, Mitarbeiter m, DateTime tag)
+        => daten.Dienstplan.SingleOrDefault(d => d.MitarbeiterId == m.Id && d.Datum.Date == tag)?.Schicht;
+
+    // ---------------------------------------------------------------- Tour (issue 3)
+
+    [Theory]
+    [InlineData("#AABBCC", "#AABBCC")]
+    [InlineData(" #aabbcc ", "#aabbcc")]
+    [InlineData("rot", "")]
+    [InlineData("#ABC", "")]
+    public void FarbeWahl_behaelt_nur_Hexwerte(string eingabe, string erwartet)
+    {
+        var tour = new Tour { Beginn = "06:30", Ende = "12:30", FarbeWahl = eingabe };
+        Assert.Equal(erwartet, tour.FarbeWahl);
+        Assert.Equal(erwartet == "" ? tour.LageFarbe : erwartet, tour.Farbe);
+    }
+
+    [Theory]
+    [InlineData("06:30", "12:30")]
+    [InlineData("11:15", "14:00")]
+    [InlineData("16:00", "21:00")]
+    [InlineData("22:00", "06:00")]
+    public void Lage_wie_Schichtart_mit_denselben_Zeiten(string beginn, string ende)
+    {
+        var tour = new Tour { Beginn = beginn, Ende = ende };
+        Assert.Equal(new Schichtart { Typ = "Dienst", Beginn = beginn, Ende = ende }.Lage, tour.Lage);
+    }
+
+    [Fact]
+    public void FarbenVerteilen_gibt_verschiedene_Farben_und_laesst_gewaehlte()
+    {
+        var touren = Enumerable.Range(1, 12).Select(i => new Tour { Kuerzel = "T" + i }).ToList();
+        touren[0].FarbeWahl = Tour.Farbtafel[0].Hex;
+
+        Assert.Equal(11, Tour.FarbenVerteilen(touren));
+        Assert.Equal(Tour.Farbtafel[0].Hex, touren[0].FarbeWahl);
+        Assert.Equal(12, touren.Select(t => t.FarbeWahl.ToUpperInvariant()).Distinct().Count());
+    }
+
+    [Fact]
+    public void Kopie_behaelt_Id_und_Werte_mit_eigener_Partnerliste()
+    {
+        var tour = new Tour { Kuerzel = "F1", Beginn = "06:30", Ende = "12:30", Sa = false, FarbeWahl = "#C8EBD5", Mit = "M1", Partner = { Guid.NewGuid() } };
+        var kopie = tour.Kopie();
+
+        Assert.Equal((tour.Id, tour.Kuerzel, tour.Sa, tour.FarbeWahl, tour.Mit), (kopie.Id, kopie.Kuerzel, kopie.Sa, kopie.FarbeWahl, kopie.Mit));
+        Assert.Equal(tour.Partner, kopie.Partner);
+        Assert.NotSame(tour.Partner, kopie.Partner);
+    }
+
+    // ---------------------------------------------------------------- Tourenplan eines Tages
+
+    [Fact]
+    public void Plane_teilt_den_Fahrer_aus_dem_Dienstplan_zu_und_ohne_Fahrer_bleibt_offen()
+    {
+        var (daten, _, _, anna, ben) = Betrieb();
+        var patient = new Patient { Aufnahmedatum = Montag.AddDays(-30) };
+        patient.Besuchszeiten.Add(new Besuchszeit { Uhrzeit = "07:00", Tour = "f1", Anforderung = "Pflegekraft" });
+        patient.Besuchszeiten.Add(new Besuchszeit { Uhrzeit = "17:00", Tour = "S1", Anforderung = "Pflegekraft" });
+        daten.Patienten.Add(patient);
+        Dienst(daten, anna, Montag, "F1");
+        Dienst(daten, ben, Montag, "frei");
+
+        var plan = Tourenplaner.Plane(daten, Montag.AddHours(9));
+
+        var frueh = plan.Single(e => e.Besuch!.Uhrzeit == "07:00");
+        Assert.Same(anna, frueh.Mitarbeiter);
+        Assert.Equal("F1", frueh.TourKuerzel);
+        Assert.Equal("F1", frueh.Schicht);
+        var spaet = plan.Single(e => e.Besuch!.Uhrzeit == "17:00");
+        Assert.Equal((null, EinsatzStatus.Offen), (spaet.Mitarbeiter, spaet.Status));
+        Assert.Contains("Tour S1 ist heute im Dienstplan nicht besetzt", spaet.Grund);
+    }
+
+    // ---------------------------------------------------------------- Besetzung und Umbenennen
+
+    [Fact]
+    public void Zuteilen_und_Freigeben_behalten_den_Rest_eines_Zusammendienstes()
+    {
+        var (daten, _, s1, anna, ben) = Betrieb();
+        Dienst(daten, anna, Montag, "ZA/S1");
+
+        var text = TourBesetzung.Zuteilen(daten, s1, Montag, ben, "");
+
+        Assert.Contains("statt Anna", text);
+        Assert.Equal("Zusatz", SchichtVon(daten, anna, Montag));
+        Assert.Equal("S1", SchichtVon(daten, ben, Montag));
+        Assert.Equal(1, TourBesetzung.Freigeben(daten, s1, Montag));
+        Assert.Null(SchichtVon(daten, ben, Montag));
+    }
+
+    [Theory]
+    [InlineData("ZA/S1", "ZA/S9")]
+    [InlineData("S1+ZA", "S9/ZA")]
+    [InlineData("F1S1", "F1S9")]
+    [InlineData("s1", "S9")]
+    [InlineData("F1", "F1")]
+    public void Umbenennen_schreibt_nur_die_Tourteile_um(string vorher, string nachher)
+    {
+        var (daten, _, s1, anna, _) = Betrieb();
+        var patient = new Patient();
+        patient.Besuchszeiten.Add(new Besuchszeit { Tour = "s1" });
+        daten.Patienten.Add(patient);
+        Dienst(daten, anna, Montag, vorher);
+
+        Tourenverwaltung.Umbenennen(daten, "S1", "S9", daten.Dienstplanung);
+        s1.Kuerzel = "S9";
+
+        Assert.Equal(nachher, SchichtVon(daten, anna, Montag));
+        Assert.Equal("S9", patient.Besuchszeiten[0].Tour);
+    }
+
+    // ---------------------------------------------------------------- Feiertage
+
+    [Theory]
+    [InlineData("Bayern", true)]
+    [InlineData("Berlin", false)]
+    [InlineData(Feiertage.Bundesweit, false)]
+    public void Fronleichnam_zaehlt_nur_im_Bundesland_und_dort_faehrt_die_Tour_wie_sonntags(string land, bool feiertag)
+    {
+        var fronleichnam = Feiertage.Ostersonntag(2026).AddDays(60);   // Thursday 4 June 2026
+        var (daten, f1, _, _, _) = Betrieb();
+        f1.So = false;
+        daten.Dienstplanung.Regeln.Bundesland = land;
+
+        Assert.Equal(feiertag, Feiertage.Ist(fronleichnam, land));
+        Assert.Equal(feiertag ? "Fronleichnam" : null, Feiertage.Name(fronleichnam, land));
+        Assert.Equal(!feiertag, daten.Dienstplanung.FaehrtAm(f1, fronleichnam));
+        Assert.Equal(!feiertag, Feiertage.IstArbeitstag(fronleichnam, land));
+    }
+
+    // ---------------------------------------------------------------- Dienstplan
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Planen_fuellt_den_Monat_und_behaelt_von_Hand_Eingetragenes(bool nurLuecken)
+    {
+        var (daten, _, _, anna, ben) = Betrieb();
+        daten.Mitarbeiter.Add(new Mitarbeiter { Name = "Cora", Qualifikation = "Pflegefachkraft" });
+        var monat = Dienstplaner.Monatsanfang(Montag).AddMonths(1);
+        Dienst(daten, anna, monat.AddDays(4), "S1");
+        Dienst(daten, ben, monat.AddDays(4), "frei");
+
+        var ergebnis = Dienstplaner.Planen(daten, monat, nurLuecken);
+
+        Assert.True(ergebnis.NeueDienste > 0);
+        Assert.Contains(daten.Dienstplan, d => d.Automatisch && d.Datum.Month == monat.Month);
+        var handAnna = daten.Dienstplan.Single(d => d.MitarbeiterId == anna.Id && d.Datum == monat.AddDays(4));
+        var handBen = daten.Dienstplan.Single(d => d.MitarbeiterId == ben.Id && d.Datum == monat.AddDays(4));
+        Assert.Equal(("S1", false), (handAnna.Schicht, handAnna.Automatisch));
+        Assert.Equal(("frei", false), (handBen.Schicht, handBen.Automatisch));
+    }
+
+    [Fact]
+    public void Pruefen_meldet_zu_kurze_Ruhezeit_als_Fehler()
+    {
+        var (daten, _, _, anna, _) = Betrieb();
+        var monat = Dienstplaner.Monatsanfang(Montag);
+        Dienst(daten, anna, monat.AddDays(9), "Spät");
+        Dienst(daten, anna, monat.AddDays(10), "Früh");
+
+        var probleme = Dienstplanpruefer.Pruefen(daten, monat);
+
+        var p = Assert.Single(probleme, x => x.Person == anna && x.Text.Contains("Ruhezeit"));
+        Assert.True(p.Fehler);
+        Assert.Equal(monat.AddDays(10), p.Datum);
+    }
+
+    [Fact]
+    public void Luecken_zeigen_Touren_ohne_Fahrer()
+    {
+        var (daten, _, _, anna, _) = Betrieb();
+        Dienst(daten, anna, Montag, "F1");
+
+        var luecken = Dienstplanpruefer.Luecken(daten, Montag, Montag);
+
+        var luecke = Assert.Single(luecken);
+        Assert.Equal(("S1", true, 1), (luecke.Schicht, luecke.IstTour, luecke.Fehlen));
+        Assert.Contains("Tour S1: niemand eingeteilt", luecke.Text);
+    }
+
+    [Fact]
+    public void Import_uebernimmt_Personen_Touren_Teildienst_und_Fehlzeiten()
+    {
+        var daten = new Datenbestand();
+        const string json = """
+            {
+              "month": "2026-05",
+              "employees": [
+                { "id": 1, "name": "Anna", "type": "TOUR", "qual": "FK", "hours": 160, "vacation": ["2026-05-11"] },
+                { "id": "2", "name": "Ben", "type": "BUERO", "qual": "", "off": ["2026-05-12"] }
+              ],
+              "tours": [
+                { "code": "f1", "label": "Fruehtour", "shift": "F", "hours": 6, "qual": "FK", "fixed": ["1"] },
+                { "code": "M1", "label": "Mittag", "shift": "M", "hours": 3, "qual": "ANY", "weekdaysOnly": true },
+                { "code": "B1", "label": "Büro", "shift": "BUERO", "hours": 8, "fixed": ["2"] }
+              ],
+              "absences": { "1|2026-05-13": "K" }
+            }
+            """;
+        Assert.True(DienstplanImport.IstAlteDatei(json));
+
+        var ergebnis = DienstplanImport.Einlesen(daten, json);
+
+        Assert.Equal(new DateTime(2026, 5, 1), ergebnis.Monat);
+        var anna = daten.Mitarbeiter.Single(m => m.Name == "Anna");
+        Assert.Equal("Pflegefachkraft", anna.Qualifikation);
+        Assert.Equal(("Urlaub", "krank"), (anna.Fehlzeiten.Single(f => f.Gilt(new DateTime(2026, 5, 11))).Grund, anna.Fehlzeiten.Single(f => f.Gilt(new DateTime(2026, 5, 13))).Grund));
+        var f1 = daten.Dienstplanung.FindeTour("F1")!;
+        Assert.Equal(("Frühtour", "06:30", anna.Id, "M1", "Pflegefachkraft"), (f1.Bezeichnung, f1.Beginn, f1.StammMitarbeiterId, f1.Mit, f1.Anforderung));
+        Assert.False(daten.Dienstplanung.FindeTour("M1")!.Sa);
+        Assert.Null(daten.Dienstplanung.FindeTour("B1"));
+        Assert.Contains(daten.Dienstplanung.Schichtarten, s => s.Name == "Büro" && !s.Planen);
+        var ben = daten.Mitarbeiter.Single(m => m.Name == "Ben");
+        Assert.Equal("nicht automatisch planen", ben.Dienste);
+        Assert.Equal("Wunschfrei", SchichtVon(daten, ben, new DateTime(2026, 5, 12)));
+    }
+}

@@ -16,7 +16,7 @@ namespace PflegeApp.Dienste;
 public static partial class Selbsttest
 {
     /// <summary>
-    /// Der gemeinsame Datenbestand der drei Schritte; Ablauf setzt ihn vor dem ersten.
+    /// Der gemeinsame Datenbestand der drei Schritte; er wird gesetzt, bevor sie laufen.
     /// </summary>
     private static Datenbestand daten = null!;
 

@@ -95,6 +95,8 @@ public class DruckEintrag
 /// <summary>Eine Änderung im Änderungsprotokoll: wer, wann, an welchem PC, was.</summary>
 public class AenderungEintrag
 {
+    /// <summary>Der Mehrplatz-Abgleich schickt jeden Eintrag als eigenen Satz.</summary>
+    public Guid Id { get; set; } = Guid.NewGuid();
     public DateTime Zeitpunkt { get; set; } = DateTime.Now;
     public string Benutzer { get; set; } = "";
     public string Pc { get; set; } = "";

@@ -106,6 +106,32 @@ public class HandyMeldungTests
         Assert.Equal((1, 1), (e.Krankmeldungen, e.Doppelt));
     }
 
+    [Fact]
+    public void Quittung_wird_einmal_zum_Leistungsnachweis()
+    {
+        var (daten, zugang) = Bestand();
+        var patient = new Patient { Nachname = "Muster" };
+        var besuch = new Besuchszeit { Uhrzeit = "08:00", Leistung = "Grundpflege", Abrechnung = "LK 1 + LK 2" };
+        patient.Besuchszeiten.Add(besuch);
+        daten.Patienten.Add(patient);
+        string Quittung(string id) => JsonSerializer.Serialize(new
+        {
+            v = 1, id, besuchId = besuch.Id.ToString(), patientId = patient.Id.ToString(), datum = "2026-03-10", beginn = "08:02", ende = "08:31",
+            nicht = new[] { new { nr = "lk2", grund = "abgelehnt" } },
+            unterschrift = "data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==",
+        });
+        var e = new AbgleichErgebnis();
+
+        foreach (var id in new[] { "q1", "q1", "q2" })   // the same report again, then the same visit under a new id
+            HandyAbgleich.MeldungVerarbeiten(daten, zugang, "quittung", Quittung(id), DateTime.Now, e);
+
+        var d = Assert.Single(daten.Durchfuehrungen);
+        Assert.Equal((new DateTime(2026, 3, 10), zugang.MitarbeiterId, "08:02", "08:31", "LK 1", "lk2 (abgelehnt)", true),
+            (d.Datum, d.MitarbeiterId, d.Beginn, d.Ende, d.Abrechnung, d.NichtErbracht, d.HatUnterschrift));
+        Assert.Equal((1, 2), (e.Quittungen, e.Doppelt));
+        Assert.Equal("quittiert", Assert.Single(daten.Handy.Live).Was);
+    }
+
     [Theory]
     [InlineData("status", "{\"id\":\"s\",\"was\":\"pause\"}")]
     [InlineData("unbekannt", "{\"id\":\"u\"}")]

@@ -64,6 +64,25 @@ public class PflegeAbrechnungTests
     }
 
     [Theory]
+    [InlineData(2, true, 340, 0)]     // care under the cap, relief paid from the allowance
+    [InlineData(1, true, 131, 209)]   // care level 1: the rest of the 131.00 allowance also pays care
+    [InlineData(1, false, 0, 340)]    // allowance not used
+    [InlineData(0, true, 0, 340)]     // no care level: everything goes to the patient
+    public void Entlastungsbetrag_deckt_Entlastung_und_bei_Pflegegrad_1_auch_Pflege(int pflegegrad, bool nutzen, int kasse, int zahlt)
+    {
+        var (daten, patient) = Bestand(pflegegrad);
+        patient.EntlastungsbetragNutzen = nutzen;
+        daten.Abrechnung.Katalog.Add(new KatalogLeistung { Kuerzel = "ENT", Kostentraeger = Listen.KostentraegerEntlastung, Art = Abrechnungsarten.Pauschale, Wert = 40m });
+        Leistung(daten, patient, 1, "ENT");
+        Leistung(daten, patient, 2, "LK 2");   // 300.00
+
+        var entwurf = Rechnungsrechner.Berechnen(daten, patient, Monat);
+
+        Assert.Equal(((decimal)kasse, (decimal)zahlt), (entwurf.BetragPflegekasse, entwurf.BetragPatient));
+        Assert.Equal(entwurf.Gesamt, entwurf.Rechnungen.Sum(r => r.Betrag));
+    }
+
+    [Theory]
     [InlineData(false, 34)]   // 2 days × 10 % of 20.00 plus 3 prescriptions × 10.00
     [InlineData(true, 0)]
     public void Zuzahlung_zur_Krankenpflege(bool befreit, int zuzahlung)
@@ -141,6 +160,26 @@ public class PflegeAbrechnungTests
         Assert.Contains(zeile.Probleme, p => p.EndsWith("keine gültige ärztliche Verordnung an diesem Tag."));
     }
 
+    [Fact]
+    public void Csv_hat_je_Leistung_eine_Zeile_mit_geschuetzten_Feldern()
+    {
+        var (daten, patient) = Bestand();
+        daten.Einrichtung.Name = "Pflege; Dienst";
+        Leistung(daten, patient, 2, "LK 2");
+        Leistung(daten, patient, 1, "LK 2");
+        daten.Durchfuehrungen[0].Leistung = "Bad \"groß\"\nmit Haarwäsche";
+        daten.Durchfuehrungen[0].Unterschrift = "";
+        daten.Durchfuehrungen[1].Unterschrift = "";
+        daten.Durchfuehrungen[1].OhneUnterschriftGrund = "verwirrt";
+
+        var zeilen = Abrechnungspruefer.Csv(Abrechnungspruefer.Pruefe(daten, Monat), daten.Einrichtung).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+
+        Assert.Equal(3, zeilen.Length);
+        Assert.StartsWith("Einrichtung;IK;Patient;Geburtsdatum;", zeilen[0]);
+        Assert.Equal($"\"Pflege; Dienst\";460000000;Muster, Erna;01.01.1940;AOK;A123;2;{Monat:dd.MM.yyyy};08:00;08:30;;Pflegekasse (SGB XI);;nein: verwirrt", zeilen[1]);
+        Assert.EndsWith(";\"Bad \"\"groß\"\" mit Haarwäsche\";Pflegekasse (SGB XI);;fehlt", zeilen[2]);
+    }
+
     [Theory]
     [InlineData(Abrechnungsarten.Punkte, 500, 0, "30.00")]
     [InlineData(Abrechnungsarten.ProStunde, 34, 50, "28.33")]
@@ -186,10 +225,11 @@ public class PflegeFahrtenbuchTests
     [InlineData(10090, 10120, "überschneiden sich")]
     [InlineData(10200, 10150, "kleiner als am Anfang")]
     [InlineData(9000, 9100, "unter dem Stand bei Aufnahme")]
-    public void Widersprueche_im_Kilometerbuch_sind_Fehler(int start, int ende, string fehler)
+    [InlineData(10100, 10120, "in der Zukunft", 1)]
+    public void Widersprueche_im_Kilometerbuch_sind_Fehler(int start, int ende, string fehler, int tage = 0)
     {
         var (daten, auto) = Buch();
-        var (gefunden, _) = Fahrtenbuecher.Pruefen(daten, Fahrt(auto, start, ende, 0));
+        var (gefunden, _) = Fahrtenbuecher.Pruefen(daten, Fahrt(auto, start, ende, tage));
         Assert.Contains(gefunden, f => f.Contains(fehler));
     }
 
@@ -239,7 +279,7 @@ public class PflegeFahrtenbuchTests
     }
 }
 
-/// <summary>Hinweise, Fristen und Tresor.</summary>
+/// <summary>Hinweise, Fristen, Büro, Sicherung und Tresor.</summary>
 public class PflegeHinweisTests
 {
     [Fact]
@@ -310,6 +350,49 @@ public class PflegeHinweisTests
     [InlineData(1, 0, false)]
     public void Beratungsbesuch_nur_bei_reinem_Pflegegeld(int pflegegrad, int sachleistung, bool noetig) =>
         Assert.Equal(noetig, Fristenwaechter.BrauchtBeratungsbesuch(new Patient { Aktiv = true, Pflegegrad = pflegegrad, SachleistungProzent = sachleistung }));
+
+    [Fact]
+    public void Buero_zeigt_eigene_Aufgaben_und_ungelesene_Nachrichten_je_Arbeitsplatz()
+    {
+        Guid ich = Guid.NewGuid(), kollegin = Guid.NewGuid();
+        var daten = new Datenbestand();
+        var anMich = new Nachricht { VonId = kollegin, AnId = ich, Zeit = DateTime.Now.AddHours(-1) };
+        var anAlle = new Nachricht { VonId = kollegin, Zeit = DateTime.Now.AddHours(-2) };
+        var vonMir = new Nachricht { VonId = ich };
+        daten.Nachrichten.AddRange(new[] { anMich, anAlle, vonMir, new Nachricht { VonId = kollegin, AnId = Guid.NewGuid() } });
+        var aufgabe = new Termin { Art = TerminArten.Aufgabe, ZustaendigId = ich };
+        daten.Termine.AddRange(new[] { aufgabe, new Termin { Art = TerminArten.Aufgabe, ZustaendigId = kollegin }, new Termin { ZustaendigId = ich } });
+
+        Assert.Equal(new[] { anAlle, anMich }, Buero.Ungelesene(daten, ich));
+        Assert.Equal(new[] { aufgabe }, Buero.MeineAufgaben(daten, ich));
+
+        Assert.True(Buero.AlleGelesen(daten, ich));
+        Buero.Erledigen(aufgabe, true);
+
+        Assert.Empty(Buero.Ungelesene(daten, ich));
+        Assert.False(Buero.AlleGelesen(daten, ich));
+        Assert.Empty(Buero.MeineAufgaben(daten, ich));
+        Assert.Equal(new[] { vonMir }, Buero.Ungelesene(daten, kollegin));
+    }
+
+    [Fact]
+    public void Sicherung_raeumt_auf_und_behaelt_die_neuesten_mindestens_drei()
+    {
+        var ordner = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            var namen = Enumerable.Range(1, 6).Select(i => $"{Sicherungsdienst.Vorsilbe}2026-03-0{i}_120000{Sicherungsdienst.Endung}").ToList();
+            // Written newest first, so the file times contradict the names.
+            foreach (var name in Enumerable.Reverse(namen).Append("daten_vor_wiederherstellung.pflege"))
+                File.WriteAllText(Path.Combine(ordner, name), "x");
+
+            Assert.Equal(2, Sicherungsdienst.Aufraeumen(ordner, 4));
+            Assert.Equal(1, Sicherungsdienst.Aufraeumen(ordner, 1));
+            Assert.Equal(Enumerable.Reverse(namen).Take(3), Sicherungsdienst.Auflisten(ordner).Select(s => s.Name));
+            Assert.True(File.Exists(Path.Combine(ordner, "daten_vor_wiederherstellung.pflege")));
+        }
+        finally { Directory.Delete(ordner, true); }
+    }
 
     [Fact]
     public void Tresor_oeffnet_nur_mit_dem_richtigen_Passwort()

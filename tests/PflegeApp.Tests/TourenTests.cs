@@ -1,7 +1,7 @@
 /*
  * Tests of the tour rules and of the tour and roster services: colours and day parts of a tour,
- * the day plan, tour staffing, renaming, holidays by state, roster planning, rule check, gaps and
- * the import of an old roster file. Nothing here touches a brush, so no WPF type is loaded.
+ * the day plan, tour staffing and the weekly refill, renaming, day-off requests, holidays by state,
+ * roster planning, rule check, gaps and the import of an old roster file. Nothing here touches a brush, so no WPF type is loaded.
  */
 using PflegeApp.Dienste;
 using PflegeApp.Modelle;
@@ -124,6 +124,26 @@ public class TourenTests
         Assert.Null(SchichtVon(daten, ben, Montag));
     }
 
+    [Fact]
+    public void WocheFuellen_besetzt_freie_Tourtage_nur_mit_Leuten_der_Tour()
+    {
+        var (daten, f1, s1, anna, ben) = Betrieb();
+        var cora = new Mitarbeiter { Name = "Cora", Qualifikation = "Pflegefachkraft" };
+        daten.Mitarbeiter.Add(cora);
+        f1.StammMitarbeiterId = anna.Id;
+        f1.Partner.Add(cora.Id);
+        anna.Fehlzeiten.Add(new Fehlzeit { Von = Montag.AddDays(2), Bis = Montag.AddDays(2), Grund = "krank" });
+        Dienst(daten, ben, Montag, "F1");
+
+        var texte = TourBesetzung.WocheFuellen(daten, Montag, daten.Dienstplanung.Touren);
+
+        var index = new Planindex(daten);
+        var fahrer = Enumerable.Range(0, 7).Select(i => TourBesetzung.Fahrer(index, daten, f1, Montag.AddDays(i)).Single()).ToList();
+        Assert.Equal(6, texte.Count);
+        Assert.Equal(new[] { ben, anna, cora, anna, anna, anna, anna }, fahrer);
+        Assert.All(Enumerable.Range(0, 7), i => Assert.Empty(TourBesetzung.Fahrer(index, daten, s1, Montag.AddDays(i))));
+    }
+
     [Theory]
     [InlineData("ZA/S1", "ZA/S9")]
     [InlineData("S1+ZA", "S9/ZA")]
@@ -143,6 +163,27 @@ public class TourenTests
 
         Assert.Equal(nachher, SchichtVon(daten, anna, Montag));
         Assert.Equal("S9", patient.Besuchszeiten[0].Tour);
+    }
+
+    // ---------------------------------------------------------------- Wunschfrei
+
+    [Theory]
+    [InlineData(0, 3, null)]
+    [InlineData(1, 0, "nach der Abgabefrist")]
+    [InlineData(0, 4, "schon 4× Wunschfrei im")]
+    public void Wunschfrei_nur_bis_zur_Frist_und_bis_zur_Monatsgrenze(int nachFrist, int schon, string? grund)
+    {
+        var (daten, _, _, anna, _) = Betrieb();
+        var tag = Dienstplaner.Monatsanfang(Montag).AddMonths(1).AddDays(20);
+        var frist = Wunschfrei.Frist(daten.Dienstplanung.Regeln, tag)!.Value;
+        for (var i = 0; i < schon; i++) Dienst(daten, anna, tag.AddDays(-1 - i), Wunschfrei.SchichtName(daten.Dienstplanung));
+
+        var meldung = Wunschfrei.Anfrage(daten, anna, "Anna", tag, frist.AddDays(nachFrist).AddHours(20), null, "");
+
+        Assert.Equal(new DateTime(tag.Year, tag.Month, 1).AddMonths(-1).AddDays(14), frist);
+        Assert.Equal(grund == null, meldung.Erledigt);
+        Assert.StartsWith(grund ?? "", meldung.Grund ?? "");
+        Assert.Equal(grund == null ? "Wunschfrei" : null, SchichtVon(daten, anna, tag));
     }
 
     // ---------------------------------------------------------------- Feiertage
@@ -185,6 +226,33 @@ public class TourenTests
         var handBen = daten.Dienstplan.Single(d => d.MitarbeiterId == ben.Id && d.Datum == monat.AddDays(4));
         Assert.Equal(("S1", false), (handAnna.Schicht, handAnna.Automatisch));
         Assert.Equal(("frei", false), (handBen.Schicht, handBen.Automatisch));
+    }
+
+    [Fact]
+    public void Planen_haelt_Ruhezeit_Qualifikation_und_Besetzung_ein()
+    {
+        var (daten, f1, s1, _, _) = Betrieb();
+        f1.Anforderung = s1.Anforderung = "Pflegefachkraft";
+        var hilfe = new Mitarbeiter { Name = "Dora", Qualifikation = "Pflegehilfskraft" };
+        daten.Mitarbeiter.Add(new Mitarbeiter { Name = "Cora", Qualifikation = "Pflegefachkraft" });
+        daten.Mitarbeiter.Add(new Mitarbeiter { Name = "Emil", Qualifikation = "Pflegefachkraft" });
+        daten.Mitarbeiter.Add(hilfe);
+        f1.StammMitarbeiterId = hilfe.Id;   // the bonus of the regular driver must not beat the qualification
+        var monat = Dienstplaner.Monatsanfang(Montag).AddMonths(1);
+
+        Dienstplaner.Planen(daten, monat, false);
+
+        var index = new Planindex(daten);
+        for (var tag = monat; tag < monat.AddMonths(1); tag = tag.AddDays(1))
+            foreach (var m in daten.Mitarbeiter)
+            {
+                var (heute, gestern) = (index.Dienst(m, tag), index.Dienst(m, tag.AddDays(-1)));
+                Assert.False(m == hilfe && heute?.IstTour == true, $"{tag:dd.MM.} {heute?.Name}");
+                if (heute != null && gestern != null)
+                    Assert.True((heute.DienstBeginn(tag) - gestern.DienstEnde(tag.AddDays(-1))).TotalHours >= 10.99, $"{m.Name} {tag:dd.MM.}");
+            }
+        Assert.Empty(Dienstplanpruefer.Luecken(daten, monat, monat.AddMonths(1).AddDays(-1)));
+        Assert.DoesNotContain(Dienstplanpruefer.Pruefen(daten, monat), p => p.Fehler);
     }
 
     [Fact]

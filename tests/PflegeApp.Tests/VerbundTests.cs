@@ -125,6 +125,22 @@ public class VerbundServerTests(StandInServer server)
     }
 
     [Fact]
+    public async Task Sperre_gilt_bis_zum_Ablauf_und_nur_der_Inhaber_gibt_sie_frei()
+    {
+        var (a, b) = (await Registrieren(), await Registrieren());
+        var sid = Guid.NewGuid().ToString("N");
+        Assert.True((await a.Sperren("system", sid, "A", 1)).Gesperrt);
+        var besetzt = await b.Sperren("system", sid, "B", 180);
+        Assert.Equal((false, "A"), (besetzt.Gesperrt, besetzt.Wer));
+        await b.Entsperren("system", sid);
+        Assert.False((await b.Sperren("system", sid, "B", 180)).Gesperrt);
+
+        await Task.Delay(1200);
+        Assert.True((await b.Sperren("system", sid, "B", 180)).Gesperrt);
+        Assert.False((await a.Sperren("system", sid, "A", 180)).Gesperrt);
+    }
+
+    [Fact]
     public async Task Anschliessen_mit_Code_holt_die_Daten_und_der_Code_gilt_nur_einmal()
     {
         var a = await Registrieren();

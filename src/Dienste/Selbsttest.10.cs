@@ -243,9 +243,9 @@ public static partial class Selbsttest
         // 1st, e.g. 1 April to 30 April.
         Pruefe(new KopfFussPaginator(Vorlagen.Fahrtenbuch(daten, daten.Fahrzeuge.First(l => l.Kennzeichen == "MS-PS 101"), erster, erster.AddMonths(1).AddDays(-1)),
             persoenlich, rand, einrichtung, "Fahrtenbuch", "Selbsttest · Seite").PageCount > 0, "mindestens eine Seite");
-        // probe paginates the last 14 days for one car, or with null for all cars. It saves the
-        // first page under the label with spaces replaced, e.g. druck_alle_Autos.
-        void probe(Fahrzeug? auto, string name)
+        // probe paginates the last 14 days for one car (the logbook prints one car at a time). It
+        // saves the first page under the label with spaces replaced, e.g. druck_Auto_1.
+        void probe(Fahrzeug auto, string name)
         {
             var seiten = new KopfFussPaginator(Vorlagen.Fahrtenbuch(daten, auto, heute.AddDays(-14), heute),
                 persoenlich, rand, einrichtung, "Fahrtenbuch", "Selbsttest · Seite");
@@ -254,7 +254,6 @@ public static partial class Selbsttest
             Zeile($"   {anzahl} Seite(n)");
             if (anzahl > 0) SeiteSpeichern(seiten.GetPage(0), "druck_" + name.Replace(' ', '_'));
         }
-        probe(null, "alle Autos");
         probe(daten.Fahrzeuge.First(l => l.Kennzeichen == "MS-PS 101"), "Auto 1");
         probe(daten.Fahrzeuge.First(l => l.Kennzeichen == "MS-PS 102"), "Auto 2");
         probe(daten.Fahrzeuge.First(l => l.Kennzeichen == "MS-PS 103"), "Auto 3");

@@ -73,37 +73,9 @@ public static class JsonZusammenfuehren
 
     private static void Objekt(Utf8JsonWriter w, JsonElement? b, JsonElement e, JsonElement f, string pfad, List<string> konflikte)
     {
+        static List<(string, JsonElement)> Felder(JsonElement o) => o.EnumerateObject().Select(p => (p.Name, p.Value)).ToList();
         w.WriteStartObject();
-        // Own properties first, in own order.
-        foreach (var p in e.EnumerateObject())
-        {
-            JsonElement? bp = b != null && b.Value.TryGetProperty(p.Name, out var bw) ? bw : null;
-            if (f.TryGetProperty(p.Name, out var fp))
-            {
-                w.WritePropertyName(p.Name);
-                Wert(w, bp, p.Value, fp, pfad + "/" + p.Name, konflikte);
-                continue;
-            }
-            // Missing on the other side: deleted there. Unchanged here it goes; changed here it
-            // stays as a conflict. Without a base entry it was added here and stays.
-            if (bp != null && bp.Value.GetRawText() == p.Value.GetRawText()) continue;
-            if (bp != null) konflikte.Add(pfad + "/" + p.Name);
-            w.WritePropertyName(p.Name);
-            w.WriteRawValue(p.Value.GetRawText(), true);
-        }
-        // Then what only the other side has: added there, or deleted here.
-        foreach (var p in f.EnumerateObject())
-        {
-            if (e.TryGetProperty(p.Name, out _)) continue;
-            if (b != null && b.Value.TryGetProperty(p.Name, out var bp))
-            {
-                // Deleted here: stays deleted; if the other side changed it meanwhile, a conflict.
-                if (bp.GetRawText() != p.Value.GetRawText()) konflikte.Add(pfad + "/" + p.Name);
-                continue;
-            }
-            w.WritePropertyName(p.Name);
-            w.WriteRawValue(p.Value.GetRawText(), true);
-        }
+        Eintraege(w, b == null ? null : Felder(b.Value), Felder(e), Felder(f), (name, _) => pfad + "/" + name, true, konflikte);
         w.WriteEndObject();
     }
 
@@ -115,32 +87,9 @@ public static class JsonZusammenfuehren
         var bId = NachId(be); var eId = NachId(ee); var fId = NachId(fe);
         w.WriteStartArray();
         if (bId != null && eId != null && fId != null)
-        {
-            // Elements with an Id: matched by Id and merged element by element.
-            var bMap = bId.ToDictionary(x => x.Id, x => x.El, StringComparer.Ordinal);
-            var eMap = eId.ToDictionary(x => x.Id, x => x.El, StringComparer.Ordinal);
-            var fMap = fId.ToDictionary(x => x.Id, x => x.El, StringComparer.Ordinal);
-            foreach (var (id, el) in eId)
-            {
-                JsonElement? bel = bMap.TryGetValue(id, out var bw) ? bw : null;
-                var teil = pfad + "/" + IdText(el);
-                if (fMap.TryGetValue(id, out var fel)) { Wert(w, bel, el, fel, teil, konflikte); continue; }
-                // Missing on the other side: the same rules as for an object property.
-                if (bel != null && bel.Value.GetRawText() == el.GetRawText()) continue;
-                if (bel != null) konflikte.Add(teil);
-                w.WriteRawValue(el.GetRawText(), true);
-            }
-            foreach (var (id, el) in fId)
-            {
-                if (eMap.ContainsKey(id)) continue;
-                if (bMap.TryGetValue(id, out var bel))
-                {
-                    if (bel.GetRawText() != el.GetRawText()) konflikte.Add(pfad + "/" + IdText(el));
-                    continue;
-                }
-                w.WriteRawValue(el.GetRawText(), true);
-            }
-        }
+            // Elements with an Id: matched by Id and merged element by element, by the same rules
+            // as the properties of an object.
+            Eintraege(w, bId, eId, fId, (_, el) => pfad + "/" + IdText(el), false, konflikte);
         else
         {
             // By value: own order without what the other side removed, then the other's new items.
@@ -153,6 +102,61 @@ public static class JsonZusammenfuehren
                 if (!bRoh.Contains(r) && !eRoh.Contains(r)) w.WriteRawValue(r, true);
         }
         w.WriteEndArray();
+    }
+
+    /// <summary>
+    /// Einträge mit Schlüssel (Eigenschaften eines Objekts oder Listenelemente mit Id) zusammenführen;
+    /// <paramref name="b"/> null = es gibt keinen gemeinsamen Stand. Mit <paramref name="namen"/> wird
+    /// vor jeden Wert sein Schlüssel als Eigenschaftsname geschrieben.
+    /// </summary>
+    private static void Eintraege(Utf8JsonWriter w, List<(string Schluessel, JsonElement Wert)>? b,
+        List<(string Schluessel, JsonElement Wert)> e, List<(string Schluessel, JsonElement Wert)> f,
+        Func<string, JsonElement, string> teilpfad, bool namen, List<string> konflikte)
+    {
+        // Later duplicates win, as TryGetProperty does for an object.
+        static Dictionary<string, JsonElement> Nach(List<(string Schluessel, JsonElement Wert)> liste)
+        {
+            var d = new Dictionary<string, JsonElement>(StringComparer.Ordinal);
+            foreach (var (k, v) in liste) d[k] = v;
+            return d;
+        }
+        var bMap = b == null ? new Dictionary<string, JsonElement>() : Nach(b);
+        var eMap = Nach(e);
+        var fMap = Nach(f);
+        void Schreiben(string schluessel, string roh)
+        {
+            if (namen) w.WritePropertyName(schluessel);
+            w.WriteRawValue(roh, true);
+        }
+        // Own entries first, in own order.
+        foreach (var (k, el) in e)
+        {
+            JsonElement? bel = bMap.TryGetValue(k, out var bw) ? bw : null;
+            var teil = teilpfad(k, el);
+            if (fMap.TryGetValue(k, out var fel))
+            {
+                if (namen) w.WritePropertyName(k);
+                Wert(w, bel, el, fel, teil, konflikte);
+                continue;
+            }
+            // Missing on the other side: deleted there. Unchanged here it goes; changed here it
+            // stays as a conflict. Without a base entry it was added here and stays.
+            if (bel != null && bel.Value.GetRawText() == el.GetRawText()) continue;
+            if (bel != null) konflikte.Add(teil);
+            Schreiben(k, el.GetRawText());
+        }
+        // Then what only the other side has: added there, or deleted here.
+        foreach (var (k, el) in f)
+        {
+            if (eMap.ContainsKey(k)) continue;
+            if (bMap.TryGetValue(k, out var bel))
+            {
+                // Deleted here: stays deleted; if the other side changed it meanwhile, a conflict.
+                if (bel.GetRawText() != el.GetRawText()) konflikte.Add(teilpfad(k, el));
+                continue;
+            }
+            Schreiben(k, el.GetRawText());
+        }
     }
 
     /// <summary>Die Elemente mit dem Rohtext ihrer Id, in Listenreihenfolge; null, wenn nicht jedes

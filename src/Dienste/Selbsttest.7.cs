@@ -121,29 +121,7 @@ public static partial class Selbsttest
     /// <summary>
     /// Der erste Knopf im visuellen Baum, in Tiefensuche.
     /// </summary>
-    private static Button? ErsterKnopf(DependencyObject? wurzel)
-    {
-        if (wurzel is null)
-        {
-            return null;
-        }
-        // The search is depth-first with children in index order, so a button nested inside an
-        // earlier child wins over a later sibling that is itself a button.
-        var kinder = System.Windows.Media.VisualTreeHelper.GetChildrenCount(wurzel);
-        for (var n = 0; n < kinder; n++)
-        {
-            var kind = System.Windows.Media.VisualTreeHelper.GetChild(wurzel, n);
-            if (kind is Button knopf)
-            {
-                return knopf;
-            }
-            if (ErsterKnopf(kind) is { } im_kind)
-            {
-                return im_kind;
-            }
-        }
-        return null;
-    }
+    private static Button? ErsterKnopf(DependencyObject? wurzel) => DienstplanFenster.Finde<Button>(wurzel);
 
     /// <summary>
     /// Ein Schritt fängt seine Fehler selbst: ein geworfener Schritt reißt

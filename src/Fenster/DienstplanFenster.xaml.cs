@@ -908,7 +908,7 @@ namespace PflegeApp.Fenster
         }
 
         /// <summary>Das erste Element vom Typ T unterhalb von wurzel, der Tiefe nach gesucht; sonst null.</summary>
-        private static T Finde<T>(DependencyObject wurzel) where T : DependencyObject
+        internal static T? Finde<T>(DependencyObject? wurzel) where T : DependencyObject
         {
             // Depth-first with children in index order, so a match inside an earlier child wins.
             if (wurzel == null) return null;

@@ -158,9 +158,6 @@ public static partial class Selbsttest
         }
     }
 
-    /// <summary>Prüft wie Pruefe; für Schritte, die ein sichtbares Verhalten prüfen.</summary>
-    private static void Zeigt(bool bedingung, string was) => Pruefe(bedingung, was);
-
     private static void Fehler(string wo, Exception ex)
     {
         _fehler++;
@@ -219,7 +216,7 @@ public static partial class Selbsttest
     /// Ein Fenster für den Bildabzug: außerhalb des Schirms, ohne Aktivierung
     /// und ohne Eintrag in der Taskleiste. Größe und Lage vor dem Anzeigen.
     /// </summary>
-    private static void Zeigen(Window fenster, double breite = 0, double hoehe = 0)
+    private static void Zeigen(Window fenster, double breite, double hoehe)
     {
         fenster.WindowStartupLocation = WindowStartupLocation.Manual;
         fenster.WindowState = WindowState.Normal;

@@ -318,6 +318,21 @@ public class PflegeHinweisTests
     }
 
     [Fact]
+    public void Vitalwert_ueber_dem_Grenzwert_oder_weit_ueber_dem_eigenen_Schnitt_wird_gemeldet()
+    {
+        var heute = DateTime.Today;
+        var patient = new Patient { Nachname = "Muster" };
+        for (var i = 6; i >= 1; i--)
+            patient.Vitalwerte.Add(new Vitalwert { Zeitpunkt = heute.AddDays(-i).AddHours(8), Systolisch = 125, Puls = 70 });
+        patient.Vitalwerte.Add(new Vitalwert { Zeitpunkt = heute.AddHours(8), Systolisch = 200, Puls = 100 });
+
+        var titel = Pruefer.PruefePatient(patient, heute).Select(h => h.Titel).ToList();
+
+        Assert.Contains("Blutdruck (systolisch) zu hoch: 200 mmHg", titel);
+        Assert.Contains("Puls ungewöhnlich für diesen Patienten: 100 /min", titel);
+    }
+
+    [Fact]
     public void Fristenwaechter_legt_einmal_an_und_hakt_nach_Folgeverordnung_ab()
     {
         var heute = new DateTime(2026, 3, 10);

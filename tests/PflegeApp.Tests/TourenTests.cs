@@ -107,6 +107,27 @@ public class TourenTests
         Assert.Contains("Tour S1 ist heute im Dienstplan nicht besetzt", spaet.Grund);
     }
 
+    [Fact]
+    public void Abwesenheit_des_Patienten_verschiebt_oder_streicht_seine_Einsaetze()
+    {
+        var (daten, _, _, anna, _) = Betrieb();
+        var patient = new Patient { Aufnahmedatum = Montag.AddDays(-30) };
+        patient.Besuchszeiten.Add(new Besuchszeit { Uhrzeit = "09:00", Tour = "F1", Anforderung = "Pflegekraft" });
+        patient.Besuchszeiten.Add(new Besuchszeit { Uhrzeit = "11:00", Tour = "F1", Anforderung = "Pflegekraft" });
+        patient.Abwesenheiten.Add(new Abwesenheit { Von = Montag, Bis = Montag, VonUhrzeit = "08:30", BisUhrzeit = "09:15", Grund = "Arzttermin" });
+        patient.Abwesenheiten.Add(new Abwesenheit { Von = Montag.AddDays(1), Bis = Montag.AddDays(1), Grund = "Krankenhaus" });
+        daten.Patienten.Add(patient);
+        Dienst(daten, anna, Montag, "F1");
+
+        var montag = Tourenplaner.Plane(daten, Montag).OrderBy(e => e.Besuch!.Uhrzeit).ToList();
+        var dienstag = Tourenplaner.Plane(daten, Montag.AddDays(1));
+
+        Assert.Equal([(EinsatzStatus.Verschoben, new TimeSpan(9, 15, 0)), (EinsatzStatus.Geplant, new TimeSpan(11, 0, 0))],
+            montag.Select(e => (e.Status, e.Beginn)));
+        Assert.Equal(2, dienstag.Count);
+        Assert.All(dienstag, e => Assert.Equal(EinsatzStatus.FaelltAus, e.Status));
+    }
+
     // ---------------------------------------------------------------- Besetzung und Umbenennen
 
     [Fact]

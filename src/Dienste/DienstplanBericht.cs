@@ -220,7 +220,7 @@ public static class DienstplanBericht
         var probleme = Dienstplanpruefer.Pruefen(plan_idx, daten.Mitarbeiter, start).Where(p => !p.IstTour && p.Person != null).ToList();
         a.RegelFehler = probleme.Count(p => p.Fehler);
         a.RegelWarnungen = probleme.Count(p => !p.Fehler);
-        t.AppendLine($"Prüfung (Ruhezeit 11 h, höchstens {plan_idx.Regeln.MaxTageAmStueck} Tage am Stück, 48 h/Woche …): {a.RegelFehler} Fehler, {a.RegelWarnungen} Hinweise");
+        t.AppendLine($"Prüfung (Ruhezeit {plan_idx.Regeln.MindestRuhezeit:0.#} h, höchstens {plan_idx.Regeln.MaxTageAmStueck} Tage am Stück, 48 h/Woche …): {a.RegelFehler} Fehler, {a.RegelWarnungen} Hinweise");
         // The listing stops after 40 problems and the remainder is given as a number.
         foreach (var p in probleme.Take(40)) t.AppendLine($"   {(p.Fehler ? "FEHLER" : "Hinweis")} {p.Datum:dd.MM.} {p.Person?.Name}: {p.Text}");
         if (probleme.Count > 40) t.AppendLine($"   … und {probleme.Count - 40} weitere");

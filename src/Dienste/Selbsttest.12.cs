@@ -1,6 +1,6 @@
 /*
  * Runs three self-test steps of a partial class that share the static daten together with the
- * Zeile, Pruefe, Warten and image helpers. Tourenpruefung walks every day of January 2026 and
+ * Zeile, Pruefe, Warten and image helpers. Tourenpruefung walks every day of the current month and
  * checks that each route running that day has a driver, that the driver's qualification fits and
  * that no automatic entry covers a route on a day it does not run; it also measures how often
  * yesterday's driver returns, then plans one Monday and tomorrow. TourenDruck checks each route's
@@ -27,10 +27,10 @@ public static partial class Selbsttest
     private static void Tourenpruefung()
     {
         var e = daten.Dienstplanung;
-        // The checked month is fixed, while the hand-entered shift and the sick-leave checks below
-        // use DateTime.Today.
-        var monat = new DateTime(2026, 1, 1);
-        var ende = new DateTime(2026, 1, 31);
+        // The checked month is the current one, which the sample data plans around today, as do
+        // the hand-entered shift and the sick-leave checks below.
+        var monat = Dienstplaner.Monatsanfang(DateTime.Today);
+        var ende = monat.AddMonths(1).AddDays(-1);
 
         // ------------------------------------------------------------------
         // Der Dienstplan mit den Touren: jede Tour fährt immer, keine Lücken,
@@ -70,8 +70,8 @@ public static partial class Selbsttest
                     if (!fahrer.Erfuellt(Tourenverwaltung.Anforderung(daten, t, tag))) mitQual++;
                     // Bezugspflege: wie oft kam dieselbe Person am nächsten Tag?
                     var gestern = Tourenverwaltung.Fahrer(daten, index, t.Kuerzel, tag.AddDays(-1));
-                    // Only days whose previous day also had a driver enter the ratio; for 1
-                    // January the lookup goes to 31 December, which lies outside the loop.
+                    // Only days whose previous day also had a driver enter the ratio; for the
+                    // first of the month the lookup goes to the previous month, outside the loop.
                     if (gestern != null)
                     {
                         mitVortag++;
@@ -106,9 +106,9 @@ public static partial class Selbsttest
             Pruefe(mitVortag == 0 || gleicherTag * 10 >= mitVortag * 4, "oft dieselbe Person wie am Vortag (Bezugspflege, mindestens 40 %)");
 
             // Teildienst von Hand: bleibt unangetastet
-            var anna = daten.Mitarbeiter.First(m => m.IstFachkraft);
-            // The check passes only if daten holds a non-automatic M1S1 entry for the first
-            // Fachkraft two days from today.
+            var anna = daten.Mitarbeiter.First(m => m.Name == "Katrin Lange");
+            // The check passes only if daten holds a non-automatic M1S1 entry for Katrin Lange,
+            // whom the sample data gives it, two days from today.
             var handTag = DateTime.Today.AddDays(2);
             var von = index.Eintrag(anna.Id, handTag);
             Pruefe(von != null && von.Schicht == "M1S1" && !von.Automatisch, "von Hand eingetragener Teildienst M1S1 bleibt stehen");
@@ -119,8 +119,8 @@ public static partial class Selbsttest
         // ------------------------------------------------------------------
         {
             var index = new Planindex(daten);
-            // Starts at the Monday returned for 11 January and moves a week at a time for as long
-            // as that Monday is a holiday.
+            // Starts at the Monday returned for the 11th of the month and moves a week at a time for
+            // as long as that Monday is a holiday.
             var montagHeute = Dienstplaner.Montag(monat.AddDays(10));
             while (Feiertage.Ist(montagHeute, index.Bundesland)) montagHeute = montagHeute.AddDays(7);
             var p = Tourenplaner.Plane(daten, montagHeute);

@@ -292,6 +292,23 @@ public class TourenTests
     }
 
     [Fact]
+    public void Ersatz_bietet_freie_Fachkraft_an_und_lehnt_Ruhezeitbruch_und_fehlende_Qualifikation_ab()
+    {
+        var (daten, _, s1, anna, ben) = Betrieb();
+        s1.Anforderung = "Pflegefachkraft";
+        var dora = new Mitarbeiter { Name = "Dora", Qualifikation = "Pflegehilfskraft" };
+        daten.Mitarbeiter.Add(dora);
+        Dienst(daten, ben, Montag.AddDays(1), "Früh");
+
+        var vorschlaege = Dienstplaner.Ersatz(daten, Montag, daten.Dienstplanung.Art("S1")!);
+
+        Assert.Equal(anna, vorschlaege[0].Person);
+        Assert.True(vorschlaege[0].Moeglich, vorschlaege[0].Text);
+        Assert.Contains("Std. Ruhe bis zum Frühdienst", vorschlaege.Single(v => v.Person == ben && !v.Moeglich).Text);
+        Assert.Contains("Tour braucht Pflegefachkraft", vorschlaege.Single(v => v.Person == dora && !v.Moeglich).Text);
+    }
+
+    [Fact]
     public void Luecken_zeigen_Touren_ohne_Fahrer()
     {
         var (daten, _, _, anna, _) = Betrieb();

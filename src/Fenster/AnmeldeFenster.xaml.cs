@@ -18,7 +18,7 @@ namespace PflegeApp.Fenster;
 /// <summary>
 /// Anmeldung vor dem Start:
 /// - Anmeldung mit Benutzername und Passwort oder mit dem Notfallschlüssel;
-/// - beim ersten Start Einrichtung: Name der Einrichtung, erster Benutzer, Passwort;
+/// - beim ersten Start Einrichtung: Anzeigename des ersten Benutzers, Benutzername, Passwort;
 ///   dabei wird der Notfallschlüssel erstellt und zum Drucken angeboten.
 /// Ergebnis: <see cref="Daten"/>.
 /// </summary>

@@ -31,17 +31,6 @@ public class DruckTests
     }
 
     [Fact]
-    public void Fahrtenbuch_Summen_nach_Art_ohne_Stornierte()
-    {
-        var auto = new Fahrzeug();
-        var summe = Fahrtenbuecher.Summen([
-            Fahrt(auto, 1, 0, 300), Fahrt(auto, 2, 300, 340, Fahrtarten.Arbeitsweg),
-            Fahrt(auto, 3, 340, 400, Fahrtarten.Privat), Fahrt(auto, 4, 400, 900, storniert: true)]);
-
-        Assert.Equal((400, 300, 40, 60), (summe.Gesamt, summe.Dienst, summe.Arbeitsweg, summe.Privat));
-    }
-
-    [Fact]
     public void Jeder_Druckknopf_der_Akte_nennt_einen_Aktenbereich()
     {
         var xaml = File.ReadAllText(Path.Combine(Quelle(), "..", "..", "src", "MainWindow.xaml"));

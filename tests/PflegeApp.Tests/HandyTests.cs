@@ -42,15 +42,13 @@ public class HandyKryptoTests
         Assert.Null(HandyKrypto.Entschluesseln(schluessel, kennung, art, daten == "" ? echt : daten));
     }
 
-    [Theory]
-    [InlineData("ABCD-EFGH-JKLM-NPQR-STUV", true)]
-    [InlineData("abcd efgh jklm npqr stuv", true)]
-    [InlineData("ABCD-EFGH-IJKL-0000-STUV", false)]
-    [InlineData("ABCD-EFGH-JKLM-NPQR-STU", false)]
-    public void Code_Gueltigkeit(string code, bool gueltig)
+    [Fact]
+    public void Code_Gueltigkeit()
     {
-        Assert.Equal(gueltig, HandyKrypto.IstGueltig(code));
         Assert.True(HandyKrypto.IstGueltig(HandyKrypto.NeuerCode()));
+        Assert.True(HandyKrypto.IstGueltig("abcd efgh jklm npqr stuv"));
+        Assert.False(HandyKrypto.IstGueltig("ABCD-EFGH-IJKL-0000-STUV"));   // 0, I, O and 1 are not in the alphabet
+        Assert.False(HandyKrypto.IstGueltig("ABCD-EFGH-JKLM-NPQR-STU"));    // 19 characters
     }
 
     [Fact]

@@ -424,3 +424,62 @@ public class PflegeHinweisTests
         Assert.Equal(code.Replace("-", ""), Tresor.CodeNormalisieren(" " + code.ToLowerInvariant().Replace("-", " ")));
     }
 }
+
+/// <summary>Wiederherstellen und Blanko-Start: beide arbeiten im Datenordner, der statisch ist.</summary>
+[Collection("Datenordner")]
+public class PflegeDatenordnerTests
+{
+    // DatenSpeicher.Ordner and Gesperrt are static: each test runs in its own temporary folder and
+    // puts both back afterwards.
+    private static void ImDatenordner(Action<string> test)
+    {
+        var vorher = DatenSpeicher.Ordner;
+        var ordner = Directory.CreateTempSubdirectory().FullName;
+        DatenSpeicher.Ordner = ordner;
+        try { test(ordner); }
+        finally { DatenSpeicher.Ordner = vorher; DatenSpeicher.Gesperrt = false; Directory.Delete(ordner, true); }
+    }
+
+    [Fact]
+    public void Wiederherstellen_im_laufenden_Programm_sperrt_und_behaelt_den_alten_Stand() => ImDatenordner(ordner =>
+    {
+        var schluessel = Tresor.NeuerSchluessel();
+        var benutzer = new Benutzer { Benutzername = "anna" };
+        Tresor.FuerBenutzerEinpacken(benutzer, "geheim-123", schluessel);
+        var sicherung = Path.Combine(ordner, "sicherung.pflege");
+        File.WriteAllText(sicherung, System.Text.Json.JsonSerializer.Serialize(
+            new Tresordatei { Benutzer = { benutzer }, Inhalt = Tresor.Verschluesseln(schluessel, [1, 2, 3]) }));
+        File.WriteAllText(DatenSpeicher.Datei, "bisher");
+
+        // A file that is no backup changes nothing.
+        Assert.Throws<InvalidDataException>(() => Sicherungsdienst.Wiederherstellen(DatenSpeicher.Datei, true));
+        Assert.False(DatenSpeicher.Gesperrt);
+
+        Sicherungsdienst.Wiederherstellen(sicherung, true);
+
+        Assert.True(DatenSpeicher.Gesperrt);
+        Assert.Equal(File.ReadAllBytes(sicherung), File.ReadAllBytes(DatenSpeicher.Datei));
+        Assert.Equal("bisher", File.ReadAllText(Assert.Single(Directory.GetFiles(ordner, "daten_vor_wiederherstellung_*.pflege"))));
+    });
+
+    [Fact]
+    public void Blankostart_sichert_und_leert_Patienten_und_Rechnungen() => ImDatenordner(_ =>
+    {
+        File.WriteAllText(DatenSpeicher.Datei, "bisher");
+        var daten = new Datenbestand();
+        daten.Patienten.Add(new Patient());
+        daten.Rechnungen.Add(new Rechnung());
+        daten.Abrechnung.NaechsteNummer = 42;
+        daten.Mitarbeiter.Add(new Mitarbeiter { Name = "Anna" });
+
+        var sicherung = BlankoStart.SicherungAnlegen();
+        var ergebnis = BlankoStart.Ausfuehren(daten, false);
+
+        Assert.Equal("bisher", File.ReadAllText(sicherung));
+        Assert.Equal((1, 1), (ergebnis.Patienten, ergebnis.Rechnungen));
+        Assert.Empty(daten.Patienten);
+        Assert.Empty(daten.Rechnungen);
+        Assert.Equal(1, daten.Abrechnung.NaechsteNummer);
+        Assert.Single(daten.Mitarbeiter);
+    });
+}

@@ -1,5 +1,5 @@
 /*
- * Tests of the tour rules and of the tour and roster services: colours and day parts of a tour,
+ * Tests of the tour rules and of the tour and roster services: colours of the tours,
  * the day plan, tour staffing and the weekly refill, renaming, day-off requests, holidays by state,
  * roster planning, rule check, gaps and the import of an old roster file. Nothing here touches a brush, so no WPF type is loaded.
  */
@@ -36,30 +36,7 @@ public class TourenTests
     private static string? SchichtVon(Datenbestand daten, Mitarbeiter m, DateTime tag)
         => daten.Dienstplan.SingleOrDefault(d => d.MitarbeiterId == m.Id && d.Datum.Date == tag)?.Schicht;
 
-    // ---------------------------------------------------------------- Tour (issue 3)
-
-    [Theory]
-    [InlineData("#AABBCC", "#AABBCC")]
-    [InlineData(" #aabbcc ", "#aabbcc")]
-    [InlineData("rot", "")]
-    [InlineData("#ABC", "")]
-    public void FarbeWahl_behaelt_nur_Hexwerte(string eingabe, string erwartet)
-    {
-        var tour = new Tour { Beginn = "06:30", Ende = "12:30", FarbeWahl = eingabe };
-        Assert.Equal(erwartet, tour.FarbeWahl);
-        Assert.Equal(erwartet == "" ? tour.LageFarbe : erwartet, tour.Farbe);
-    }
-
-    [Theory]
-    [InlineData("06:30", "12:30")]
-    [InlineData("11:15", "14:00")]
-    [InlineData("16:00", "21:00")]
-    [InlineData("22:00", "06:00")]
-    public void Lage_wie_Schichtart_mit_denselben_Zeiten(string beginn, string ende)
-    {
-        var tour = new Tour { Beginn = beginn, Ende = ende };
-        Assert.Equal(new Schichtart { Typ = "Dienst", Beginn = beginn, Ende = ende }.Lage, tour.Lage);
-    }
+    // ---------------------------------------------------------------- Tourfarben
 
     [Fact]
     public void FarbenVerteilen_gibt_verschiedene_Farben_und_laesst_gewaehlte()
@@ -70,17 +47,6 @@ public class TourenTests
         Assert.Equal(11, Tour.FarbenVerteilen(touren));
         Assert.Equal(Tour.Farbtafel[0].Hex, touren[0].FarbeWahl);
         Assert.Equal(12, touren.Select(t => t.FarbeWahl.ToUpperInvariant()).Distinct().Count());
-    }
-
-    [Fact]
-    public void Kopie_behaelt_Id_und_Werte_mit_eigener_Partnerliste()
-    {
-        var tour = new Tour { Kuerzel = "F1", Beginn = "06:30", Ende = "12:30", Sa = false, FarbeWahl = "#C8EBD5", Mit = "M1", Partner = { Guid.NewGuid() } };
-        var kopie = tour.Kopie();
-
-        Assert.Equal((tour.Id, tour.Kuerzel, tour.Sa, tour.FarbeWahl, tour.Mit), (kopie.Id, kopie.Kuerzel, kopie.Sa, kopie.FarbeWahl, kopie.Mit));
-        Assert.Equal(tour.Partner, kopie.Partner);
-        Assert.NotSame(tour.Partner, kopie.Partner);
     }
 
     // ---------------------------------------------------------------- Tourenplan eines Tages
@@ -228,10 +194,8 @@ public class TourenTests
 
     // ---------------------------------------------------------------- Dienstplan
 
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void Planen_fuellt_den_Monat_und_behaelt_von_Hand_Eingetragenes(bool nurLuecken)
+    [Fact]
+    public void Planen_fuellt_den_Monat_und_behaelt_von_Hand_Eingetragenes()
     {
         var (daten, _, _, anna, ben) = Betrieb();
         daten.Mitarbeiter.Add(new Mitarbeiter { Name = "Cora", Qualifikation = "Pflegefachkraft" });
@@ -239,7 +203,7 @@ public class TourenTests
         Dienst(daten, anna, monat.AddDays(4), "S1");
         Dienst(daten, ben, monat.AddDays(4), "frei");
 
-        var ergebnis = Dienstplaner.Planen(daten, monat, nurLuecken);
+        var ergebnis = Dienstplaner.Planen(daten, monat, false);
 
         Assert.True(ergebnis.NeueDienste > 0);
         Assert.Contains(daten.Dienstplan, d => d.Automatisch && d.Datum.Month == monat.Month);

@@ -45,6 +45,9 @@ public static class DatenSpeicher
     /// <summary>Solange gesetzt, schreibt <see cref="Speichern"/> nichts.</summary>
     public static bool Gesperrt { get; set; }
 
+    /// <summary>Wurde bei der Ersteinrichtung der Altbestand übernommen?</summary>
+    private static bool altUebernommen;
+
     /// <summary>
     /// Die Ersteinrichtung: Es gibt noch keine Datendatei. Angelegt werden die Leitung als
     /// erster Benutzer und ein Notfallschlüssel. Ein <b>alter, unverschlüsselter Altbestand</b>
@@ -86,7 +89,7 @@ public static class DatenSpeicher
         Speichern(daten);
         // Old files are deleted only after Speichern returns, so if saving throws, the unencrypted
         // file stays on disk.
-        AlteDateienLoeschen();
+        if (altUebernommen) AlteDateienLoeschen();
         return daten;
     }
 
@@ -284,6 +287,7 @@ public static class DatenSpeicher
     private static Datenbestand AltOderTestdatenLaden(out string? meldung)
     {
         meldung = null;
+        altUebernommen = false;
         if (File.Exists(AlteDatei))
         {
             try
@@ -291,7 +295,7 @@ public static class DatenSpeicher
                 // If the old file parses to null, no message is set and the code falls through to
                 // the sample data.
                 var alt = JsonSerializer.Deserialize<Datenbestand>(File.ReadAllText(AlteDatei, System.Text.Encoding.UTF8), Optionen);
-                if (alt != null) { Vervollstaendigen(alt); meldung = "Die bisherigen Daten wurden übernommen und sind jetzt verschlüsselt. Die alte, unverschlüsselte Datei wurde gelöscht."; return alt; }
+                if (alt != null) { Vervollstaendigen(alt); altUebernommen = true; meldung = "Die bisherigen Daten wurden übernommen und sind jetzt verschlüsselt. Die alte, unverschlüsselte Datei wurde gelöscht."; return alt; }
             }
             catch (System.Exception ex)
             {

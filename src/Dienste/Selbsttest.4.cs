@@ -435,9 +435,9 @@ public static partial class Selbsttest
             AufnahmeAssistent.AbRufbereitschaft(fenster, null);
             Bild(fenster, "aufnahme_seite6");
             // Übernehmen mit leerem Eintrag ist verboten.
-            DateTime ohneName = DateTime.Now;
+            int ohneName = daten.Patienten.Count();
             fenster.Weiter_Klick(EreignisQuelle(fenster), EreignisAusSender());
-            Zeigt(ohneName == DateTime.Now, "Abruf gegengezeichnet Seite 6, Übernahme ohne Eintrag verboten");
+            Zeigt(ohneName == daten.Patienten.Count(), "Abruf gegengezeichnet Seite 6, Übernahme ohne Eintrag verboten");
             fenster.Weiter_Klick(EreignisQuelle(fenster), EreignisAusSender());
             Bild(fenster, "aufnahme_seite7");
             Zeigt(fenster.Zurueck.Style != null && fenster.Zurueck.Style.IsSealed,

@@ -86,6 +86,8 @@ public sealed class Verbund
     private readonly Dictionary<string, VerbundSatzRoh> _wartend = new(StringComparer.Ordinal);
     /// <summary>welche Sperren dieser PC gerade hält (der Abgleich meldet sie mit, <see cref="SperrenFreigeben"/> löst sie)</summary>
     private readonly List<(string Art, string Sid)> _eigeneSperren = [];
+    /// <summary>lokales Speichern nach Fremd-Änderungen schlug fehl und wird in der nächsten Runde wiederholt</summary>
+    private bool _speichernNachholen;
 
     /// <summary>Stand des letzten Plattenschreibens der Zustandsdatei (für die Begrenzung)</summary>
     private DateTime _zustandGespeichert = DateTime.MinValue;
@@ -251,6 +253,7 @@ public sealed class Verbund
         // the waiting records.
         var lokal = VerbundSaetze.Erfassen(_daten, _tresor, nachArt);
         bool geaendert = false;
+        var vorher = new List<(string Schl, VerbundBasis? Basis, VerbundSatzRoh Satz)>();
         foreach (var s in prueft)
         {
             var schl = VerbundSaetze.Verbinden(s.Art, s.Sid);
@@ -307,6 +310,7 @@ public sealed class Verbund
                 { runde.Fehler++; if (runde.Hinweise.Count < 5) runde.Hinweise.Add($"{VerbundSaetze.Bereich(s.Art)}: konnte nicht übernommen werden ({ex.Message})."); }
             }
             // die Basis rückt in jedem Fall nach, sonst bliebe der Satz dauerhaft wartend
+            vorher.Add((schl, basis, s));
             _zustand.Basis[schl] = s.Geloescht ? new VerbundBasis { Version = s.Version, Geloescht = true, Hash = "" } : new VerbundBasis { Version = s.Version, Json = neu, Hash = VerbundSaetze.Pruefsumme(neu) };
             // A refused remote deletion still marks the base as deleted, and a merge stores the
             // incoming text as base. In both cases Hochladen then sees a difference and uploads
@@ -324,16 +328,22 @@ public sealed class Verbund
                     runde.GeaendertePatienten.Add(pid);
             }
         }
-        if (geaendert)
+        if (geaendert || _speichernNachholen)
         {
             // abgeleitete Angaben am Bestand nachziehen
             DatenSpeicher.Vervollstaendigen(_daten);
             // Listeners run after the derived values are rebuilt and before the save, mirroring
             // the earlier VorFremdenAenderungen call.
             NachFremdenAenderungen?.Invoke();
-            // A failed local save is only reported as a hint; the base has already advanced, so
-            // these records are not fetched again.
-            try { _speichern?.Invoke(); } catch (Exception ex) { runde.Hinweise.Add($"Lokal speichern fehlgeschlagen: {ex.Message}"); }
+            // A failed local save is reported as a hint; the bases of this batch are reset and its
+            // records wait again, so the save is retried in the next round.
+            try { _speichern?.Invoke(); _speichernNachholen = false; }
+            catch (Exception ex)
+            {
+                runde.Hinweise.Add($"Lokal speichern fehlgeschlagen: {ex.Message}");
+                foreach (var (k, alt, satz) in vorher) { if (alt == null) _zustand.Basis.Remove(k); else _zustand.Basis[k] = alt; _wartend[k] = satz; }
+                _speichernNachholen = true;
+            }
         }
     }
 

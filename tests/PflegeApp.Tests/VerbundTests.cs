@@ -80,6 +80,28 @@ public class VerbundTests
         Assert.True((await b.SperreHolen("system", "handy")).Gesperrt);
         Assert.False((await a.SperreHolen("system", "handy")).Gesperrt);
     }
+
+    [Fact]
+    public async Task Fehlgeschlagenes_lokales_Speichern_wird_in_der_naechsten_Runde_nachgeholt()
+    {
+        var speicher = new SpeicherVerbund();
+        var schluessel = RandomNumberGenerator.GetBytes(32);
+        var (pcId, token) = await new SpeicherVerbundServer(speicher).PcRegistrieren("");
+        var (anderer, _) = await new SpeicherVerbundServer(speicher).PcRegistrieren("");
+        var sid = Guid.NewGuid().ToString("N");
+        await new SpeicherVerbundServer(speicher, anderer).Schreiben([new VerbundAusgang { Art = "Mitarbeiter", Sid = sid,
+            Daten = Verbund.Einpacken(schluessel, "Mitarbeiter", sid, $"{{\"Id\":\"{Guid.Parse(sid)}\",\"Name\":\"Muster, Eva\"}}", "Anna") }]);
+        var daten = new Datenbestand();
+        int versuche = 0;
+        var pc = new Verbund(daten, new Tresordatei(), schluessel, new SpeicherVerbundServer(speicher, pcId),
+            new VerbundZustand { PcId = pcId, Token = token }, () => { if (++versuche == 1) throw new IOException("Datei belegt"); },
+            () => "Ben", () => "", null);
+
+        Assert.Contains((await pc.Abgleichen(false))!.Hinweise, h => h.Contains("Datei belegt"));
+        Assert.Empty((await pc.Abgleichen(false))!.Hinweise);
+        Assert.Equal(2, versuche);
+        Assert.Equal("Muster, Eva", Assert.Single(daten.Mitarbeiter).Name);
+    }
 }
 
 /// <summary>Mehrplatz über <see cref="HttpVerbundServer"/> gegen den Ersatz-Server.</summary>

@@ -209,7 +209,7 @@ namespace PflegeApp.Dienste
             if (patient.Versorgungsart == "Tagespflege") return;
             // Wer gerade abwesend ist (unbefristet), wird nicht als Lücke gemeldet.
             if (patient.Abwesenheiten.Any(a => a.GiltAmTag(heute) && !a.ZeitBis.HasValue)) return;
-            DateTime? letzter = patient.Berichte.Count > 0 ? patient.Berichte.Max(b => b.Zeitpunkt) : (DateTime?)null;
+            DateTime? letzter = patient.Berichte.Where(b => b != null).Max(b => (DateTime?)b.Zeitpunkt);
             // Without any report, the admission date is the reference, so a new patient is flagged
             // only once the allowed gap has passed.
             DateTime bezug = (letzter ?? patient.Aufnahmedatum).Date;

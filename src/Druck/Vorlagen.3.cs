@@ -245,7 +245,7 @@ public static partial class Vorlagen
         foreach (var p in daten.Patienten.Where(x => x.Aktiv).OrderBy(x => x.Nachname))
         {
             // The cutoff is inclusive: a report stamped exactly at seit is included.
-            var berichte = p.Berichte.Where(b => b.Zeitpunkt >= seit).OrderBy(b => b.Zeitpunkt).ToList();
+            var berichte = p.Berichte.Where(b => b != null && b.Zeitpunkt >= seit).OrderBy(b => b.Zeitpunkt).ToList();
             if (berichte.Count == 0)
             {
                 continue;

@@ -221,7 +221,7 @@ public static partial class Vorlagen
         if (p.Berichte.Count == 0) { doc.Blocks.Add(Keine("Keine Pflegeberichte vorhanden.")); return; }
         // Reports are listed newest first. Each one is a grey header line (time and author)
         // followed by the text paragraph.
-        foreach (var b in p.Berichte.OrderByDescending(x => x.Zeitpunkt))
+        foreach (var b in p.Berichte.Where(x => x != null).OrderByDescending(x => x.Zeitpunkt))
         {
             // KeepWithNext keeps the header on the same page as its text.
             doc.Blocks.Add(new Paragraph(new Run($"{b.Zeitpunkt:dd.MM.yyyy HH:mm} Uhr · {b.Verfasser}"))

@@ -259,14 +259,16 @@ public partial class DienstplanEinstellungenFenster : Window
         if (!Pruefen(out string fehler)) { FehlerText.Text = fehler; return; }
 
         // umbenannte Schichten auch im Dienstplan und im Bedarf nachziehen
+        var aenderungen = new List<Action>();
         foreach (var s in _kopie.Schichtarten)
             if (_alteNamen.TryGetValue(s.Id, out var alt) && !string.Equals(alt, s.Name, StringComparison.Ordinal))
             {
-                foreach (var x in _daten.Dienstplan.Where(x => string.Equals(x.Schicht, alt, StringComparison.OrdinalIgnoreCase)))
-                    x.Schicht = s.Name;
-                foreach (var z in _kopie.Bedarf.Where(b => string.Equals(b.Schicht, alt, StringComparison.OrdinalIgnoreCase)))
-                    z.Schicht = s.Name;
+                foreach (var x in _daten.Dienstplan.Where(x => string.Equals(x.Schicht, alt, StringComparison.OrdinalIgnoreCase)).ToList())
+                    aenderungen.Add(() => x.Schicht = s.Name);
+                foreach (var z in _kopie.Bedarf.Where(b => string.Equals(b.Schicht, alt, StringComparison.OrdinalIgnoreCase)).ToList())
+                    aenderungen.Add(() => z.Schicht = s.Name);
             }
+        aenderungen.ForEach(a => a());
 
         _kopie.Ergaenzen();
         // The copy becomes the stored settings object itself; nothing is copied back field by

@@ -250,6 +250,7 @@ public partial class KatalogFenster : Window
 
         // alles übernehmen
         _kopie.Punktwert = punktwert;
+        Punktwert_LostFocus(this, new RoutedEventArgs());
         _kopie.SachleistungPg2 = s2;
         _kopie.SachleistungPg3 = s3;
         _kopie.SachleistungPg4 = s4;

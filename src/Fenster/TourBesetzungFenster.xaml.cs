@@ -510,6 +510,7 @@ namespace PflegeApp.Fenster
             }
             Aufbauen();
             if (_tour != null) TourZeigen(_tour);
+            else if (_feld != null) FeldZeigen();
             StatusText.Text = meldungen.Count == 0
                 ? "Keine Lücke konnte nach der festen Besetzung gefüllt werden – bitte Felder einzeln anklicken."
                 : $"{meldungen.Count} Lücken gefüllt: " + string.Join(" · ", meldungen.Take(6)) + (meldungen.Count > 6 ? " …" : "");

@@ -772,8 +772,10 @@ public partial class TourenFenster : Window
         // Teildienst-Partner müssen nacheinander liegen
         foreach (var tour in _touren.Where(t => !string.IsNullOrEmpty(t.Mit)))
         {
-            // The partner is found by its current code; a tour naming itself counts as not found.
-            var partner = _touren.FirstOrDefault(t => string.Equals(t.Kuerzel, tour.Mit, StringComparison.OrdinalIgnoreCase));
+            // The partner is found by its code at opening, as Save renames it, else by its current
+            // code; a tour naming itself counts as not found.
+            var partner = _touren.FirstOrDefault(t => _alteKuerzel.TryGetValue(t.Id, out var alt) && string.Equals(alt, tour.Mit, StringComparison.OrdinalIgnoreCase))
+                ?? _touren.FirstOrDefault(t => string.Equals(t.Kuerzel, tour.Mit, StringComparison.OrdinalIgnoreCase));
             if (partner == null || partner == tour)
             {
                 fehler = $"Tour {tour.Kuerzel}: „Teildienst mit {tour.Mit}“ – diese Tour gibt es nicht (oder leer lassen).";

@@ -413,7 +413,8 @@ public partial class MainWindow : Window
     // Beim ersten Schließen einmalig den Mehrplatz beenden; gibt true zurück, wenn das gerade läuft.
     private bool MehrplatzVorDemSchliessen()
     {
-        // Returns true only once, and only with an active, unlocked Verbund and an unlocked store.
+        // Returns true only once per closing attempt, and only with an active, unlocked Verbund
+        // and an unlocked store.
         // Because _schliessenErlaubt is set before MehrplatzBeenden starts, the later Close()
         // passes through this check and closes normally.
         if (_schliessenErlaubt || Verbund.Aktiv == null || Verbund.Aktiv.Gesperrt || DatenSpeicher.Gesperrt)
@@ -432,6 +433,7 @@ public partial class MainWindow : Window
         StatusText.Text = "Letzte Änderungen an die anderen Büro-PCs schicken …";
         Mouse.OverrideCursor = Cursors.Wait;
         IsEnabled = false;
+        var zustand = Verbund.Aktiv?.Zustand;
         try
         {
             Speichern(meldung: false);
@@ -446,6 +448,14 @@ public partial class MainWindow : Window
         // Re-enters Window_Closing. With _schliessenErlaubt already true, that pass saves and runs
         // the backup.
         Close();
+        // Schließen abgebrochen: weiterarbeiten und den Mehrplatz wieder aufnehmen.
+        if (IsVisible)
+        {
+            IsEnabled = true;
+            _schliessenErlaubt = false;
+            if (zustand != null && Verbund.Aktiv == null) VerbundAnwerfen(zustand);
+            VerbundAnzeigen();
+        }
     }
 
     private static async Task AbgleichenBeimBeenden(Verbund v)

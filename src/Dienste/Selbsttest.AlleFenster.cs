@@ -24,7 +24,7 @@ public static partial class Selbsttest
         // acts on the object that later steps read.
         Action speichern = () => DatenSpeicher.Vervollstaendigen(daten);
 
-        // Der Schritt „Anmeldefenster“ steht jetzt im Ablauf (SelbstTest.cs).
+        // Der Schritt „Anmeldefenster“ steht jetzt im Ablauf (Selbsttest.cs).
         Schritt("Hauptfenster: alle Reiter mit allen Patienten", () =>
         {
             // Jeder Reiter einmal geladen, denn jeder hat seine eigenen Zahlen.
@@ -389,7 +389,7 @@ public static partial class Selbsttest
             Bild(fenster, "fenster_einstellungen");
             fenster.Close();
         });
-        // Die Schritte „Touren haben eigene Farben“ und „Handy → Büro sofort“ stehen jetzt im Ablauf (SelbstTest.cs).
+        // Die Schritte „Touren haben eigene Farben“ und „Handy → Büro sofort“ stehen jetzt im Ablauf (Selbsttest.cs).
         Schritt("Blanko-Start: Patienten weg, Mitarbeiter und Touren bleiben", BlankoStart);
         Schritt("Benutzer-Fenster", () =>
         {

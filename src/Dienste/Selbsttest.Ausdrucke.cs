@@ -78,10 +78,7 @@ namespace PflegeApp.Dienste
                 // patient.
                 foreach (AkteBereich bereich in Enum.GetValues(typeof(AkteBereich)))
                 {
-                    // The lambda captures this local, so each entry builds the section it was
-                    // added for.
-                    var b = bereich;
-                    liste.Add(("Akte " + b, () => Vorlagen.Akte(erster, b)));
+                    liste.Add(("Akte " + bereich, () => Vorlagen.Akte(erster, bereich)));
                 }
                 liste.Add(("Notfallblatt", () => Vorlagen.Notfallblatt(erster)));
                 liste.Add(("Medikamentenplan", () => Vorlagen.Medikamentenplan(erster)));

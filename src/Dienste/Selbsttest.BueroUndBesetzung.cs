@@ -254,19 +254,19 @@ namespace PflegeApp.Dienste
                 // Kandidaten für F1
                 var kand = TourBesetzung.Kandidaten(daten, f1, tag);
                 // The first possible candidate who would not need a double shift.
-                var lernender = kand.FirstOrDefault(x => x.Moeglich && !x.Doppeldienst);
-                Zeile($"   F1: {kand.Count(x => x.Moeglich)} von {kand.Count} können, zuerst: {lernender?.Zeile1} – {lernender?.Text}");
-                Pruefe(lernender != null, "es gibt Kandidaten für F1");
-                if (lernender == null) return;
+                var kandidat = kand.FirstOrDefault(x => x.Moeglich && !x.Doppeldienst);
+                Zeile($"   F1: {kand.Count(x => x.Moeglich)} von {kand.Count} können, zuerst: {kandidat?.Zeile1} – {kandidat?.Text}");
+                Pruefe(kandidat != null, "es gibt Kandidaten für F1");
+                if (kandidat == null) return;
 
                 // zuteilen → Tag, Dienstplan, Tourenplan
-                TourBesetzung.Zuteilen(daten, f1, tag, lernender.Person, lernender.NeueSchicht);
+                TourBesetzung.Zuteilen(daten, f1, tag, kandidat.Person, kandidat.NeueSchicht);
                 index = new Planindex(daten);
-                var fuehrt = TourBesetzung.Fahrer(index, daten, f1, tag);
-                Pruefe(fuehrt.Count == 1 && fuehrt[0].Id == lernender.Person.Id, "F1 fährt jetzt " + lernender.Person.Name);
+                var fahrer = TourBesetzung.Fahrer(index, daten, f1, tag);
+                Pruefe(fahrer.Count == 1 && fahrer[0].Id == kandidat.Person.Id, "F1 fährt jetzt " + kandidat.Person.Name);
                 // Checks the same change through Tourenverwaltung, so both views of who drives F1
                 // must agree.
-                Pruefe(Tourenverwaltung.Fahrer(daten, index, "F1", tag)?.Id == lernender.Person.Id, "der Tourenplan kennt den neuen Fahrer");
+                Pruefe(Tourenverwaltung.Fahrer(daten, index, "F1", tag)?.Id == kandidat.Person.Id, "der Tourenplan kennt den neuen Fahrer");
 
                 // Doppeldienst: derselbe Fahrer kann auch Mittag
                 var fuer_m1 = TourBesetzung.Kandidaten(daten, m1, tag);
@@ -296,8 +296,8 @@ namespace PflegeApp.Dienste
 
                 // Kandidaten für S1
                 var fuer_s1 = TourBesetzung.Kandidaten(daten, daten.Dienstplanung.FindeTour("S1") ?? m1, tag);
-                var s1 = fuer_s1.FirstOrDefault(x => x.Person.Id == lernender.Person.Id);
-                Zeile("   " + lernender.Person.Name + " für S1: " + s1?.Text);
+                var s1 = fuer_s1.FirstOrDefault(x => x.Person.Id == kandidat.Person.Id);
+                Zeile("   " + kandidat.Person.Name + " für S1: " + s1?.Text);
             });
 
             Schritt("Touren-Besetzung: feste Besetzung (Stamm, Partner, Springer) und Lücken füllen", () =>

@@ -135,18 +135,18 @@ public static partial class Selbsttest
         var cem = Guid.NewGuid();
         // The first message has no AnId and goes to everyone; the second has AnId set and is meant
         // only for its addressee.
-        var von = new Nachricht { VonId = anna, Von = "Anna", Text = "Teamsitzung heute 14 Uhr" };
+        var anAlle = new Nachricht { VonId = anna, Von = "Anna", Text = "Teamsitzung heute 14 Uhr" };
         var fuerBen = new Nachricht { VonId = anna, Von = "Anna", AnId = ben, An = "Ben", Text = "Bitte Frau Fristtest zurückrufen" };
-        daten.Nachrichten.Add(von); daten.Nachrichten.Add(fuerBen);
+        daten.Nachrichten.Add(anAlle); daten.Nachrichten.Add(fuerBen);
 
-        Pruefe(Buero.IstUngelesen(daten, von, ben) && Buero.IstUngelesen(daten, fuerBen, ben),
+        Pruefe(Buero.IstUngelesen(daten, anAlle, ben) && Buero.IstUngelesen(daten, fuerBen, ben),
             "Ben: beide Nachrichten neu");
         // A third user cannot see the addressed message, so only the general one counts as unread
         // for them.
         Pruefe(!Buero.Sichtbar(fuerBen, cem) && Buero.Ungelesene(daten, cem).Count == 1,
             "Cem sieht nur die Nachricht an alle");
         // Whoever sent a message never sees it as unread.
-        Pruefe(!Buero.IstUngelesen(daten, von, anna), "eigene Nachricht ist nie „neu“");
+        Pruefe(!Buero.IstUngelesen(daten, anAlle, anna), "eigene Nachricht ist nie „neu“");
 
         // AlleGelesen returns true when it marked something. Marking for one user leaves the third
         // user's unread count at 1.
@@ -168,10 +168,10 @@ public static partial class Selbsttest
             "Anna hat (noch) die Standard-Startseite");
 
         // Was zwischen den PCs geht, steht in der Bestandsliste.
-        var nach = VerbundSaetze.ArtVon("Nachrichten");
+        var nachrichtenArt = VerbundSaetze.ArtVon("Nachrichten");
         // ArtVon looks up an exchanged kind by name. Arbeitsplaetze and Nachrichten must be
         // registered with IstListe true, while Fristen is registered with IstListe false.
-        Pruefe(nach != null && nach.IstListe,
+        Pruefe(nachrichtenArt != null && nachrichtenArt.IstListe,
             "Nachrichten werden einzeln zwischen den PCs abgeglichen");
         Pruefe(VerbundSaetze.ArtVon("Arbeitsplaetze") is { IstListe: true }
                && VerbundSaetze.ArtVon("Fristen") is { IstListe: false },

@@ -95,10 +95,10 @@ public static partial class Selbsttest {
             leute[15].Fehlzeiten.Add(new Fehlzeit { Von = monat1.AddDays(26), Bis = monat2.AddDays(3), Grund = "krank" });
             // Wish days are written before planning with automatisch false, so the planner finds
             // them already set when it runs.
-            var pfleger = new Planindex(d);
-            pfleger.Setzen(leute[1].Id, monat1.AddDays(5), "Wunschfrei", false);
-            pfleger.Setzen(leute[8].Id, monat1.AddDays(17), "Wunschfrei", false);
-            pfleger.Setzen(leute[12].Id, monat2.AddDays(9), "Wunschfrei", false);
+            var index = new Planindex(d);
+            index.Setzen(leute[1].Id, monat1.AddDays(5), "Wunschfrei", false);
+            index.Setzen(leute[8].Id, monat1.AddDays(17), "Wunschfrei", false);
+            index.Setzen(leute[12].Id, monat2.AddDays(9), "Wunschfrei", false);
 
             // One stopwatch covers both months; RhythmusPruefen requires the total to stay under
             // 30 seconds.
@@ -137,7 +137,7 @@ public static partial class Selbsttest {
 
         int laengsterBlock = 0;
         double bestMinus = double.MaxValue, bestPlus = double.MinValue;
-        int wochenendSpringer = 0;
+        int zusatzTage = 0;
         foreach (var m in leute) {
             var zeile = new StringBuilder();
             // am counts the days worked in a row. Any day without a service resets it, including
@@ -151,7 +151,7 @@ public static partial class Selbsttest {
                     // Fill-up shifts and shift names containing '/' print as Z. The counter adds
                     // up such days over all people and all days, not only weekends.
                     bool variabel = dienst.Auffuellen || dienst.Name.Contains('/');
-                    if (variabel) wochenendSpringer++;
+                    if (variabel) zusatzTage++;
                     zeile.Append(variabel ? 'Z' : dienst.Name[..1][0]);
                 } else {
                     am = 0;
@@ -185,7 +185,7 @@ public static partial class Selbsttest {
         Zeile($"   2 Monate: {dauer.TotalMilliseconds:0} ms · Touren besetzt {tourenImPlan - luecken} von {tourenImPlan} " +
             $"· längster Block {laengsterBlock} Tage · einzelne freie Tage {kurzFrei.Count} · lange Pausen {lange.Count} " +
             $"· Stunden nach 2 Monaten {Dienstplaner.Differenz(bestMinus)} bis {Dienstplaner.Differenz(bestPlus)} " +
-            $"· Ausgleiche {e1.Ausgleiche + e2.Ausgleiche} · Zusatzdienste {e1.Zusatzdienste + e2.Zusatzdienste} ({wochenendSpringer} Tage mit Zusatz)");
+            $"· Ausgleiche {e1.Ausgleiche + e2.Ausgleiche} · Zusatzdienste {e1.Zusatzdienste + e2.Zusatzdienste} ({zusatzTage} Tage mit Zusatz)");
 
         Pruefe(fehler.Count == 0, "keine Regelverstöße");
         Pruefe(laengsterBlock <= einst.Regeln.MaxTageAmStueck, $"niemand mehr als {einst.Regeln.MaxTageAmStueck} Tage am Stück");
@@ -229,15 +229,15 @@ public static partial class Selbsttest {
                 else {
                     // The old entry is kept so it can be put back. With no entry, altSchicht is
                     // null and the cell is removed again.
-                    var alt = index.Eintrag(m.Id, t); string? altSchicht = alt?.Schicht; bool alleine = alt?.Automatisch ?? true;
-                    if (!Dienstplaner.RegelnOk(index, m, t, zus, out string f1)) grund = "Tag 1: " + f1;
+                    var alt = index.Eintrag(m.Id, t); string? altSchicht = alt?.Schicht; bool altAutomatisch = alt?.Automatisch ?? true;
+                    if (!Dienstplaner.RegelnOk(index, m, t, zus, out string grund1)) grund = "Tag 1: " + grund1;
                     else {
                         // Day one is filled on trial so that the rule check for day two treats it
                         // as worked.
                         index.Setzen(m.Id, t, zus.Name, automatisch: true);
-                        grund = Dienstplaner.RegelnOk(index, m, naech, zus, out string f2) ? "wäre möglich" : "Tag 2: " + f2;
+                        grund = Dienstplaner.RegelnOk(index, m, naech, zus, out string grund2) ? "wäre möglich" : "Tag 2: " + grund2;
                         // Restores the cell so the diagnosis leaves the plan as it found it.
-                        if (altSchicht is null) index.Entfernen(m.Id, t); else index.Setzen(m.Id, t, altSchicht, alleine);
+                        if (altSchicht is null) index.Entfernen(m.Id, t); else index.Setzen(m.Id, t, altSchicht, altAutomatisch);
                     }
                 }
                 Zeile($"     {t:ddd dd.MM.}+{naech:ddd dd.MM.}: {grund} · davor {index.Eintrag(m.Id, t.AddDays(-1))?.Schicht ?? "-"}, danach {index.Eintrag(m.Id, naech.AddDays(1))?.Schicht ?? "-"}");

@@ -234,7 +234,7 @@ public static partial class Selbsttest
     {
         // Page size and margins come from DruckVorschauFenster and are shared by every printout in
         // this method.
-        var persoenlich = DruckVorschauFenster.Seite(true);
+        var seite = DruckVorschauFenster.Seite(true);
         var rand = DruckVorschauFenster.Rand(true);
         var heute = DateTime.Today;
         var einrichtung = daten.Einrichtung.Name;
@@ -242,13 +242,13 @@ public static partial class Selbsttest
         // The whole current month for car one runs from the 1st to the day before the next month's
         // 1st, e.g. 1 April to 30 April.
         Pruefe(new KopfFussPaginator(Vorlagen.Fahrtenbuch(daten, daten.Fahrzeuge.First(l => l.Kennzeichen == "MS-PS 101"), erster, erster.AddMonths(1).AddDays(-1)),
-            persoenlich, rand, einrichtung, "Fahrtenbuch", "Selbsttest · Seite").PageCount > 0, "mindestens eine Seite");
+            seite, rand, einrichtung, "Fahrtenbuch", "Selbsttest · Seite").PageCount > 0, "mindestens eine Seite");
         // probe paginates the last 14 days for one car (the logbook prints one car at a time). It
         // saves the first page under the label with spaces replaced, e.g. druck_Auto_1.
         void probe(Fahrzeug auto, string name)
         {
             var seiten = new KopfFussPaginator(Vorlagen.Fahrtenbuch(daten, auto, heute.AddDays(-14), heute),
-                persoenlich, rand, einrichtung, "Fahrtenbuch", "Selbsttest · Seite");
+                seite, rand, einrichtung, "Fahrtenbuch", "Selbsttest · Seite");
             var anzahl = seiten.PageCount;
             Pruefe(anzahl > 0, "mindestens eine Seite");
             Zeile($"   {anzahl} Seite(n)");

@@ -109,10 +109,10 @@ public static partial class Selbsttest
         Pruefe(andere.Count > 0 && andere.All(n => !inhalt.Contains(n)), $"keine fremden Patienten im Paket ({andere.Count} geprüft)");
 
         // Medikamentenplan, einzeln abschaltbar
-        var plan = daten.Patienten.FirstOrDefault(p => p.Medikamente.Count(m => !string.IsNullOrWhiteSpace(m.Name)) > 1 && eigene.Contains(p.Id));
-        if (plan is not null)
+        var mitMedikamenten = daten.Patienten.FirstOrDefault(p => p.Medikamente.Count(m => !string.IsNullOrWhiteSpace(m.Name)) > 1 && eigene.Contains(p.Id));
+        if (mitMedikamenten is not null)
         {
-            var medikament = plan.Medikamente.First(m => !string.IsNullOrWhiteSpace(m.Name)).Name;
+            var medikament = mitMedikamenten.Medikamente.First(m => !string.IsNullOrWhiteSpace(m.Name)).Name;
             Pruefe(inhalt.Contains(medikament), "Medikamentenplan ist dabei (eingeschaltet)");
             // The switch is turned back on right after the build, like the record switch above.
             daten.Handy.Medikamente = false;
@@ -126,8 +126,8 @@ public static partial class Selbsttest
         var paket = HandyAbgleich.Paket(inhalt, 42);
         // The purpose text has to match on both sides. The check looks for the driver's name in
         // the ciphertext and then requires an exact round trip.
-        var zug = HandyKrypto.Verschluesseln(ableitung.Schluessel, ableitung.LoginId, "paket", paket);
-        Pruefe(!zug.Contains(fahrer.Name) && HandyKrypto.Entschluesseln(ableitung.Schluessel, ableitung.LoginId, "paket", zug) == paket, "Paket verschlüsselt und wieder lesbar");
+        var verschluesselt = HandyKrypto.Verschluesseln(ableitung.Schluessel, ableitung.LoginId, "paket", paket);
+        Pruefe(!verschluesselt.Contains(fahrer.Name) && HandyKrypto.Entschluesseln(ableitung.Schluessel, ableitung.LoginId, "paket", verschluesselt) == paket, "Paket verschlüsselt und wieder lesbar");
         return (fahrer, zugang);
     }
 

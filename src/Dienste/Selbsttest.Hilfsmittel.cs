@@ -316,9 +316,8 @@ public static partial class Selbsttest
         // Every character other than a letter, digit, underscore or hyphen becomes an underscore,
         // e.g. "Tour A/B" turns into "Tour_A_B".
         var sicher = new string(name.Select(c => char.IsLetterOrDigit(c) || c is '_' or '-' ? c : '_').ToArray());
-        var ordner = _ausgabe;
         // The counter is incremented before formatting, so the first image gets the prefix 01.
-        var datei = Path.Combine(ordner, $"{++_bildNummer:00}_{sicher}.png");
+        var datei = Path.Combine(_ausgabe, $"{++_bildNummer:00}_{sicher}.png");
         var enkodierer = new PngBitmapEncoder();
         enkodierer.Frames.Add(BitmapFrame.Create(bild));
         // File.Create overwrites an existing file of the same name.

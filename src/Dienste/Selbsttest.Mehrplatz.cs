@@ -145,8 +145,8 @@ public static partial class Selbsttest
             Pruefe(tresorB.Benutzer.Count == tresorA!.Benutzer.Count, "Benutzer (Zugänge) gelten auch am zweiten PC");
             // Opening the first user's envelope with TestPasswort on PC B must yield the same key,
             // so existing logins keep working there.
-            var id2 = Tresor.Oeffnen(tresorB.Benutzer[0].Salz, tresorB.Benutzer[0].Huelle, TestPasswort);
-            Pruefe(id2 != null && id2.SequenceEqual(schluessel), "Anmelden am zweiten PC mit demselben Passwort");
+            var schluessel2 = Tresor.Oeffnen(tresorB.Benutzer[0].Salz, tresorB.Benutzer[0].Huelle, TestPasswort);
+            Pruefe(schluessel2 != null && schluessel2.SequenceEqual(schluessel), "Anmelden am zweiten PC mit demselben Passwort");
 
             // der Code gilt nur einmal
             var einmalig = false;
@@ -254,20 +254,20 @@ public static partial class Selbsttest
         Schritt("Mehrplatz: Änderungsprotokoll", () =>
         {
             // wer was wie ändert, kommt mit Benutzer und PC ins Protokoll - und erscheint an allen PCs
-            var a_ = new Aenderungsverfolgung();
-            a_.Start(a!);
+            var verfolgung = new Aenderungsverfolgung();
+            verfolgung.Start(a!);
             var vorher = a!.Aenderungen.Count;
             a!.Patienten[0].Besonderheiten = "für das Protokoll";
             a!.Mitarbeiter.Add(new Mitarbeiter { Name = "Protokoll, Neu" });
-            var neu = a_.Pruefen(a!, "Anna", "PC Nord");
-            var ein = a!.Aenderungen.Skip(vorher).FirstOrDefault(x => x.Bereich == "Patient");
+            var neu = verfolgung.Pruefen(a!, "Anna", "PC Nord");
+            var eintrag = a!.Aenderungen.Skip(vorher).FirstOrDefault(x => x.Bereich == "Patient");
             // Two entries are expected: one for the changed patient field and one for the added
             // employee.
-            Pruefe(neu == 2 && ein != null && ein.Was.Contains("Besonderheiten") && ein.Benutzer == "Anna" && ein.Pc == "PC Nord",
-                $"Protokoll: wer, wo, was ({neu} Einträge: {ein?.Name} – {ein?.Was})");
+            Pruefe(neu == 2 && eintrag != null && eintrag.Was.Contains("Besonderheiten") && eintrag.Benutzer == "Anna" && eintrag.Pc == "PC Nord",
+                $"Protokoll: wer, wo, was ({neu} Einträge: {eintrag?.Name} – {eintrag?.Was})");
             // A second Pruefen with no edits in between must add nothing, so the snapshot has to
             // advance with each call.
-            Pruefe(a_.Pruefen(a!, "Anna", "PC Nord") == 0, "ohne Änderung kein neuer Eintrag");
+            Pruefe(verfolgung.Pruefen(a!, "Anna", "PC Nord") == 0, "ohne Änderung kein neuer Eintrag");
             MehrplatzRunden(pcA!, pcB!);
             Pruefe(b!.Aenderungen.Any(x => x.Was.Contains("Besonderheiten") && x.Benutzer == "Anna"),
                 "Protokoll ist auch am zweiten PC");

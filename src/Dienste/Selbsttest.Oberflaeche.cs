@@ -191,10 +191,10 @@ public static partial class Selbsttest
                 // on Monday being the chosen day.
                 fenster.TagWaehlen(0);
                 Warten();
-                int leiDaten = daten.Dienstplanung.Touren.Count(t => t.Aktiv);
+                int aktiveTouren = daten.Dienstplanung.Touren.Count(t => t.Aktiv);
                 // One column per active tour, plus one for visits without a tour. For example, 5
                 // active tours give 6 columns.
-                Pruefe(fenster.Spalten.Count == leiDaten + 1,
+                Pruefe(fenster.Spalten.Count == aktiveTouren + 1,
                     $"eine Spalte je Tour plus „ohne Tour“ ({fenster.Spalten.Count})");
                 Bild(fenster, "fenster_plantafel_montag");
 
@@ -365,7 +365,7 @@ public static partial class Selbsttest
                     "jede Leistung hat Minuten und „Wer darf“");
                 // `StandardStand` records which version of the standard catalogue was applied.
                 // Retrofitting uses it to run only once per version.
-                Pruefe(leer.StandardStand == 2, "Stand des Standard-Katalogs gemerkt");
+                Pruefe(leer.StandardStand == Leistungskatalog.StandardVersion, "Stand des Standard-Katalogs gemerkt");
 
                 _schritt = "Katalog: neue Standard-Leistungen nachrüsten";
                 AbrechnungsEinstellungen alt = new AbrechnungsEinstellungen();

@@ -39,12 +39,12 @@ public static partial class Selbsttest
         // ------------------------------------------------------------------
         {
             var index = new Planindex(daten);
-            // besetzt counts route-days that must be staffed, sollerfuellt those with a driver,
-            // and mitQual those whose driver does not meet the requirement; gleicherTag and
+            // tourTage counts route-days that must be staffed, sollerfuellt those with a driver,
+            // and ohneQual those whose driver does not meet the requirement; gleicherTag and
             // mitVortag feed the continuity ratio.
-            var besetzt = 0;
+            var tourTage = 0;
             var sollerfuellt = 0;
-            var mitQual = 0;
+            var ohneQual = 0;
             var gleicherTag = 0;
             var mitVortag = 0;
             var offen = new List<string>();
@@ -54,7 +54,7 @@ public static partial class Selbsttest
                 var feiertag = Feiertage.Ist(tag, index.Bundesland);
                 foreach (var t in e.Touren.Where(t => e.FaehrtAm(t, tag, feiertag)))
                 {
-                    besetzt++;
+                    tourTage++;
                     // A null driver means the route-day is uncovered; it is listed as "dd.MM.
                     // code", for example "05.01. F1", and the qualification and continuity checks
                     // are skipped.
@@ -67,7 +67,7 @@ public static partial class Selbsttest
                     sollerfuellt++;
                     // The requirement is looked up per route and day, so one route can demand
                     // different qualifications on different days.
-                    if (!fahrer.Erfuellt(Tourenverwaltung.Anforderung(daten, t, tag))) mitQual++;
+                    if (!fahrer.Erfuellt(Tourenverwaltung.Anforderung(daten, t, tag))) ohneQual++;
                     // Bezugspflege: wie oft kam dieselbe Person am nächsten Tag?
                     var gestern = Tourenverwaltung.Fahrer(daten, index, t.Kuerzel, tag.AddDays(-1));
                     // Only days whose previous day also had a driver enter the ratio; for the
@@ -87,17 +87,17 @@ public static partial class Selbsttest
             }
             // Math.Max(1, …) keeps the percentages defined when nothing was counted; for example,
             // 122 of 124 prints 98.4 %.
-            Zeile($"   {sollerfuellt} von {besetzt} Tour-Tagen besetzt ({(100.0 * sollerfuellt / Math.Max(1, besetzt)):0.0} %), " +
+            Zeile($"   {sollerfuellt} von {tourTage} Tour-Tagen besetzt ({(100.0 * sollerfuellt / Math.Max(1, tourTage)):0.0} %), " +
                   $"gleiche Person wie am Vortag: {100.0 * gleicherTag / Math.Max(1, mitVortag):0} %");
             // Only the first ten open entries are printed, but every entry counts for the checks
             // below.
             foreach (var o in offen.Take(10)) Zeile("   offen: " + o);
             // With 31 days this needs more than about three running routes per day on average; for
             // example, 4 routes × 31 days = 124.
-            Pruefe(besetzt > 100, "Touren fahren jeden Tag");
+            Pruefe(tourTage > 100, "Touren fahren jeden Tag");
             // With 124 route-days the bound is 121.52, so at most two may stay uncovered.
-            Pruefe(sollerfuellt >= besetzt * 0.98, "mindestens 98 % der Tour-Tage besetzt");
-            Pruefe(mitQual == 0, "Qualifikation passt immer (Fachkraft-Touren nur mit Fachkraft)");
+            Pruefe(sollerfuellt >= tourTage * 0.98, "mindestens 98 % der Tour-Tage besetzt");
+            Pruefe(ohneQual == 0, "Qualifikation passt immer (Fachkraft-Touren nur mit Fachkraft)");
             // Non-running entries are recognised only by the word "obwohl" in their text, so
             // rewording that message changes this check.
             Pruefe(!offen.Any(o => o.Contains("obwohl")), "keine Tour an Tagen, an denen sie nicht fährt");
@@ -106,12 +106,12 @@ public static partial class Selbsttest
             Pruefe(mitVortag == 0 || gleicherTag * 10 >= mitVortag * 4, "oft dieselbe Person wie am Vortag (Bezugspflege, mindestens 40 %)");
 
             // Teildienst von Hand: bleibt unangetastet
-            var anna = daten.Mitarbeiter.First(m => m.Name == "Katrin Lange");
+            var katrin = daten.Mitarbeiter.First(m => m.Name == "Katrin Lange");
             // The check passes only if daten holds a non-automatic M1S1 entry for Katrin Lange,
             // whom the sample data gives it, two days from today.
             var handTag = DateTime.Today.AddDays(2);
-            var von = index.Eintrag(anna.Id, handTag);
-            Pruefe(von != null && von.Schicht == "M1S1" && !von.Automatisch, "von Hand eingetragener Teildienst M1S1 bleibt stehen");
+            var eintrag = index.Eintrag(katrin.Id, handTag);
+            Pruefe(eintrag != null && eintrag.Schicht == "M1S1" && !eintrag.Automatisch, "von Hand eingetragener Teildienst M1S1 bleibt stehen");
         }
 
         // ------------------------------------------------------------------
@@ -121,37 +121,37 @@ public static partial class Selbsttest
             var index = new Planindex(daten);
             // Starts at the Monday returned for the 11th of the month and moves a week at a time for
             // as long as that Monday is a holiday.
-            var montagHeute = Dienstplaner.Montag(monat.AddDays(10));
-            while (Feiertage.Ist(montagHeute, index.Bundesland)) montagHeute = montagHeute.AddDays(7);
-            var p = Tourenplaner.Plane(daten, montagHeute);
-            var mit = 0;
+            var montag = Dienstplaner.Montag(monat.AddDays(10));
+            while (Feiertage.Ist(montag, index.Bundesland)) montag = montag.AddDays(7);
+            var p = Tourenplaner.Plane(daten, montag);
+            var tourEinsaetze = 0;
             var sollerfuellt = 0;
             foreach (var x in p.OrderBy(x => x.Beginn))
             {
                 Zeile($"   {x.Uhrzeit,5} {x.PatientName,-22} Tour {x.Besuch.Tour,-4} → {x.MitarbeiterName,-18} {x.Problem}");
-                // Visits without a route and cancelled visits count neither toward mit nor toward
+                // Visits without a route and cancelled visits count neither toward tourEinsaetze nor toward
                 // sollerfuellt.
                 if (string.IsNullOrWhiteSpace(x.Besuch.Tour) || x.Status == EinsatzStatus.FaelltAus) continue;
-                mit++;
-                var f = Tourenverwaltung.Fahrer(daten, index, x.Besuch.Tour, montagHeute);
+                tourEinsaetze++;
+                var f = Tourenverwaltung.Fahrer(daten, index, x.Besuch.Tour, montag);
                 // A visit counts only if its employee is the same object that the roster returns
                 // as driver of its route on that Monday.
                 if (f != null && x.Mitarbeiter == f) sollerfuellt++;
             }
-            Pruefe(mit >= 6, "Montag: mindestens 6 Tour-Einsätze");
-            Pruefe(sollerfuellt == mit, $"jeder Tour-Einsatz geht an die Person mit der Tour im Dienstplan ({sollerfuellt} von {mit})");
+            Pruefe(tourEinsaetze >= 6, "Montag: mindestens 6 Tour-Einsätze");
+            Pruefe(sollerfuellt == tourEinsaetze, $"jeder Tour-Einsatz geht an die Person mit der Tour im Dienstplan ({sollerfuellt} von {tourEinsaetze})");
             // Every route visit that has an employee must produce a non-empty TourText.
             Pruefe(p.Where(x => !string.IsNullOrWhiteSpace(x.Besuch.Tour) && x.Mitarbeiter != null).All(x => !string.IsNullOrEmpty(x.TourText)),
                 "Tourenplan zeigt das Tour-Kürzel (z. B. „Tour F1 – Name“)");
 
             // Krankmeldung: wer morgen abwesend ist, bekommt nichts.
             var morgen = DateTime.Today.AddDays(1);
-            var nach = Tourenplaner.Plane(daten, morgen);
+            var planMorgen = Tourenplaner.Plane(daten, morgen);
             // Visits without an employee pass; every assigned employee must not be absent
             // tomorrow.
-            Pruefe(nach.All(x => x.Mitarbeiter == null || !x.Mitarbeiter.IstAbwesend(morgen)),
+            Pruefe(planMorgen.All(x => x.Mitarbeiter == null || !x.Mitarbeiter.IstAbwesend(morgen)),
                 "Krankmeldung: niemand Abwesendes bekommt Einsätze");
-            foreach (var x in nach.Where(x => !string.IsNullOrEmpty(x.Problem)))
+            foreach (var x in planMorgen.Where(x => !string.IsNullOrEmpty(x.Problem)))
                 Zeile($"   morgen {x.Uhrzeit} {x.PatientName}: {x.Problem} → {x.MitarbeiterName}");
         }
     }
@@ -168,14 +168,14 @@ public static partial class Selbsttest
         }
 
         // Umbenennen nimmt alles mit.
-        var f1 = daten.Dienstplanung.FindeTour("S1")!;
+        var s1 = daten.Dienstplanung.FindeTour("S1")!;
         // The settings are copied before the rename and handed to Umbenennen. Only after that are
         // the route object's code and the route lookup updated with TourenNeu.
         var vorher = daten.Dienstplanung.Kopie();
         var dienstVorher = Tourenverwaltung.ImDienstplan(daten, "S1");
         var einsätzeVorher = Tourenverwaltung.Einsaetze(daten, "S1").Count;
         Tourenverwaltung.Umbenennen(daten, "S1", "S9", vorher);
-        f1.Kuerzel = "S9";
+        s1.Kuerzel = "S9";
         daten.Dienstplanung.TourenNeu();
         // dienstVorher > 0 keeps the comparison from passing as 0 == 0 when S1 has no roster
         // entries.
@@ -189,7 +189,7 @@ public static partial class Selbsttest
         // the later steps see the original data.
         vorher = daten.Dienstplanung.Kopie();
         Tourenverwaltung.Umbenennen(daten, "S9", "S1", vorher);
-        f1.Kuerzel = "S1";
+        s1.Kuerzel = "S1";
         daten.Dienstplanung.TourenNeu();
         Pruefe(Tourenverwaltung.ImDienstplan(daten, "S1") == dienstVorher && daten.Dienstplan.Any(x => x.Schicht == "M1S1"), "zurück umbenannt");
 
@@ -219,13 +219,13 @@ public static partial class Selbsttest
         _schritt = "Übersicht: Klick auf eine Frist";
         var frist = haupt.UebersichtBereich.Daten?.Fristen.FirstOrDefault();
         // The click check needs both a deadline in the data and a button in FristListe.
-        var eine = ErsterKnopf(haupt.UebersichtBereich.FristListe);
-        Pruefe(frist != null && eine != null, "Frist mit Knopf vorhanden");
-        if (eine != null)
+        var knopf = ErsterKnopf(haupt.UebersichtBereich.FristListe);
+        Pruefe(frist != null && knopf != null, "Frist mit Knopf vorhanden");
+        if (knopf != null)
         {
             // Raising ClickEvent runs the button's click handling without mouse input; Warten then
             // lets the window process it before the checks.
-            eine.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+            knopf.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
             Warten();
             Pruefe(haupt.PatientenBereich.Visibility == Visibility.Visible, "Klick öffnet die Patientenansicht");
             // The selected patient must be the same object as the patient of the first deadline.
@@ -311,13 +311,13 @@ public static partial class Selbsttest
 
         _schritt = "Dienstplan: Zelle mit Krankmeldung anklicken";
         var index = new Planindex(daten);
-        var m = DateTime.Today.AddDays(1);
+        var morgen = DateTime.Today.AddDays(1);
         // Prefers someone who is absent tomorrow yet has a planned shift, and otherwise falls back
         // to the first employee.
-        var wer = daten.Mitarbeiter.FirstOrDefault(x => x.IstAbwesend(m) && index.GeplanterDienst(x, m) != null) ?? daten.Mitarbeiter.First();
+        var wer = daten.Mitarbeiter.FirstOrDefault(x => x.IstAbwesend(morgen) && index.GeplanterDienst(x, morgen) != null) ?? daten.Mitarbeiter.First();
         // The cell is selected only when tomorrow lies in the month the window shows, which is not
         // so on a month's last day.
-        if (m.Month == DateTime.Today.Month) dienstplan.Auswaehlen(wer, m);
+        if (morgen.Month == DateTime.Today.Month) dienstplan.Auswaehlen(wer, morgen);
         dienstplan.SeitenReiter.SelectedItem = dienstplan.EinspringReiter;
         Warten();
         Bild(dienstplan, "fenster_dienstplan_einspringen");

@@ -67,12 +67,12 @@ public static partial class Selbsttest
 
         // A new GUID per run gives every run its own empty data folder, so earlier runs or real
         // data are never reused.
-        string vorlage = Path.Combine(Path.GetTempPath(), "PflegeApp_Selbsttest_" + Guid.NewGuid().ToString("N"));
+        string tempOrdner = Path.Combine(Path.GetTempPath(), "PflegeApp_Selbsttest_" + Guid.NewGuid().ToString("N"));
         // This must happen before any step, because every later DatenSpeicher call works in this
         // folder.
-        DatenSpeicher.Ordner = vorlage;
+        DatenSpeicher.Ordner = tempOrdner;
         Zeile($"PflegeApp – Selbsttest vom {DateTime.Now:dd.MM.yyyy HH:mm:ss}");
-        Zeile("Datenordner (nur für den Test): " + vorlage);
+        Zeile("Datenordner (nur für den Test): " + tempOrdner);
         Zeile("");
 
         // Refresh comes before adding the listener. Setting the level to Error means only binding
@@ -110,7 +110,7 @@ public static partial class Selbsttest
         // encoding.
         File.WriteAllText(Path.Combine(_ausgabe, "selbsttest.txt"), Bericht.ToString(), new UTF8Encoding(true));
         // Failure to delete the temp folder is ignored so the exit code is still set.
-        try { Directory.Delete(vorlage, true); } catch { }
+        try { Directory.Delete(tempOrdner, true); } catch { }
         // Example: 0 failures and 2 binding errors give exit code 1. Only 0 and 0 give exit code
         // 0.
         app.Shutdown(_fehler + _bindungsfehler == 0 ? 0 : 1);
@@ -293,7 +293,7 @@ public static partial class Selbsttest
             Pruefe(u.Wichtigste.All(h => h.Tourenplan || !Pruefer.GesundheitsReiter.Contains(h.Bereich)),
                 "keine Gesundheits-Hinweise");
             Pruefe(u.OffenePunkte.All(o => !o.Gesundheit), "keine Gesundheits-Lücken");
-            Pruefe(u.Fristen.All(f => f.Bereich != 9), "keine Pflegeplanungs-Fristen");
+            Pruefe(u.Fristen.All(f => f.Bereich != Pruefer.ReiterPflegeplanung), "keine Pflegeplanungs-Fristen");
             Zeile($"   {u.Wichtigste.Count} Hinweise, {u.Fristen.Count} Fristen, {u.OffenePunkte.Count} offene Punkte");
         });
 

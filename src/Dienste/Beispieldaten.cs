@@ -396,7 +396,7 @@ public static class Beispieldaten
         // The candidates are qualified staff other than those in ben and anna who have a duty
         // tomorrow in the roster index. OrderByDescending on the bool puts tour duties first, and
         // the name breaks ties.
-        var manchMitFahrzeug = daten.Mitarbeiter
+        var ausfallMorgen = daten.Mitarbeiter
             .Where(m => m.IstFachkraft && m != ben && m != anna && index.Dienst(m, heute.AddDays(1)) != null)
             .OrderByDescending(m => index.Dienst(m, heute.AddDays(1)).IstTour)
             .ThenBy(m => m.Name)
@@ -404,7 +404,7 @@ public static class Beispieldaten
         // If no candidate qualifies, nothing is added. The absence is added after
         // Dienstplaner.Planen ran in DienstplanAnlegen, so that planning run did not take it into
         // account.
-        manchMitFahrzeug?.Fehlzeiten.Add(new Fehlzeit
+        ausfallMorgen?.Fehlzeiten.Add(new Fehlzeit
         {
             Von = heute.AddDays(1), Bis = heute.AddDays(2), Grund = "krank (Kind krank)"
         });

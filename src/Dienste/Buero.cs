@@ -410,24 +410,24 @@ namespace PflegeApp.Dienste
                 .Take(8).ToList();
 
             // Blank and duplicate names are dropped, and an empty list gives an empty string.
-            var ziele = (online ?? Enumerable.Empty<string>())
+            var namenOnline = (online ?? Enumerable.Empty<string>())
                 .Where(s => !string.IsNullOrWhiteSpace(s)).Distinct().ToList();
-            d.Online = ziele.Count == 0
+            d.Online = namenOnline.Count == 0
                 ? ""
-                : "Gerade auch im Programm: " + string.Join(", ", ziele);
+                : "Gerade auch im Programm: " + string.Join(", ", namenOnline);
 
             // Alle Touren des Tages, auch die ohne Fahrer: offene stechen ins Auge.
             try
             {
                 // Tours are ordered by Lage, then by a shorter Kuerzel, then alphabetically, so
                 // "T2" comes before "T10".
-                var page = new Planindex(daten);
+                var index = new Planindex(daten);
                 foreach (var tour in daten.Dienstplanung.Touren
                     .Where(t => t.Aktiv && !string.IsNullOrWhiteSpace(t.Kuerzel))
                     .OrderBy(t => DienstplanEinstellungen.LageReihenfolge(t.Lage))
                     .ThenBy(t => t.Kuerzel.Length).ThenBy(t => t.Kuerzel))
                 {
-                    var k = TourBesetzung.Zelle(page, daten, tour, heute);
+                    var k = TourBesetzung.Zelle(index, daten, tour, heute);
                     // Skips tours that do not run today and have no drivers, while a running tour
                     // without drivers is listed as OFFEN.
                     if (!k.Faehrt && k.Fahrer.Count == 0) continue;

@@ -366,7 +366,7 @@ public static class DatenSpeicher
         daten.Aenderungen.RemoveAll(a => a == null);
         // Removes from the front, so the last 30000 in list order remain; with 30500 entries the
         // first 500 go.
-        if (daten.Aenderungen.Count > 30000) daten.Aenderungen.RemoveRange(0, daten.Aenderungen.Count - 30000);
+        if (daten.Aenderungen.Count > Aenderungsverfolgung.MaxEintraege) daten.Aenderungen.RemoveRange(0, daten.Aenderungen.Count - Aenderungsverfolgung.MaxEintraege);
         daten.Handy ??= new();
         daten.Handy.Zugaenge ??= new();
         daten.Handy.Meldungen ??= new();

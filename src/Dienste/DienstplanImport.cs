@@ -219,12 +219,11 @@ public static class DienstplanImport
             // Only the ASCII spellings of the two shift words are replaced; the rest of the label
             // is kept.
             tour.Bezeichnung = a.Name.Replace("Fruehtour", "Frühtour").Replace("Spaettour", "Spättour");
-            var (beginn, eins, pause) = Zeiten(a.Schicht, a.Stunden);
-            tour.Beginn = beginn; tour.Ende = eins; tour.PauseMinuten = pause; tour.Aktiv = a.Aktiv;
-            var werktags = a.NurWerktags;
+            var (beginn, tourEnde, pause) = Zeiten(a.Schicht, a.Stunden);
+            tour.Beginn = beginn; tour.Ende = tourEnde; tour.PauseMinuten = pause; tour.Aktiv = a.Aktiv;
             // Every weekday is on, and Saturday and Sunday are on unless the tour is
             // weekdays-only.
-            tour.Mo = tour.Di = tour.Mi = tour.Do = tour.Fr = true; tour.Sa = tour.So = !werktags;
+            tour.Mo = tour.Di = tour.Mi = tour.Do = tour.Fr = true; tour.Sa = tour.So = !a.NurWerktags;
             // These codes are limited to one single day, overriding the weekday flags set just
             // before, weekend included.
             if (a.Code == "M3") Nur(tour, DayOfWeek.Monday);

@@ -30,10 +30,10 @@ public class DienstplanImportErgebnis
     /// <summary>Kennung (z.B. "5799") → Mitarbeiter, für die App-Zuordnung.</summary>
     public Dictionary<string, Mitarbeiter> NachKennung { get; } = [];
     /// <summary>
-    /// Each entry ties a staff member to a day number, a target ID and hours; the list starts empty
+    /// Each entry ties a staff member to a day number, a shift code and hours; the list starts empty
     /// and can be appended to but not replaced.
     /// </summary>
-    public List<(Mitarbeiter Mitarbeiter, int Tag, string ZielKennung, double Stunden)> AlterPlan { get; } = [];
+    public List<(Mitarbeiter Mitarbeiter, int Tag, string Schicht, double Stunden)> AlterPlan { get; } = [];
 
     /// <summary>
     /// Tours are shown as one combined count, so 3 new and 2 updated give "5 Touren". The

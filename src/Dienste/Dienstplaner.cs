@@ -361,8 +361,8 @@ public static class Dienstplaner
             // frei counts duty-free days walking away from tag, but never beyond mindest; a longer
             // stretch is fine anyway.
             int frei = 0;
-            // vor stays true only while every day in the stretch is an ordinary free day.
-            bool vor = true;
+            // nurNormalFrei stays true only while every day in the stretch is an ordinary free day.
+            bool nurNormalFrei = true;
             var nachbar = tag.AddDays(richtung);
             // The walk stops at the first duty or once the stretch is long enough.
             while (frei < mindest && index.Dienst(person, nachbar) == null)
@@ -370,7 +370,7 @@ public static class Dienstplaner
                 // A vacation, sickness, absence or wish-free day in the stretch marks the block as
                 // exempt.
                 if (!NormalFrei(index, person, nachbar))
-                    vor = false;
+                    nurNormalFrei = false;
                 frei++;
                 nachbar = nachbar.AddDays(richtung);
             }
@@ -378,7 +378,7 @@ public static class Dienstplaner
             // Flags only a short stretch that is actually closed by a duty on its far side. frei
             // == 0 means the neighbour itself has a duty, so no gap forms. Example: with mindest
             // 2, a free day tomorrow and a duty the day after give frei 1 and fail.
-            if (frei > 0 && frei < mindest && vor && index.Dienst(person, nachbar) != null)
+            if (frei > 0 && frei < mindest && nurNormalFrei && index.Dienst(person, nachbar) != null)
             {
                 // The singular wording for one day omits the minimum.
                 grund = frei == 1
@@ -742,7 +742,7 @@ public static class Dienstplaner
                 { grund = art.KurzText + " braucht " + anforderung; return; }
                 // The 0.01 margin lets an exact hit on the limit pass.
                 if (p.Plan + art.Stunden > p.Soll + spielraum + 0.01) { grund = "hätte zu viele Überstunden"; return; }
-                if (!RegelnOk(k.Index, p.M, tag, art, out var regeln)) { grund = regeln; return; }
+                if (!RegelnOk(k.Index, p.M, tag, art, out var regelGrund)) { grund = regelGrund; return; }
                 beste = art; bestwert = wert;
             }
 
@@ -1009,8 +1009,8 @@ public static class Dienstplaner
         {
             // With nurFachkraft only skilled nurses count.
             if (nurFachkraft && !m.IstFachkraft) continue;
-            var eine = k.Index.Dienst(m, tag);
-            if (eine != null && eine.Name == schicht.Name) anzahl++;
+            var dienst = k.Index.Dienst(m, tag);
+            if (dienst != null && dienst.Name == schicht.Name) anzahl++;
         }
         return anzahl;
     }
@@ -1068,9 +1068,9 @@ public static class Dienstplaner
         foreach (var m in k.Daten.Mitarbeiter)
         {
             if (!m.Aktiv) continue;
-            var eine = k.Index.Dienst(m, tag);
+            var dienst = k.Index.Dienst(m, tag);
             // A duty counts if any of its tour parts matches the code, ignoring case.
-            if (eine != null && eine.IstTour && eine.TourTeile.Any(x => string.Equals(x, kuerzel, StringComparison.OrdinalIgnoreCase)))
+            if (dienst != null && dienst.IstTour && dienst.TourTeile.Any(x => string.Equals(x, kuerzel, StringComparison.OrdinalIgnoreCase)))
                 return true;
         }
         return false;
@@ -1148,7 +1148,7 @@ public static class Dienstplaner
             if (offen) TourVergeben(k, t, [tour], art!, Tourenverwaltung.Anforderung(k.Daten, tour, tag), spielraum, mitUeberstunden, faehrt);
             // Checked again because the shift just given for the first tour may already cover the
             // partner tour.
-            if (zuOffen && !TourBesetzt(k, tag, zu!.Kuerzel)) { var erledigt = k.E.Art(zu!.Kuerzel); if (erledigt != null) TourVergeben(k, t, [zu!], erledigt, Tourenverwaltung.Anforderung(k.Daten, zu!, tag), spielraum, mitUeberstunden, faehrt); }
+            if (zuOffen && !TourBesetzt(k, tag, zu!.Kuerzel)) { var artZu = k.E.Art(zu!.Kuerzel); if (artZu != null) TourVergeben(k, t, [zu!], artZu, Tourenverwaltung.Anforderung(k.Daten, zu!, tag), spielraum, mitUeberstunden, faehrt); }
         }
     }
 
@@ -1413,7 +1413,7 @@ public static class Dienstplaner
             // No allowed shift means nothing to add.
             if (erlaubt.Count == 0) continue;
             // Nurses fill shift demand; everyone else fills working days.
-            bool fuerFachkraft = p.M.IstPflegekraft;
+            bool istPflegekraft = p.M.IstPflegekraft;
             // Continues while the shortfall is at least the shortest allowed shift minus the
             // tolerance, at most 40 times. Example: shortest 6 hours, tolerance 2: 4.5 missing
             // continues, 3.9 stops.
@@ -1428,14 +1428,14 @@ public static class Dienstplaner
                     var tag = k.Start.AddDays(t);
                     // Checked before availability, so only working days are looked at for staff
                     // without nursing qualification.
-                    if (!fuerFachkraft && !Feiertage.IstArbeitstag(tag, k.Index.Bundesland)) continue;   // ohne Pflegequalifikation nur an Arbeitstagen
+                    if (!istPflegekraft && !Feiertage.IstArbeitstag(tag, k.Index.Bundesland)) continue;   // ohne Pflegequalifikation nur an Arbeitstagen
                     if (!Verfuegbar(k, p, tag)) continue;
                     foreach (var s in erlaubt)
                     {
                         // No overtime beyond the tolerance when topping up.
                         if (p.Plan + s.Stunden > p.Soll + k.R.Toleranz + 0.01) continue;
                         double wert;
-                        if (fuerFachkraft)
+                        if (istPflegekraft)
                         {
                             // Pflegekraft: nur in Schichten mit Bedarf, die noch nicht stark überbesetzt sind
                             int bedarf = k.E.BedarfAm(tag, s.Name, false, k.Feiertag[t]);
@@ -1731,7 +1731,7 @@ public static class Dienstplaner
                 // Under an hour missing is not worth an extension.
                 if (luecke < 1) return;
                 // -1 until a day is found.
-                int ist = -1;
+                int besterTag = -1;
                 Schichtart? beste = null;
                 double bestW = double.MaxValue;
                 for (int t = 0; t < k.Tage; t++)
@@ -1772,13 +1772,13 @@ public static class Dienstplaner
                         // The combined shift must keep the rules on its own.
                         if (!RegelnOk(k.Index, p.M, tag, zweiteArt, out _)) continue;
                         // Remembers the best extension so far.
-                        ist = t; beste = zweiteArt; bestW = wert;
+                        besterTag = t; beste = zweiteArt; bestW = wert;
                     }
                 }
                 // Nothing left to extend.
                 if (beste == null) return;
                 // Day of the chosen extension.
-                var d = k.Start.AddDays(ist);
+                var d = k.Start.AddDays(besterTag);
                 // Hours of the shift being replaced.
                 double altStunden = k.Index.Dienst(p.M, d)?.Stunden ?? 0;
                 // Overwrites the entry in place, still marked automatic.
@@ -1786,7 +1786,7 @@ public static class Dienstplaner
                 // Plan grows by the difference only, since the tour was already counted.
                 p.Plan += beste.Stunden - altStunden;
                 // Counts toward spreading later extra duties.
-                proTag[ist]++;
+                proTag[besterTag]++;
                 k.Ergebnis.Zusatzdienste++;
             }
         }
@@ -1833,8 +1833,8 @@ public static class Dienstplaner
                     if (!Verfuegbar(k, p, tag)) continue;
                     // Excess free days that this duty would end.
                     int frei = ZuLangFrei(k, p.M, tag);
-                    // amWochenende is true whenever a duty lies on either neighbouring day.
-                    bool amWochenende = k.Index.Dienst(p.M, tag.AddDays(-1)) != null || k.Index.Dienst(p.M, tag.AddDays(1)) != null;
+                    // grenztAnDienst is true whenever a duty lies on either neighbouring day.
+                    bool grenztAnDienst = k.Index.Dienst(p.M, tag.AddDays(-1)) != null || k.Index.Dienst(p.M, tag.AddDays(1)) != null;
                     foreach (var s in erlaubt)
                     {
                         // No overtime beyond the tolerance.
@@ -1843,7 +1843,7 @@ public static class Dienstplaner
                         // long free stretches and joining existing duties, and avoids days that
                         // already have extras.
                         double wert = Math.Abs(s.Stunden - Math.Min(luecke, soll)) * 6
-                                      - frei * 25 + (amWochenende ? -8 : 0) + proTag[t] * 3
+                                      - frei * 25 + (grenztAnDienst ? -8 : 0) + proTag[t] * 3
                                       + Streuung(p.M.Id, tag, k.V.Startwert);
                         // Checked before the rule checks.
                         if (wert >= bestWert) continue;
@@ -1980,7 +1980,7 @@ public static class Dienstplaner
         // No staff means no average.
         if (k.Personen.Count == 0) return;
         // Values per person, scaled to 35 weekly hours.
-        var mittel = new List<(Person p, double wochenende, double spaet)>();
+        var werte = new List<(Person p, double wochenende, double spaet)>();
         foreach (var p in k.Personen)
         {
             // Counts duties, not hours.
@@ -2000,12 +2000,12 @@ public static class Dienstplaner
             double faktor = 35.0 / Math.Max(10, p.M.Wochenstunden);
             // Example: 20 weekly hours give a factor of 1.75, so 5 weekend duties count as 8.75.
             // The floor of 10 caps the factor at 3.5.
-            mittel.Add((p, wochenende * faktor, spaet * faktor));
+            werte.Add((p, wochenende * faktor, spaet * faktor));
         }
         // Team averages.
-        double wMittel = mittel.Average(w => w.wochenende);
-        double sMittel = mittel.Average(w => w.spaet);
-        foreach (var (p, wochenende, spaet) in mittel)
+        double wMittel = werte.Average(w => w.wochenende);
+        double sMittel = werte.Average(w => w.spaet);
+        foreach (var (p, wochenende, spaet) in werte)
         {
             // Negative values mean fewer than average, which lowers the score for such duties.
             p.WochenendeMehr = wochenende - wMittel;
@@ -2023,16 +2023,16 @@ public static class Dienstplaner
         // Non-tour shifts have no binding and count as 0.
         if (s == null || !s.IstTour) return 0;
         // Tours behind the shift's parts; unknown parts are dropped.
-        var tage = s.TourTeile.Select(k.E.FindeTour).Where(x => x != null).ToList();
+        var touren = s.TourTeile.Select(k.E.FindeTour).Where(x => x != null).ToList();
         // No known tour counts as 0.
-        if (tage.Count == 0) return 0;
+        if (touren.Count == 0) return 0;
         // Regular driver of any part.
-        if (tage.Any(x => x!.StammMitarbeiterId != Guid.Empty && x.StammMitarbeiterId == m.Id)) return 0;
+        if (touren.Any(x => x!.StammMitarbeiterId != Guid.Empty && x.StammMitarbeiterId == m.Id)) return 0;
         // Partner of any part.
-        if (tage.Any(x => x!.Partner != null && x.Partner.Contains(m.Id))) return 1;
+        if (touren.Any(x => x!.Partner != null && x.Partner.Contains(m.Id))) return 1;
         if (m.Springer) return 2;
         // Tours without a regular driver or partner bind nobody in particular.
-        if (!tage.Any(x => x!.StammMitarbeiterId != Guid.Empty || (x.Partner?.Count ?? 0) > 0)) return 2;
+        if (!touren.Any(x => x!.StammMitarbeiterId != Guid.Empty || (x.Partner?.Count ?? 0) > 0)) return 2;
         // Anyone else is the least suitable.
         return 4;
     }
@@ -2274,7 +2274,7 @@ public static class Dienstplaner
                     // Fits no shift: counted and left out.
                     if (index < 0) { unpassende++; continue; }
                     // 10 minutes of travel are added per visit.
-                    int minuten = dauer + 10; // Anfahrt
+                    int minuten = dauer + Tourenplaner.Fahrzeit;
                     // Minutes per shift and weekday.
                     vorschlag[index].Minuten[wt] += minuten;
                     // Visits per shift and weekday.
@@ -2294,13 +2294,13 @@ public static class Dienstplaner
             for (int wt = 0; wt < 7; wt++)
             {
                 // Skilled minutes, read before the array is overwritten below.
-                int form = vorschlag[i].Fachkraft[wt];
+                int fachkraftMinuten = vorschlag[i].Fachkraft[wt];
                 // People for all visits.
-                int hilfskraft = (int)Math.Ceiling(vorschlag[i].Minuten[wt] / kapazitaet);
+                int gesamt = (int)Math.Ceiling(vorschlag[i].Minuten[wt] / kapazitaet);
                 // People for skilled visits.
-                int fachkraft = (int)Math.Ceiling(form / kapazitaet);
+                int fachkraft = (int)Math.Ceiling(fachkraftMinuten / kapazitaet);
                 // The total covers at least the skilled count.
-                vorschlag[i].Gesamt[wt] = Math.Max(hilfskraft, fachkraft);
+                vorschlag[i].Gesamt[wt] = Math.Max(gesamt, fachkraft);
                 // From here on, Fachkraft holds people, no longer minutes.
                 vorschlag[i].Fachkraft[wt] = fachkraft;
             }

@@ -114,11 +114,10 @@ namespace PflegeApp.Dienste
             {
                 // Tour gaps get a fixed text. Duty gaps reuse the gap's own text, starting two
                 // characters after its first colon.
-                var schicht = luecke.Schicht;
                 probleme.Add(new DienstplanProblem
                 {
                     Datum = luecke.Datum,
-                    Schicht = schicht,
+                    Schicht = luecke.Schicht,
                     Fehler = true,
                     IstTour = luecke.IstTour,
                     Text = luecke.IstTour
@@ -214,8 +213,7 @@ namespace PflegeApp.Dienste
                     // Rest runs from yesterday's duty end to today's duty start. For example, an
                     // end at 22:00 and a start at 6:00 give 8 hours, which is an error if
                     // MindestRuhezeit is 11.
-                    var ruhe = dienst.DienstBeginn(tag) - gestern.DienstEnde(tag.AddDays(-1));
-                    double stundenRuhe = ruhe.TotalHours;
+                    double stundenRuhe = (dienst.DienstBeginn(tag) - gestern.DienstEnde(tag.AddDays(-1))).TotalHours;
                     if (stundenRuhe < regeln.MindestRuhezeit - 0.01)
                         Schreiben(tag, true, $"nur {stundenRuhe:0.#} Std. Ruhezeit nach {gestern.Name} (§ 5 ArbZG: mind. {regeln.MindestRuhezeit:0.#} Std.)", dienst.Name);
                 }

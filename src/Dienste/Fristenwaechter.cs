@@ -33,9 +33,9 @@ public static class Fristenwaechter
         // Hashes the source behind a fixed prefix with SHA-256 and keeps the first 16 of the 32
         // bytes, so equal sources give equal ids and Anlegen can recognise a task made in an
         // earlier run by its Id alone.
-        var treffer = SHA256.HashData(Encoding.UTF8.GetBytes("PflegeApp-Frist:" + quelle));
+        var hash = SHA256.HashData(Encoding.UTF8.GetBytes("PflegeApp-Frist:" + quelle));
         var b = new byte[16];
-        Array.Copy(treffer, b, 16);
+        Array.Copy(hash, b, 16);
         // In the Guid byte-array layout, byte 7 is the high byte of the third group: its top
         // nibble is set to 5 and the top two bits of byte 8 to binary 10, giving the version and
         // RFC 4122 variant bits.
@@ -141,7 +141,7 @@ public static class Fristenwaechter
         // is registered in vorhanden, so a second deadline with the same source in this run is
         // skipped too.
         void Anlegen(string quelle, string kategorie, string titel, DateTime faellig,
-            Patient? ex, Guid? zustaendig, string notiz)
+            Patient? patient, Guid? zustaendig, string notiz)
         {
             if (vorhanden.ContainsKey(quelle)) return;
             var nr = Kennung(quelle);
@@ -153,7 +153,7 @@ public static class Fristenwaechter
             vorhanden[quelle] = new Termin
             {
                 Id = nr, Art = "Aufgabe", Kategorie = kategorie, Titel = titel, Notiz = notiz,
-                Datum = faellig.Date, PatientId = ex?.Id,
+                Datum = faellig.Date, PatientId = patient?.Id,
                 ZustaendigId = string.IsNullOrEmpty(name) ? null : zustaendig,
                 Zustaendig = name, Wichtig = true,
                 Erstellt = heute, ErstelltVon = Von, Quelle = quelle
@@ -192,22 +192,22 @@ public static class Fristenwaechter
             switch (teile[0])
             {
                 case "verordnung":
-                    DateTime dbd;
+                    DateTime verordnungsEnde;
                     // The source date is the end the task was made for. Any entry with the same
                     // service key that is open or ends later ticks the task off, including the
                     // same entry after its end was moved.
-                    if (teile.Length < 4 || !Datum(teile[3], out dbd)) break;
+                    if (teile.Length < 4 || !Datum(teile[3], out verordnungsEnde)) break;
                     if (p.Verordnungen.Any(v => v is not null && Kurz(v.Leistung) == teile[2]
-                        && (!v.Bis.HasValue || v.Bis.Value.Date > dbd)))
+                        && (!v.Bis.HasValue || v.Bis.Value.Date > verordnungsEnde)))
                         Abhaken(t, "Folgeverordnung ist eingetragen.");
                     break;
                 case "genehmigung":
-                    DateTime dbe;
+                    DateTime verordnungsBeginn;
                     // Here the source date is the prescription's start; only an entry of the same
                     // service with exactly that start and Genehmigt set counts.
-                    if (teile.Length < 4 || !Datum(teile[3], out dbe)) break;
+                    if (teile.Length < 4 || !Datum(teile[3], out verordnungsBeginn)) break;
                     if (p.Verordnungen.Any(v => v is not null && Kurz(v.Leistung) == teile[2]
-                        && v.Von.HasValue && v.Von.Value.Date == dbe && v.Genehmigt))
+                        && v.Von.HasValue && v.Von.Value.Date == verordnungsBeginn && v.Genehmigt))
                         Abhaken(t, "Genehmigung ist eingetragen.");
                     break;
                 case "beratung":
@@ -220,10 +220,10 @@ public static class Fristenwaechter
                         Abhaken(t, "Beratungsbesuch ist eingetragen.");
                     break;
                 case "evaluation":
-                    if (!Datum(teile[2], out var db)) break;
+                    if (!Datum(teile[2], out var evaluation)) break;
                     // Ticked off once the next review date lies past the one in the source; a
                     // cleared date leaves the task open.
-                    if (p.Pflegeplanung?.NaechsteEvaluation is DateTime ne && ne.Date > db)
+                    if (p.Pflegeplanung?.NaechsteEvaluation is DateTime ne && ne.Date > evaluation)
                         Abhaken(t, "Neuer Evaluationstermin ist eingetragen.");
                     break;
             }

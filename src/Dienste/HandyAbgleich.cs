@@ -192,11 +192,11 @@ public static class HandyAbgleich
         }
         // Collects the normalised usernames of every other person's entry. The person's own entry
         // is excluded, so renewing a code can give back the same name.
-        var frei = daten.Handy.Zugaenge
+        var vergeben = daten.Handy.Zugaenge
             .Where(z => z.MitarbeiterId != person?.Id && !string.IsNullOrWhiteSpace(z.Benutzer))
             .Select(z => HandyKrypto.BenutzerNormal(z.Benutzer))
             .ToHashSet();
-        if (!frei.Contains(vorname))
+        if (!vergeben.Contains(vorname))
         {
             return vorname;
         }
@@ -205,7 +205,7 @@ public static class HandyAbgleich
         if (nachname.Length > 0)
         {
             var mit = vorname + "." + nachname[0];
-            if (!frei.Contains(mit))
+            if (!vergeben.Contains(mit))
             {
                 return vorname + "." + nachname[0];
             }
@@ -215,7 +215,7 @@ public static class HandyAbgleich
         for (var i = 2; ; i++)
         {
             var versuch = vorname + i;
-            if (!frei.Contains(versuch))
+            if (!vergeben.Contains(versuch))
             {
                 return versuch;
             }
@@ -1174,10 +1174,10 @@ public static class HandyAbgleich
         }
         // If there is neither a signature nor a reason, a fixed reason is set, so one of the two
         // fields is always filled.
-        var ohneGrund = Kuerzen(Text(m, "ohneUnterschriftGrund"), 300);
-        if (unterschrift.Length == 0 && ohneGrund.Length == 0)
+        var ohneUnterschriftGrund = Kuerzen(Text(m, "ohneUnterschriftGrund"), 300);
+        if (unterschrift.Length == 0 && ohneUnterschriftGrund.Length == 0)
         {
-            ohneGrund = "keine Unterschrift (Handy)";
+            ohneUnterschriftGrund = "keine Unterschrift (Handy)";
         }
 
         // `Erfasst` prefers the phone's capture time over the server arrival time.
@@ -1197,7 +1197,7 @@ public static class HandyAbgleich
             NichtErbracht = string.Join("; ", nicht),
             Zusaetzlich = string.Join(", ", zusaetzlich),
             Unterschrift = unterschrift,
-            OhneUnterschriftGrund = unterschrift.Length > 0 ? "" : ohneGrund,
+            OhneUnterschriftGrund = unterschrift.Length > 0 ? "" : ohneUnterschriftGrund,
             Erfasst = erfasst ?? eingang,
             ErfasstVon = "Handy: " + name,
         });

@@ -135,7 +135,7 @@ public class HandyServer
     public Task PaketeHochladen(IEnumerable<(string LoginId, long Version, string Daten)> pakete)
         => Senden("pakete", new()
         {
-            ["pakete"] = pakete.Select(p => (object)new Dictionary<string, object>
+            ["pakete"] = pakete.Select(p => new Dictionary<string, object>
             {
                 ["login_id"] = p.LoginId, ["version"] = p.Version, ["daten"] = p.Daten,
             }).ToList(),

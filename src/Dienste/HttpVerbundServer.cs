@@ -62,7 +62,7 @@ public class HttpVerbundServer : IVerbundServer
         // Every lock the caller still holds is sent with a fixed extension of 180 seconds; a null
         // list sends an empty array.
         var sperren = (sperrenVerlaengern ?? new List<(string, string)>())
-            .Select(s => (object)new Dictionary<string, object> { ["art"] = s.art, ["sid"] = s.sid, ["sekunden"] = 180 })
+            .Select(s => new Dictionary<string, object> { ["art"] = s.art, ["sid"] = s.sid, ["sekunden"] = 180 })
             .ToList();
         var a = await Senden("abgleich", new Dictionary<string, object>
         {
@@ -101,7 +101,7 @@ public class HttpVerbundServer : IVerbundServer
     {
         // A deletion sends empty data and lets the flag carry the deletion; basis is the version
         // the change was made on, which the server compares to detect conflicts.
-        var liste = saetze.Select(s => (object)new Dictionary<string, object>
+        var liste = saetze.Select(s => new Dictionary<string, object>
         {
             ["art"] = s.Art, ["sid"] = s.Sid, ["basis"] = s.Basis,
             ["daten"] = s.Geloescht ? "" : s.Daten, ["geloescht"] = s.Geloescht,

@@ -243,9 +243,8 @@ public static class Leistungskatalog
         if (Auswahl(einstellungen).Count > 0) return 0; // bereits ein eigener Katalog
         var hinzu = BeispielErgaenzen(einstellungen);
         StandardwerteSetzen(einstellungen.Katalog);
-        // Records the default as applied, so StandardNachruesten returns early while
-        // StandardVersion is 2.
-        einstellungen.StandardStand = 2;
+        // Records the current default as applied, so StandardNachruesten returns early.
+        einstellungen.StandardStand = StandardVersion;
         return hinzu;
     }
 

@@ -86,24 +86,24 @@ namespace PflegeApp.Dienste
             var ende = bis.Date;
             if ((ende - von.Date).TotalDays > 366) ende = von.Date.AddDays(366);
 
-            bool nurMorgen = zeitVon.HasValue && zeitBis.HasValue;
+            bool mitUhrzeit = zeitVon.HasValue && zeitBis.HasValue;
             var zeiten = patient.Besuchszeiten.OrderBy(b => b.Startzeit).ToList();
 
             for (var tag = von.Date; tag <= ende; tag = tag.AddDays(1))
-                foreach (var band in zeiten)
-                    if (band.GiltAm(tag.DayOfWeek))
+                foreach (var besuch in zeiten)
+                    if (besuch.GiltAm(tag.DayOfWeek))
                     {
-                        if (nurMorgen)
+                        if (mitUhrzeit)
                         {
                             // Einsätze, die die Zeitspanne gar nicht berühren,
                             // sind nicht betroffen.
-                            var start = band.Startzeit;
-                            var ende2 = start + TimeSpan.FromMinutes(Math.Max(1, band.DauerMinuten));
+                            var start = besuch.Startzeit;
+                            var ende2 = start + TimeSpan.FromMinutes(Math.Max(1, besuch.DauerMinuten));
                             if (start >= zeitBis.Value || ende2 <= zeitVon.Value)
                                 continue;
                         }
 
-                        liste.Add(new Einsatz { Datum = tag, Besuch = band });
+                        liste.Add(new Einsatz { Datum = tag, Besuch = besuch });
                     }
 
             return liste;
@@ -123,14 +123,14 @@ namespace PflegeApp.Dienste
             {
                 var vonDatum = a.Von.Date < heute ? heute : a.Von.Date;
                 var bisDatum = a.Bis.Date > letzterTag ? letzterTag : a.Bis.Date;
-                bool nurMorgen = a.ZeitBis.HasValue;
+                bool mitUhrzeit = a.ZeitBis.HasValue;
 
                 var betroffen = BetroffeneEinsaetze(patient, vonDatum, bisDatum, a.ZeitVon, a.ZeitBis);
 
                 if (betroffen.Count > 0)
                 {
                     var naechster = betroffen[0];
-                    string anzahl = nurMorgen
+                    string folge = mitUhrzeit
                         ? betroffen.Count == 1
                             ? $"1 Einsatz wird automatisch auf {Zeit.Text(a.ZeitBis.Value)} Uhr verschoben"
                             : $"{betroffen.Count} Einsätze werden automatisch auf {Zeit.Text(a.ZeitBis.Value)} Uhr verschoben"
@@ -140,8 +140,8 @@ namespace PflegeApp.Dienste
                     {
                         Stufe = naechster.Datum <= heute.AddDays(1) ? Dringlichkeit.Dringend : Dringlichkeit.Wichtig,
                         Titel = $"Abwesend {a.Zeitraum} ({a.Grund})",
-                        Text = $"{anzahl}, erster: {naechster.Beschreibung}. " +
-                               (nurMorgen ? "Der Tourenplan erledigt das von selbst." : "Der Tourenplan streicht sie von selbst."),
+                        Text = $"{folge}, erster: {naechster.Beschreibung}. " +
+                               (mitUhrzeit ? "Der Tourenplan erledigt das von selbst." : "Der Tourenplan streicht sie von selbst."),
                         Patient = patient,
                         Datum = naechster.Datum,
                         Bereich = ReiterAbwesenheiten
@@ -162,7 +162,7 @@ namespace PflegeApp.Dienste
 
                 // Ganztägige Abwesenheit: ab dem Rückkehrtag plant der Tourenplan wieder alle Einsätze ein.
                 var rueckkehr = a.Bis.Date.AddDays(1);
-                if (!nurMorgen && rueckkehr > heute && rueckkehr <= heute.AddDays(7))
+                if (!mitUhrzeit && rueckkehr > heute && rueckkehr <= heute.AddDays(7))
                     liste.Add(new Hinweis
                     {
                         Stufe = Dringlichkeit.Info,
@@ -276,7 +276,7 @@ namespace PflegeApp.Dienste
                         Stufe = Dringlichkeit.Info,
                         Titel = $"Fahrtenbuch {fahrzeug.Kennzeichen}: {offeneFahrten} Dienstfahrt(en) ohne Ziele",
                         Text = $"Das Finanzamt verlangt Reiseziel und besuchte Personen. Im Fahrtenbuch mit „Ändern … → Aus dem Tourenplan holen“ ergänzen " +
-                               $"(geht nur {7} Tage lang)."
+                               $"(geht nur {Fahrtenbuecher.AenderbarTage} Tage lang)."
                     });
                 }
             }

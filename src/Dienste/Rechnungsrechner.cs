@@ -101,11 +101,11 @@ namespace PflegeApp.Dienste
             }
 
             // (1) Pflegekasse
-            bool tag = patient.Versorgungsart == "Tagespflege";
+            bool tagespflege = patient.Versorgungsart == "Tagespflege";
             // The cap is scaled by the patient's share of benefits in kind and rounded to cents,
             // e.g. a cap of 1000.00 at 60 % gives 600.00. The care fund then pays the smaller of
             // this cap and the care total, and the excess becomes the patient's share.
-            entwurf.Hoechstbetrag = Math.Round(einst.Hoechstbetrag(patient.Pflegegrad, tag) * patient.SachleistungProzent / 100m, 2);
+            entwurf.Hoechstbetrag = Math.Round(einst.Hoechstbetrag(patient.Pflegegrad, tagespflege) * patient.SachleistungProzent / 100m, 2);
             if ((entwurf.SummePflege > 0 || entwurf.SummePflegeFrei > 0) && patient.Pflegegrad == 0)
                 entwurf.Probleme.Add("Leistungen der Pflegekasse, aber kein Pflegegrad eingetragen – alles geht an den Patienten.");
             entwurf.KassePflege = Math.Min(entwurf.SummePflege, entwurf.Hoechstbetrag);
@@ -328,7 +328,7 @@ namespace PflegeApp.Dienste
             List<Rechnung> ergebnis = new List<Rechnung>();
             // The placeholder keeps the recipient line readable when no insurer is entered; the
             // draft already carries a problem message for that case.
-            string kasseNr = string.IsNullOrWhiteSpace(p.Krankenkasse) ? "(Kasse fehlt)" : p.Krankenkasse.Trim();
+            string kasse = string.IsNullOrWhiteSpace(p.Krankenkasse) ? "(Kasse fehlt)" : p.Krankenkasse.Trim();
 
             // Pflegekasse
             List<RechnungsPosition> posPflege = entwurf.Positionen.Where(x => x.Kostentraeger == "Pflegekasse (SGB XI)" || x.Kostentraeger == "Entlastungsbetrag (§ 45b SGB XI)").ToList();
@@ -336,7 +336,7 @@ namespace PflegeApp.Dienste
             // fund pays nothing, even if such items exist.
             if (posPflege.Count > 0 && entwurf.BetragPflegekasse > 0)
             {
-                Rechnung r = Neu(p, entwurf, "Pflegekasse", "Pflegekasse bei der " + kasseNr, "");
+                Rechnung r = Neu(p, entwurf, "Pflegekasse", "Pflegekasse bei der " + kasse, "");
                 r.Positionen = posPflege;
                 if (entwurf.SummePflege > 0)
                 {
@@ -368,7 +368,7 @@ namespace PflegeApp.Dienste
             // whatever the amount.
             if (posKasse.Count > 0)
             {
-                Rechnung r = Neu(p, entwurf, "Krankenkasse", kasseNr, "");
+                Rechnung r = Neu(p, entwurf, "Krankenkasse", kasse, "");
                 r.Positionen = posKasse;
                 r.Summen.Add(Summe("Häusliche Krankenpflege (§ 37 SGB V)", entwurf.SummeKrankenkasse));
                 if (entwurf.Zuzahlung > 0)
@@ -381,8 +381,7 @@ namespace PflegeApp.Dienste
             }
 
             // Patient
-            decimal anPatient = entwurf.BetragPatient;
-            if (anPatient > 0)
+            if (entwurf.BetragPatient > 0)
             {
                 // Without a RechnungAn text, the invoice goes to the patient's own name, with
                 // street and postcode plus town as the address lines and empty lines dropped.

@@ -29,7 +29,7 @@ public class SpeicherVerbund
     /// </summary>
     internal readonly Dictionary<string, VerbundSatzRoh> Saetze = new();
     // pc_id → (token, name, wer, aktiv, zuletzt gesehen)
-    internal readonly Dictionary<string, (string token, string blob, string wer, bool aktiv, DateTime? zuletzt)> Pcs = new();
+    internal readonly Dictionary<string, (string token, string name, string wer, bool aktiv, DateTime? zuletzt)> Pcs = new();
     /// <summary>
     /// Locks keyed by "art/sid": holding PC id, display text and expiry time.
     /// </summary>
@@ -102,7 +102,7 @@ public class SpeicherVerbundServer : IVerbundServer
             var pc = _s.Pcs[_pc];
             // Each sync refreshes the caller's display text and last-seen time, which decide
             // presence below.
-            _s.Pcs[_pc] = (pc.token, pc.blob, werBlob ?? "", pc.aktiv, DateTime.Now);
+            _s.Pcs[_pc] = (pc.token, pc.name, werBlob ?? "", pc.aktiv, DateTime.Now);
             foreach (var s in sperrenVerlaengern ?? new List<(string art, string sid)>())
             {
                 var schl = s.art + "/" + s.sid;
@@ -129,7 +129,7 @@ public class SpeicherVerbundServer : IVerbundServer
             foreach (var p in _s.Pcs.Where(p => p.Value.aktiv && p.Value.zuletzt >= DateTime.Now.AddSeconds(-90)))
                 ab.Anwesend.Add(new VerbundAnwesendRoh
                 {
-                    PcId = p.Key, Name = p.Value.blob, Wer = p.Value.wer,
+                    PcId = p.Key, Name = p.Value.name, Wer = p.Value.wer,
                     Zuletzt = p.Value.zuletzt, Ich = p.Key == _pc,
                 });
             // Expired locks stay in the dictionary but are no longer reported.
@@ -251,7 +251,7 @@ public class SpeicherVerbundServer : IVerbundServer
         lock (_s.Sperre)
             return Task.FromResult(_s.Pcs.Select(p => new VerbundPcRoh
             {
-                PcId = p.Key, Name = p.Value.blob, Wer = p.Value.wer,
+                PcId = p.Key, Name = p.Value.name, Wer = p.Value.wer,
                 Aktiv = p.Value.aktiv, Zuletzt = p.Value.zuletzt, Ich = p.Key == _pc,
             }).ToList());
     }
@@ -275,7 +275,7 @@ public class SpeicherVerbundServer : IVerbundServer
             // Blocking keeps the entry but marks it inactive, so that PC's next checked call fails
             // in Angemeldet; unknown ids are ignored.
             if (_s.Pcs.TryGetValue(pcId, out var pc))
-                _s.Pcs[pcId] = (pc.token, pc.blob, pc.wer, false, pc.zuletzt);
+                _s.Pcs[pcId] = (pc.token, pc.name, pc.wer, false, pc.zuletzt);
         }
         return Task.CompletedTask;
     }

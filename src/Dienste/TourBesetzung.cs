@@ -227,12 +227,12 @@ public static class TourBesetzung
             // If either start time cannot be read, the new route goes first. For example, earlier
             // route 06:00 and this route 11:00 give Teildienst(vorher, tour). Without a configured
             // Teildienst, the two codes are joined, e.g. "TA"+"TF" → "TATF".
-            var geaendert = Zeit.Lesen(vorher.Beginn, out var bVorher)
+            var vorherZuerst = Zeit.Lesen(vorher.Beginn, out var bVorher)
                 && Zeit.Lesen(tour.Beginn, out var bJetzt) && bVorher <= bJetzt;
-            return (geaendert
+            return (vorherZuerst
                 ? einstellungen.Teildienst(vorher, tour)
                 : einstellungen.Teildienst(tour, vorher))?.Name
-                ?? (geaendert ? vorher.Kuerzel + tour.Kuerzel : tour.Kuerzel + vorher.Kuerzel);
+                ?? (vorherZuerst ? vorher.Kuerzel + tour.Kuerzel : tour.Kuerzel + vorher.Kuerzel);
         }
 
         // A split shift (second start) cannot take a route on top. A shift without a code uses its

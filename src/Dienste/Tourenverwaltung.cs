@@ -142,13 +142,13 @@ public static class Tourenverwaltung
         // past midnight and the time-window check is skipped.
         Zeit.Lesen(tour.Beginn, out var soll);
         Zeit.Lesen(tour.Ende, out var schluss);
-        var rund = schluss <= soll;  // Tour über Mitternacht: Tourzeit wird nicht geprüft
+        var ueberMitternacht = schluss <= soll;  // Tour über Mitternacht: Tourzeit wird nicht geprüft
 
         foreach (var einsatz in posten)
         {
             var fehler = new List<string>();
 
-            if (!rund && (einsatz.Beginn < soll || einsatz.Ende > schluss))
+            if (!ueberMitternacht && (einsatz.Beginn < soll || einsatz.Ende > schluss))
                 fehler.Add("außerhalb der Tourzeit " + tour.ZeitText);
 
             foreach (var tag in Woche)
@@ -159,8 +159,8 @@ public static class Tourenverwaltung
                     fehler.Add("Tour fährt " + TagKurz[Array.IndexOf(Woche, tag)] + " nicht");
                 else if (posten.FirstOrDefault(x => !ReferenceEquals(x, einsatz)
                                                      && x.Besuch.GiltAm(tag)
-                                                     && einsatz.Beginn < x.Ende + TimeSpan.FromMinutes(10)
-                                                     && x.Beginn < einsatz.Ende + TimeSpan.FromMinutes(10)) is { } konflikt)
+                                                     && einsatz.Beginn < x.Ende + TimeSpan.FromMinutes(Tourenplaner.Fahrzeit)
+                                                     && x.Beginn < einsatz.Ende + TimeSpan.FromMinutes(Tourenplaner.Fahrzeit)) is { } konflikt)
                     fehler.Add($"{TagKurz[Array.IndexOf(Woche, tag)]}: überschneidet sich mit {Zeit.Text(konflikt.Beginn)} {konflikt.Patient.Nachname}");
             }
 
@@ -197,7 +197,7 @@ public static class Tourenverwaltung
 
             // Each visit counts at least five minutes: visits of 15, 20 and 3 minutes give 15 + 20
             // + 5 + 30 = 70.
-            var brauchen = tage.Sum(x => Math.Max(5, x.Besuch.DauerMinuten)) + tage.Count * 10;   // +10 min Weg je Einsatz
+            var brauchen = tage.Sum(x => Math.Max(5, x.Besuch.DauerMinuten)) + tage.Count * Tourenplaner.Fahrzeit;   // + Fahrzeit (Weg) je Einsatz
             // With 70 minutes needed against 180 available, the result is 39 %. When no time is
             // available the result is 0 % instead of a division by zero.
             var auslastung = min > 0 ? (int)Math.Round(brauchen / min * 100) : 0;

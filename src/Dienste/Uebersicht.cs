@@ -59,9 +59,9 @@ public static class Uebersicht
 
         // The hints keep the order Pruefer returns and exclude Info. With 11 such hints, 8 are
         // shown and WeitereHinweise is 3.
-        var manuelle = hinweise.Where(h => h.Stufe != Dringlichkeit.Info).ToList();
-        ergebnis.Wichtigste = manuelle.Take(MaxHinweise).ToList();
-        ergebnis.WeitereHinweise = Math.Max(0, manuelle.Count - MaxHinweise);
+        var ohneInfo = hinweise.Where(h => h.Stufe != Dringlichkeit.Info).ToList();
+        ergebnis.Wichtigste = ohneInfo.Take(MaxHinweise).ToList();
+        ergebnis.WeitereHinweise = Math.Max(0, ohneInfo.Count - MaxHinweise);
 
         // ---------------- Was heute ansteht ----------------
         // Ausgefallene Einsätze zählen nicht.
@@ -181,7 +181,7 @@ public static class Uebersicht
             : string.Join(" · ", ergebnis.MitarbeiterAbwesend.Select(a => Vorname(a.Name) + ": " + a.Text));
         // Without gaps, "alles besetzt" is shown only when shifts exist today. With gaps, the
         // first entry of the returned list is named.
-        var luckenText = luecken.Count == 0 ? mitSchichten ? " · Dienstplan 7 Tage: alles besetzt" : ""
+        var lueckenText = luecken.Count == 0 ? mitSchichten ? " · Dienstplan 7 Tage: alles besetzt" : ""
             : $" · Dienstplan: {luecken.Count} Lücke(n) in 7 Tagen, zuerst {luecken[0].Datum:ddd dd.MM.} {luecken[0].Schicht}";
         ergebnis.DienstplanLuecken = luecken;
         // When shifts exist, Wert counts staff on duty. Otherwise it is active staff minus absent
@@ -191,7 +191,7 @@ public static class Uebersicht
             Titel = mitSchichten ? "Mitarbeiter heute im Dienst" : "Mitarbeiter heute da",
             Symbol = "\uE77B",
             Wert = mitSchichten ? $"{imDienst} im Dienst" : $"{mitarbeiter.Count - ergebnis.MitarbeiterAbwesend.Count} von {mitarbeiter.Count}",
-            Text = (mitSchichten ? $"{frei} frei · " : "") + abwesendText + luckenText,
+            Text = (mitSchichten ? $"{frei} frei · " : "") + abwesendText + lueckenText,
             Farbe = luecken.Count > 0 ? HinweisFarben.Rot
                   : ergebnis.MitarbeiterAbwesend.Count > 0 ? HinweisFarben.Orange : HinweisFarben.Gruen,
             Ziel = UebersichtZiel.Dienstplan,
@@ -295,7 +295,7 @@ public static class Uebersicht
                     Titel = abgelaufen ? "Verordnung abgelaufen" : "Verordnung endet",
                     Text = Leer(v.Leistung, v.Art) + (string.IsNullOrWhiteSpace(v.Arzt) ? "" : " · Folgeverordnung bei " + v.Arzt.Trim()),
                     Patient = p,
-                    Bereich = 5,
+                    Bereich = Pruefer.ReiterVerordnungen,
                     Farbe = abgelaufen || datum <= heute.AddDays(3) ? HinweisFarben.Rot : HinweisFarben.Orange,
                 });
             }
@@ -312,7 +312,7 @@ public static class Uebersicht
                     Titel = ueberfaellig ? "Evaluation überfällig" : "Evaluation Pflegeplanung",
                     Text = "SIS und Maßnahmenplan prüfen",
                     Patient = p,
-                    Bereich = 9,
+                    Bereich = Pruefer.ReiterPflegeplanung,
                     Farbe = ueberfaellig ? HinweisFarben.Rot : HinweisFarben.Orange,
                 });
             }
@@ -329,7 +329,7 @@ public static class Uebersicht
                         Titel = "Abwesend: " + Leer(a.Grund, "abwesend"),
                         Text = "bis " + a.Bis.ToString("dd.MM.") + " – Einsätze fallen automatisch aus",
                         Patient = p,
-                        Bereich = 7,
+                        Bereich = Pruefer.ReiterAbwesenheiten,
                         Farbe = HinweisFarben.Blau,
                     });
                 // Return is the day after Bis. Absences with times are left out because they are
@@ -348,7 +348,7 @@ public static class Uebersicht
                         Titel = "Rückkehr (" + Leer(a.Grund, "abwesend") + ")",
                         Text = "Einsätze laufen wieder an" + zusatz,
                         Patient = p,
-                        Bereich = 7,
+                        Bereich = Pruefer.ReiterAbwesenheiten,
                         Farbe = HinweisFarben.Blau,
                     });
                 }
@@ -371,7 +371,7 @@ public static class Uebersicht
                         Titel = "Geburtstag",
                         Text = $"wird {jahr - tag.Year} Jahre",
                         Patient = p,
-                        Bereich = 0,
+                        Bereich = Pruefer.ReiterStammdaten,
                         Farbe = HinweisFarben.Gruen,
                     });
                 }
@@ -389,23 +389,23 @@ public static class Uebersicht
     /// </summary>
     private static void AktenPruefen(UebersichtDaten ergebnis, List<Patient> aktive, DateTime heute, bool gesundheitsdaten)
     {
-        // The order of this list must match the checks in fuellt, because both are paired by
+        // The order of this list must match the checks in fehlt, because both are paired by
         // index.
         var offen = new List<OffenerPunkt>
         {
-            new() { Titel = "Versichertennummer fehlt", Bereich = 0 },
-            new() { Titel = "Krankenkasse fehlt", Bereich = 0 },
-            new() { Titel = "kein Notfallkontakt", Bereich = 1 },
-            new() { Titel = "Hausarzt fehlt", Bereich = 0 },
-            new() { Titel = "Allergien nicht erfasst", Bereich = 2, Gesundheit = true },
-            new() { Titel = "keine Pflegeplanung (SIS)", Bereich = 9, Gesundheit = true },
-            new() { Titel = "Evaluation überfällig", Bereich = 9, Gesundheit = true },
+            new() { Titel = "Versichertennummer fehlt", Bereich = Pruefer.ReiterStammdaten },
+            new() { Titel = "Krankenkasse fehlt", Bereich = Pruefer.ReiterStammdaten },
+            new() { Titel = "kein Notfallkontakt", Bereich = Pruefer.ReiterKontakte },
+            new() { Titel = "Hausarzt fehlt", Bereich = Pruefer.ReiterStammdaten },
+            new() { Titel = "Allergien nicht erfasst", Bereich = Pruefer.ReiterDiagnosen, Gesundheit = true },
+            new() { Titel = "keine Pflegeplanung (SIS)", Bereich = Pruefer.ReiterPflegeplanung, Gesundheit = true },
+            new() { Titel = "Evaluation überfällig", Bereich = Pruefer.ReiterPflegeplanung, Gesundheit = true },
         };
         var vollstaendig = 0;
         foreach (var p in aktive.OrderBy(p => p.Nachname).ThenBy(p => p.Vorname))
         {
             // Each entry is true when that item is missing for the patient.
-            var fuellt = new[]
+            var fehlt = new[]
             {
                 string.IsNullOrWhiteSpace(p.Versichertennummer),
                 string.IsNullOrWhiteSpace(p.Krankenkasse),
@@ -416,15 +416,15 @@ public static class Uebersicht
                 p.Pflegeplanung is { IstLeer: false, NaechsteEvaluation: { } ev } && ev.Date < heute,
             };
             // Gesundheitsthemen zählen ohne Recht auf Gesundheitsdaten nicht mit.
-            var sichtbar = true;
+            var nichtsFehlt = true;
             for (var i = 0; i < offen.Count; i++)
             {
                 if (offen[i].Gesundheit && !gesundheitsdaten) continue;
-                if (!fuellt[i]) continue;
+                if (!fehlt[i]) continue;
                 offen[i].Patienten.Add(p);
-                sichtbar = false;
+                nichtsFehlt = false;
             }
-            if (sichtbar) vollstaendig++;
+            if (nichtsFehlt) vollstaendig++;
         }
         ergebnis.AktenGesamt = aktive.Count;
         ergebnis.AktenVollstaendig = vollstaendig;

@@ -44,7 +44,7 @@ public static class UnterwegsListe
     {
         var zeilen = new List<UnterwegsZeile>();
         var heute = jetzt.Date;
-        var minuten = jetzt.TimeOfDay;
+        var uhrzeit = jetzt.TimeOfDay;
         // Without phone data the list is empty, so every carer takes the branches that have no
         // live report.
         var live = daten.Handy?.Live ?? new List<LiveStatus>();
@@ -71,15 +71,15 @@ public static class UnterwegsListe
                 .Where(l => l.MitarbeiterId == person.Id && l.Zeit.Date == heute)
                 .OrderByDescending(l => l.Zeit)
                 .FirstOrDefault();
-            // stand2 is the visit the report refers to, found by comparing its
+            // gemeldeterEinsatz is the visit the report refers to, found by comparing its
             // HandyAbgleich.EinsatzId with the report's. It is null when the report matches none
             // of this carer's visits today.
-            var stand2 = stand == null ? null
+            var gemeldeterEinsatz = stand == null ? null
                 : einsaetze.FirstOrDefault(e => HandyAbgleich.EinsatzId(e.Besuch.Id, e.Datum) == stand.EinsatzId);
-            var infoLaeuft = stand?.Was == "start" ? stand2 : null;
+            var laufenderEinsatz = stand?.Was == "start" ? gemeldeterEinsatz : null;
             // A stopped but unacknowledged visit is kept out of naechster, so it no longer counts
             // as still ahead.
-            var gestoppt = stand?.Was == "stopp" && stand2 != null && !stand2.IstErledigt ? stand2 : null;
+            var gestoppt = stand?.Was == "stopp" && gemeldeterEinsatz != null && !gemeldeterEinsatz.IstErledigt ? gemeldeterEinsatz : null;
             var naechster = einsaetze.FirstOrDefault(e => !e.IstErledigt && e != gestoppt);
             // The last finished visit is picked by ordering on the end-time text that Ende
             // returns.
@@ -88,13 +88,13 @@ public static class UnterwegsListe
             string jetztText, symbol; Brush farbe; int reihe;
             // A "start" report wins even if it matches no visit. It is set aside only when its
             // matched visit is already done.
-            if (stand?.Was == "start" && (infoLaeuft == null || (!infoLaeuft.IstErledigt && infoLaeuft.Status != EinsatzStatus.FaelltAus)))
+            if (stand?.Was == "start" && (laufenderEinsatz == null || (!laufenderEinsatz.IstErledigt && laufenderEinsatz.Status != EinsatzStatus.FaelltAus)))
             { jetztText = $"beim Patienten: {stand.Patient} seit {stand.Zeit:HH:mm} Uhr"; symbol = "\uE768"; farbe = HinweisFarben.Blau; reihe = 1; }
             else if (naechster == null && gestoppt != null)
             { jetztText = $"zuletzt {stand!.Patient} bis {stand.Zeit:HH:mm} Uhr – noch nicht quittiert, danach ist die Tour fertig"; symbol = "\uE73E"; farbe = HinweisFarben.Gruen; reihe = 2; }
             else if (naechster == null){ var ende = letzterFertig == null ? "" : Ende(letzterFertig);
                                          jetztText = "Tour fertig" + (ende.Length > 0 ? $" – letzter Einsatz bis {ende} Uhr" : ""); symbol = "\uE73E"; farbe = HinweisFarben.Dunkelgruen; reihe = 4; }
-            else { var spaet = minuten > naechster.Beginn + TimeSpan.FromMinutes(SpaetMinuten);
+            else { var spaet = uhrzeit > naechster.Beginn + TimeSpan.FromMinutes(SpaetMinuten);
                    var weiter = $"als Nächstes {naechster.PatientName} um {naechster.Uhrzeit} Uhr";
                    var zuletzt = ZuletztText(stand, letzterFertig);
                    // With an earlier activity to show, being late gives rank 0 in orange,

@@ -353,13 +353,13 @@ public sealed class Verbund
         if (_daten.Aenderungen == null) return;
         // Keeps the first segment of each conflict path: "/Adresse/Ort" and "/Adresse/Plz" both
         // become "Adresse"; at most six distinct names.
-        var wieVielePfade = konflikte.Select(k => k.Trim('/').Split('/')[0]).Distinct().Take(6);
+        var pfadNamen = konflikte.Select(k => k.Trim('/').Split('/')[0]).Distinct().Take(6);
         _daten.Aenderungen.Add(new AenderungEintrag
         {
             Benutzer = _wer(), Pc = _zustand.PcName,
             Bereich = VerbundSaetze.Bereich(s.Art),
             Name = VerbundSaetze.Anzeigename(lokal?.Objekt),
-            Was = $"gleichzeitig mit {(string.IsNullOrWhiteSpace(s.Von) ? "einem anderen PC" : s.Von)} geändert – eigene Fassung behalten bei: {string.Join(", ", wieVielePfade)}",
+            Was = $"gleichzeitig mit {(string.IsNullOrWhiteSpace(s.Von) ? "einem anderen PC" : s.Von)} geändert – eigene Fassung behalten bei: {string.Join(", ", pfadNamen)}",
             BezugId = Guid.TryParseExact(s.Sid, "N", out var g) ? g : null
         });
     }
@@ -423,12 +423,12 @@ public sealed class Verbund
             foreach (var r in await _server.Schreiben(teil))
             {
                 var schl = VerbundSaetze.Verbinden(r.Art, r.Sid);
-                gesendet.TryGetValue(schl, out var gelokal);
+                gesendet.TryGetValue(schl, out var gesendeterSatz);
                 if (r.Ok)
                 {
                     // The base takes the server's new version and exactly the JSON that was sent,
                     // so an unchanged record is not uploaded again.
-                    _zustand.Basis[schl] = gelokal != null ? new VerbundBasis { Version = r.Version, Json = gelokal.Json, Hash = gelokal.Hash } : new VerbundBasis { Version = r.Version, Geloescht = true, Hash = "" };
+                    _zustand.Basis[schl] = gesendeterSatz != null ? new VerbundBasis { Version = r.Version, Json = gesendeterSatz.Json, Hash = gesendeterSatz.Hash } : new VerbundBasis { Version = r.Version, Geloescht = true, Hash = "" };
                     _zustandGeaendert = true; runde.Hochgeladen++;
                 }
                 else if (r.Konflikt)
@@ -438,11 +438,11 @@ public sealed class Verbund
                     if (r.Version == 0) { _zustand.Basis.Remove(schl); _zustandGeaendert = true; }
                     else // anderes Gerät schrieb dazwischen: dessen Fassung als Wartende merken und den Lauf wiederholen lassen
                     {
-                        var von2 = new VerbundSatzRoh { Art = r.Art, Sid = r.Sid, Version = r.Version, Daten = r.Daten, Geloescht = r.Geloescht };
+                        var serverFassung = new VerbundSatzRoh { Art = r.Art, Sid = r.Sid, Version = r.Version, Daten = r.Daten, Geloescht = r.Geloescht };
                         // The server's copy is decrypted and queued like a fetched record,
                         // replacing any waiting one regardless of version; the next round merges
                         // it with the local change.
-                        Entschluesseln(von2); _wartend[schl] = von2;
+                        Entschluesseln(serverFassung); _wartend[schl] = serverFassung;
                     }
                     runde.NochEinmal = true;
                 }

@@ -44,8 +44,7 @@ public static class VerbundEinrichtung
         // Registration runs on a server object built with an empty PC id and the office key. The
         // id and token it returns build the server used for every later call, and the PC name is
         // sent as a blob packed with the local key.
-        var reg = await fabrik("", bueroSchluessel).PcRegistrieren(Verbund.NameBlob(schluessel, pcName));
-        pcId = reg.Item1; token = reg.Item2;
+        (pcId, token) = await fabrik("", bueroSchluessel).PcRegistrieren(Verbund.NameBlob(schluessel, pcName));
         var server = fabrik(pcId, token);
         // This first exchange is used only to see whether the server already holds records, and to
         // inspect the first one.
@@ -102,7 +101,7 @@ public static class VerbundEinrichtung
     /// <summary>„Weiteren PC verbinden" — beim Anmelden. Prüft den Code am Server, holt damit
     /// Zugang und Schlüssel und zieht dann alle Datensätze vom Server. Die Daten stehen danach nur
     /// im Speicher; gespeichert wird erst mit <see cref="AnschlussSpeichern"/>.</summary>
-    public static async Task<(Datenbestand Daten, Tresordatei Tresor, VerbundZustand Zustand, VerbundBeitritt Blob)>
+    public static async Task<(Datenbestand Daten, Tresordatei Tresor, VerbundZustand Zustand, VerbundBeitritt Beitritt)>
         Anschliessen(string adresse, string code, string pcName,
             Func<string, string, IVerbundServer> fabrik, IProgress<string>? fortschritt = null)
     {

@@ -43,16 +43,16 @@ namespace PflegeApp.Dienste
             // are ignored for that measure only. The last flag enables the personal-trend check,
             // so temperature and pain get only limit checks.
             PruefeMesswert(patient, werte, heute, grenzwerte, liste, "Blutdruck (systolisch)", "mmHg",
-                v => v.Systolisch.HasValue ? v.Systolisch.Value : (double?)null, "RRsysMin", "RRsysMax", true);
+                v => v.Systolisch, "RRsysMin", "RRsysMax", true);
             PruefeMesswert(patient, werte, heute, grenzwerte, liste, "Puls", "/min",
-                v => v.Puls.HasValue ? v.Puls.Value : (double?)null, "PulsMin", "PulsMax", true);
+                v => v.Puls, "PulsMin", "PulsMax", true);
             PruefeMesswert(patient, werte, heute, grenzwerte, liste, "Blutzucker", "mg/dl",
-                v => v.Blutzucker.HasValue ? v.Blutzucker.Value : (double?)null, "BzMin", "BzMax", true);
+                v => v.Blutzucker, "BzMin", "BzMax", true);
             PruefeMesswert(patient, werte, heute, grenzwerte, liste, "Temperatur", "°C",
                 v => v.Temperatur, "TempMin", "TempMax", false);
             // Pain has no lower limit, so a null minimum key skips the minimum branch entirely.
             PruefeMesswert(patient, werte, heute, grenzwerte, liste, "Schmerz", "",
-                v => v.Schmerz.HasValue ? v.Schmerz.Value : (double?)null, null, "SchmerzMax", false);
+                v => v.Schmerz, null, "SchmerzMax", false);
 
             // These three checks run after the vital-sign checks, so their hints always follow the
             // vital-sign hints in the returned list.
@@ -89,7 +89,7 @@ namespace PflegeApp.Dienste
                 if (jetzt > max)
                 {
                     liste.Add(Neu(patient, Dringlichkeit.Wichtig, name + " zu hoch: " + zahl,
-                        $"Gemessen am {zeit}. Grenzwert: {Zahl(max)}{Einheit(einheit)}. Ärztliche Rücksprache prüfen.", letzter.Zeitpunkt, 4));
+                        $"Gemessen am {zeit}. Grenzwert: {Zahl(max)}{Einheit(einheit)}. Ärztliche Rücksprache prüfen.", letzter.Zeitpunkt, Pruefer.ReiterVitalwerte));
                     return;
                 }
             }
@@ -99,7 +99,7 @@ namespace PflegeApp.Dienste
                 if (jetzt < min)
                 {
                     liste.Add(Neu(patient, Dringlichkeit.Wichtig, name + " zu niedrig: " + zahl,
-                        $"Gemessen am {zeit}. Grenzwert: {Zahl(min)}{Einheit(einheit)}. Ärztliche Rücksprache prüfen.", letzter.Zeitpunkt, 4));
+                        $"Gemessen am {zeit}. Grenzwert: {Zahl(min)}{Einheit(einheit)}. Ärztliche Rücksprache prüfen.", letzter.Zeitpunkt, Pruefer.ReiterVitalwerte));
                     return;
                 }
             }
@@ -127,7 +127,7 @@ namespace PflegeApp.Dienste
             string richtung = jetzt > mittel ? "höher" : "niedriger";
             liste.Add(Neu(patient, Dringlichkeit.Wichtig, name + " ungewöhnlich für diesen Patienten: " + zahl,
                 $"Sonst im Schnitt {Zahl(mittel)}{Einheit(einheit)} ({frueher.Count} Messungen) – jetzt {abweichung:0} % {richtung}. " +
-                $"Gemessen am {zeit}. Bitte nachmessen und ggf. Rücksprache halten.", letzter.Zeitpunkt, 4));
+                $"Gemessen am {zeit}. Bitte nachmessen und ggf. Rücksprache halten.", letzter.Zeitpunkt, Pruefer.ReiterVitalwerte));
         }
 
         private static void PruefeGewicht(Patient patient, List<Vitalwert> werte, DateTime heute,
@@ -159,7 +159,7 @@ namespace PflegeApp.Dienste
                     liste.Add(Neu(patient, Dringlichkeit.Wichtig,
                         $"Gewicht steigt: +{diff:0.0} kg in {plusTage} Tagen",
                         $"Jetzt {Zahl(jetzt)} kg (am {zeit}), vorher {Zahl(min)} kg. " +
-                        "Schnelle Zunahme kann z. B. auf Wassereinlagerungen hinweisen – ärztliche Rücksprache prüfen.", letzter.Zeitpunkt, 4));
+                        "Schnelle Zunahme kann z. B. auf Wassereinlagerungen hinweisen – ärztliche Rücksprache prüfen.", letzter.Zeitpunkt, Pruefer.ReiterVitalwerte));
             }
 
             // Gewichtsabnahme: prozentuale Abnahme seit einem früheren Wert im Zeitraum.
@@ -176,7 +176,7 @@ namespace PflegeApp.Dienste
                     liste.Add(Neu(patient, Dringlichkeit.Wichtig,
                         $"Gewicht sinkt: −{proz:0.0} % in {minusTage} Tagen",
                         $"Von {Zahl(max)} kg auf {Zahl(jetzt)} kg (am {zeit}). " +
-                        "Ernährung und Trinkmenge prüfen, ggf. Arzt informieren.", letzter.Zeitpunkt, 4));
+                        "Ernährung und Trinkmenge prüfen, ggf. Arzt informieren.", letzter.Zeitpunkt, Pruefer.ReiterVitalwerte));
             }
         }
 
@@ -190,12 +190,12 @@ namespace PflegeApp.Dienste
             foreach (var regel in Stichwoerter)
             {
                 // Jede Regel nur für den neuesten Fund melden.
-                var fund = berichte.FirstOrDefault(b => regel.Item1.Any(w => (b.Text ?? "").IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0));
-                // Report and documentation hints carry Bereich 8, while vital-sign and weight
-                // hints carry 4.
+                var fund = berichte.FirstOrDefault(b => regel.Woerter.Any(w => (b.Text ?? "").IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0));
+                // Report and documentation hints carry ReiterBerichte, while vital-sign and weight
+                // hints carry ReiterVitalwerte.
                 if (fund != null)
-                    liste.Add(Neu(patient, regel.Item4, regel.Item2,
-                        $"Eintrag vom {fund.Zeitpunkt:dd.MM. HH:mm}: {regel.Item3}", fund.Zeitpunkt, 8));
+                    liste.Add(Neu(patient, regel.Stufe, regel.Titel,
+                        $"Eintrag vom {fund.Zeitpunkt:dd.MM. HH:mm}: {regel.Hinweis}", fund.Zeitpunkt, Pruefer.ReiterBerichte));
             }
         }
 
@@ -222,7 +222,7 @@ namespace PflegeApp.Dienste
                 ? $"Letzter Eintrag am {letzter.Value:dd.MM.yyyy}. Lückenlose Dokumentation ist bei Prüfungen wichtig."
                 : "Für diesen Patienten gibt es noch keinen Eintrag.";
             // The hint has no date because a gap has no single point in time.
-            liste.Add(Neu(patient, Dringlichkeit.Wichtig, titel, text, null, 8));
+            liste.Add(Neu(patient, Dringlichkeit.Wichtig, titel, text, null, Pruefer.ReiterBerichte));
         }
 
         /// <summary>

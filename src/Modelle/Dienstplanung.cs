@@ -273,9 +273,9 @@ public class DienstplanEinstellungen
         // Both parts are needed, at least one of them must be a round, and their codes must
         // differ.
         if (erster == null || zweiter == null) return null;
-        var (k1, b1, e1, p1, eigene1, farbe1) = erster.Value;
-        var (k2, b2, e2, p2, eigene2, farbe2) = zweiter.Value;
-        if (!eigene1 && !eigene2) return null;
+        var (k1, b1, e1, p1, istTour1, farbe1) = erster.Value;
+        var (k2, b2, e2, p2, istTour2, farbe2) = zweiter.Value;
+        if (!istTour1 && !istTour2) return null;
         if (string.Equals(k1, k2, StringComparison.OrdinalIgnoreCase)) return null;
         // Every time must be readable by Zeit.Lesen with end after start, so a part running past
         // midnight such as 22:00–06:00 gives no kind.
@@ -290,7 +290,7 @@ public class DienstplanEinstellungen
             (b1, b2) = (b2, b1);
             (e1, e2) = (e2, e1);
             (p1, p2) = (p2, p1);
-            (eigene1, eigene2) = (eigene2, eigene1);
+            (istTour1, istTour2) = (istTour2, istTour1);
             (farbe1, farbe2) = (farbe2, farbe1);
             (s1, s2) = (s2, s1);
             (d1, d2) = (d2, d1);
@@ -305,9 +305,9 @@ public class DienstplanEinstellungen
         Schichtart art = new()
         {
             Name = name, Kuerzel = name, Typ = "Dienst", Beginn = b1,
-            Farbe = eigene1 ? farbe1 : farbe2,
-            TourTeile = new[] { (k1, eigene1), (k2, eigene2) }.Where(t => t.Item2).Select(t => t.Item1).ToList(),
-            Nebenteil = !eigene1 ? k1 : !eigene2 ? k2 : null
+            Farbe = istTour1 ? farbe1 : farbe2,
+            TourTeile = new[] { (k1, istTour1), (k2, istTour2) }.Where(t => t.Item2).Select(t => t.Item1).ToList(),
+            Nebenteil = !istTour1 ? k1 : !istTour2 ? k2 : null
         };
 
         // Überschneiden sich die Teile, läuft der Dienst durch bis zum späteren Ende.

@@ -221,9 +221,9 @@ namespace PflegeApp.Druck
                         }
                         // The row ends in a header-shaded cell spanning three columns instead of
                         // the Soll/Plan/± values.
-                        var uebertrag = PlanZelle("", KopfGrund, 7, false, TextAlignment.Left);
-                        uebertrag.ColumnSpan = 3;
-                        ziel.Cells.Add(uebertrag);
+                        var leerZelle = PlanZelle("", KopfGrund, 7, false, TextAlignment.Left);
+                        leerZelle.ColumnSpan = 3;
+                        ziel.Cells.Add(leerZelle);
                         gruppe.Rows.Add(ziel);
                     }
                 }
@@ -252,9 +252,9 @@ namespace PflegeApp.Druck
                         if (!ok) ((Paragraph)zelle.Blocks.FirstBlock).Foreground = Rot;
                         zeile.Cells.Add(zelle);
                     }
-                    var uebertrag = PlanZelle("", KopfGrund, 7, false, TextAlignment.Left);
-                    uebertrag.ColumnSpan = 3;
-                    zeile.Cells.Add(uebertrag);
+                    var leerZelle = PlanZelle("", KopfGrund, 7, false, TextAlignment.Left);
+                    leerZelle.ColumnSpan = 3;
+                    zeile.Cells.Add(leerZelle);
                     gruppe.Rows.Add(zeile);
                 }
             }
@@ -314,14 +314,13 @@ namespace PflegeApp.Druck
             }
             // The cell draws only its right and bottom edges and relies on the table's top and
             // left border to close the grid.
-            TableCell zelle = new TableCell(absatz)
+            return new TableCell(absatz)
             {
                 Padding = new Thickness(2, 1.5, 2, 1.5),
                 Background = hintergrund,
                 BorderBrush = Linie,
                 BorderThickness = new Thickness(0, 0, 0.75, 0.75),
             };
-            return zelle;
         }
 
         /// <summary>Pro Person ein eigenes Blatt.</summary>

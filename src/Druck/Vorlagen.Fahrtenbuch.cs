@@ -63,11 +63,11 @@ public static partial class Vorlagen
         // The eleven weights must match the eleven headers below and the ColumnSpan of 11 used for
         // the full-width rows.
         var tbuch = T(new[] { 0.55, 1.05, 1.15, 1.7, 1.05, 1.05, 0.7, 1.25, 2.1, 5.2, 1.7 });
-        var kopf = new TableRowGroup();
+        var gruppe = new TableRowGroup();
         var zk = new TableRow { Background = KopfGrund };
         foreach (var text in new[] { "Nr.", "Datum", "Zeit", "Fahrer", "km Beginn", "km Ende", "km", "Art", "Reisezweck", "Reiseziel / besuchte Personen", "Bemerkung" })
             zk.Cells.Add(FahrtZelle(text, true, false, null, TextAlignment.Left));
-        kopf.Rows.Add(zk);
+        gruppe.Rows.Add(zk);
         // Gaps are keyed by the trip after them. ToDictionary throws on a duplicate key, so each
         // trip may follow at most one gap.
         var luckeVor = luecken.ToDictionary(l => l.Bis.Id, l => l);
@@ -84,7 +84,7 @@ public static partial class Vorlagen
                 var z = FahrtZelle($"Lücke im Kilometerstand: {Fahrtenbuecher.KmText(lu.Km)} km zwischen km {lu.Von.KmEnde} und km {f.KmStart} sind nicht eingetragen.", true, false, Rot, TextAlignment.Left);
                 z.ColumnSpan = 11;
                 zl.Cells.Add(z);
-                kopf.Rows.Add(zl);
+                gruppe.Rows.Add(zl);
             }
             bool sto = f.Storniert;
             var grund = sto ? StornoGrau : null;
@@ -111,7 +111,7 @@ public static partial class Vorlagen
             // The remark is never struck through, so the cancellation reason stays readable; it is
             // red for cancelled trips and grey otherwise.
             z2.Cells.Add(FahrtZelle(bemerkung, false, false, sto ? Rot : Grau, TextAlignment.Left));
-            kopf.Rows.Add(z2);
+            gruppe.Rows.Add(z2);
         }
         // An empty period still prints the header row, followed by one placeholder row across all
         // columns.
@@ -121,9 +121,9 @@ public static partial class Vorlagen
             var cell = FahrtZelle("Keine Fahrten in diesem Zeitraum.", false, false, Grau, TextAlignment.Left);
             cell.ColumnSpan = 11;
             zz.Cells.Add(cell);
-            kopf.Rows.Add(zz);
+            gruppe.Rows.Add(zz);
         }
-        tbuch.RowGroups.Add(kopf);
+        tbuch.RowGroups.Add(gruppe);
         d.Blocks.Add(tbuch);
 
         var zeile = new Paragraph { FontSize = 10, Margin = new Thickness(0, 2, 0, 6) };
@@ -149,7 +149,7 @@ public static partial class Vorlagen
             d.Blocks.Add(Absatz("Änderungen und Stornierungen", Primaer, 10.5, true));
             foreach (var z in geaendert) d.Blocks.Add(Absatz("• " + z, Grau, 8.5));
         }
-        d.Blocks.Add(Absatz("Vertraulich: enthält Namen und Adressen von Patienten (vom Finanzamt verlangte Angabe der besuchten Personen). Einträge werden nicht gelöscht, nur storniert; Änderungen sind nur innerhalb von " + 7 + " Tagen möglich und werden protokolliert.", Grau, 8));
+        d.Blocks.Add(Absatz("Vertraulich: enthält Namen und Adressen von Patienten (vom Finanzamt verlangte Angabe der besuchten Personen). Einträge werden nicht gelöscht, nur storniert; Änderungen sind nur innerhalb von " + Fahrtenbuecher.AenderbarTage + " Tagen möglich und werden protokolliert.", Grau, 8));
 
         var unter = Unterschriften("Geprüft (Leitung / Verwaltung), Datum");
         unter.Margin = new Thickness(0, 22, 0, 0);

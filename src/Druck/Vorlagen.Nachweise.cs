@@ -99,14 +99,14 @@ public static partial class Vorlagen
                 }));
             // The same stable sort as the table rows, so entries with equal dates keep the same
             // relative order in both, and index i matches table row i + 1.
-            var mitFoto = w.Eintraege.OrderBy(e => e.Datum).ToList();
+            var eintraege = w.Eintraege.OrderBy(e => e.Datum).ToList();
             var rg = tabelle.RowGroups[0];
-            for (var i = 0; i < mitFoto.Count; i++)
+            for (var i = 0; i < eintraege.Count; i++)
             {
                 // The + 1 skips the header, which the code relies on being the first row of the
                 // first row group.
                 var row = rg.Rows[i + 1];
-                var zelle = BildZelle(mitFoto[i].Foto, 70);
+                var zelle = BildZelle(eintraege[i].Foto, 70);
                 // If the photo is missing or can't be decoded, the empty text cell stays.
                 if (zelle is not null)
                 {
@@ -136,7 +136,7 @@ public static partial class Vorlagen
             return doc;
         }
         var erster = true;
-        foreach (var (p, liste_) in liste)
+        foreach (var (p, leistungen) in liste)
         {
             var titel = Titel("Leistungsnachweis " + monat.ToString("MMMM yyyy"), p.VollerName);
             // Only later records break the page, so the printout never starts with a blank page.
@@ -157,7 +157,7 @@ public static partial class Vorlagen
             // as "LK 1 (SGB XI)", followed by " – nicht erbracht: …" when a reason is set.
             var tabelle = Tabelle(new[] { "Datum", "Zeit", "Leistung", "Kostenträger", "Mitarbeiter", "Unterschrift" },
                 new[] { 1.1, 1.2, 2.6, 1.8, 1.5, 1.8 },
-                liste_.Select(l => new[]
+                leistungen.Select(l => new[]
                 {
                     l.Datum.ToString("ddd dd.MM."),
                     l.Zeitraum,
@@ -169,9 +169,9 @@ public static partial class Vorlagen
             // A signed entry whose image can't be decoded keeps an empty cell rather than "fehlt",
             // because the text cell is only empty when HatUnterschrift is true.
             var rg = tabelle.RowGroups[0];
-            for (var i = 0; i < liste_.Count; i++)
+            for (var i = 0; i < leistungen.Count; i++)
             {
-                var zelle = BildZelle(liste_[i].Unterschrift, 26);
+                var zelle = BildZelle(leistungen[i].Unterschrift, 26);
                 if (zelle is not null)
                 {
                     rg.Rows[i + 1].Cells.RemoveAt(5);
@@ -183,7 +183,7 @@ public static partial class Vorlagen
             // Counts per pair of service and payer: three entries of the same service for the same
             // payer give one row with "3", and groups appear in order of first occurrence.
             doc.Blocks.Add(Tabelle(new[] { "Leistung", "Kostenträger", "Anzahl" }, new[] { 4.0, 2.5, 1.0 },
-                liste_.GroupBy(l => (l.Leistung, l.Kostentraeger)).Select(g => new[] { g.Key.Leistung, g.Key.Kostentraeger, g.Count().ToString() })));
+                leistungen.GroupBy(l => (l.Leistung, l.Kostentraeger)).Select(g => new[] { g.Key.Leistung, g.Key.Kostentraeger, g.Count().ToString() })));
             doc.Blocks.Add(Absatz("Ich bestätige, dass die aufgeführten Leistungen erbracht wurden.", Grau, 12));
             doc.Blocks.Add(Unterschriften("Datum, Unterschrift Patient / Betreuer", "Datum, Unterschrift Pflegedienst"));
         }

@@ -118,13 +118,13 @@ public static partial class Vorlagen
             var menge = g.Sum(p => p.Menge);
             // The unit "×" marks a plain count: it shows only the number, and the price gets no
             // "/unit". The format 0.## drops trailing zeros, so 3.00 prints as 3.
-            var menListe = g.Key.Einheit == "×" ? menge.ToString("0.##") : $"{menge:0.##} {g.Key.Einheit}";
+            var mengeText = g.Key.Einheit == "×" ? menge.ToString("0.##") : $"{menge:0.##} {g.Key.Einheit}";
             var liste = new List<string>
             {
                 g.Key.Kuerzel,
                 g.Key.Bezeichnung,
                 Tage(g.Select(p => p.Datum)),
-                menListe,
+                mengeText,
                 Geld.Text(g.Key.Einzelpreis) + (g.Key.Einheit == "×" ? "" : "/" + g.Key.Einheit),
                 Geld.Text(g.Sum(p => p.Betrag)),
             };

@@ -85,9 +85,9 @@ public static partial class Vorlagen
 
         // ------------------------------------------------ Fristen
         var fristen = d.Fristen;
-        // The 14 days appear only in the heading text; which deadlines fall into that window
+        // The Uebersicht.FristTage days appear only in the heading text; which deadlines fall into that window
         // depends on what is placed in d.Fristen.
-        doc.Blocks.Add(Ueberschrift($"Fristen und Termine (nächste {14} Tage)"));
+        doc.Blocks.Add(Ueberschrift($"Fristen und Termine (nächste {Uebersicht.FristTage} Tage)"));
         if (fristen.Count == 0)
             doc.Blocks.Add(Keine("In den nächsten Tagen steht nichts an."));
         else

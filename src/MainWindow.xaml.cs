@@ -746,7 +746,7 @@ public partial class MainWindow : Window
         if (ereignis == null) return;
         if (ereignis.Termin != null) { AufgabeOeffnen(ereignis.Termin); return; }
         if (ereignis.PatientId is { } id && _daten.Patienten.FirstOrDefault(p => p.Id == id) is { } gefunden)
-            PatientOeffnen(gefunden, 7);
+            PatientOeffnen(gefunden, Pruefer.ReiterAbwesenheiten);
         else if (ereignis.Art == "Mitarbeiter") OeffneDienstplan(ereignis.Tag);
         else OeffneTourenplan(ereignis.Tag);
     }
@@ -1485,17 +1485,18 @@ public partial class MainWindow : Window
 
     private void KatalogPruefen()
     {
-        // Creates the billing settings if missing. When StandardStand is below 2, the data are
-        // saved after the catalogue steps even if nothing was added.
+        // Creates the billing settings if missing. When StandardStand is below
+        // Leistungskatalog.StandardVersion, the data are saved after the catalogue steps even if
+        // nothing was added.
         var abr = _daten.Abrechnung ??= new AbrechnungsEinstellungen();
-        bool fremd = abr.StandardStand < 2;
+        bool veraltet = abr.StandardStand < Leistungskatalog.StandardVersion;
         // Alte Dateien ohne Katalog (oder ohne Behandlungspflege): fehlende Standard-Leistungen
         // ergänzen, bestehende nicht anrühren.
         int leer = Leistungskatalog.LeerAuffuellen(abr);
         // Standard services are added to an existing catalogue only when it was not filled just
         // now.
         int neu = leer == 0 ? Leistungskatalog.StandardNachruesten(abr) : 0;
-        if (fremd) Speichern(meldung: false);
+        if (veraltet) Speichern(meldung: false);
         if (neu > 0) StatusText.Text = $"Leistungskatalog: {neu} neue Standard-Leistungen ergänzt (z. B. Blutdruckmessung, Mahlzeit zubereiten).";
         if (leer == 0) return;
         StatusText.Text = $"Leistungskatalog war leer – Standard-Katalog mit {leer} Leistungen eingetragen (oben „Leistungskatalog“).";
@@ -1694,7 +1695,7 @@ public partial class MainWindow : Window
         Speichern(meldung: false);
         AnsichtZeigen(false);
         WaehlePatient(patient);
-        AkteTabs.SelectedIndex = 0;
+        AkteTabs.SelectedIndex = Pruefer.ReiterStammdaten;
         AktualisiereAnzahl();
         StatusText.Text = $"{patient.VollerName} wurde aufgenommen und gespeichert.";
     }
@@ -1712,7 +1713,7 @@ public partial class MainWindow : Window
         AnsichtZeigen(false);
         WaehlePatient(patient);
         // Tab 7 is Abwesenheit in the record's tab order, where the new entry is visible.
-        AkteTabs.SelectedIndex = 7; // Reiter Abwesenheit
+        AkteTabs.SelectedIndex = Pruefer.ReiterAbwesenheiten; // Reiter Abwesenheit
 
         StatusText.Text = $"Ausfall für {patient.VollerName} gespeichert. Die betroffenen Einsätze stehen rechts bei den Hinweisen.";
     }
@@ -1744,7 +1745,7 @@ public partial class MainWindow : Window
         // evaluation dates.
         AktePanel.DataContext = null;
         AktePanel.DataContext = patient;
-        AkteTabs.SelectedIndex = 9; // Reiter Pflegeplanung
+        AkteTabs.SelectedIndex = Pruefer.ReiterPflegeplanung; // Reiter Pflegeplanung
         Speichern(meldung: false);
         StatusText.Text = $"Evaluation eingetragen. Nächste Evaluation am {plan.NaechsteEvaluation:dd.MM.yyyy}.";
     }

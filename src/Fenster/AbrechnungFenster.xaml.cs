@@ -154,8 +154,7 @@ public partial class AbrechnungFenster : Window
     private void Vorschau(System.Windows.Documents.FlowDocument dokument, string name, Patient patient)
     {
         // Callers pass null! as the patient for documents that cover several patients.
-        var fenster = new Druck.DruckVorschauFenster(dokument, name, patient, _daten, _speichern, false) { Owner = this };
-        fenster.ShowDialog();
+        new Druck.DruckVorschauFenster(dokument, name, patient, _daten, _speichern, false) { Owner = this }.ShowDialog();
     }
 
     // ------------------------------------------------------------------

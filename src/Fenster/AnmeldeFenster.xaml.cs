@@ -186,9 +186,8 @@ public partial class AnmeldeFenster : Window
     private void CodeDrucken_Click(object sender, RoutedEventArgs e)
     {
         // Nach dem Drucken den Datenbestand speichern.
-        var dlg = new DruckVorschauFenster(Vorlagen.Notfallschluessel(_notfallCode, Daten?.Einrichtung?.Name ?? ""), "Notfallschlüssel",
-            daten: Daten, abRaus: false, nachDruck: () => DatenSpeicher.Speichern(Daten)) { Owner = this };
-        dlg.ShowDialog();
+        new DruckVorschauFenster(Vorlagen.Notfallschluessel(_notfallCode, Daten?.Einrichtung?.Name ?? ""), "Notfallschlüssel",
+            daten: Daten, abRaus: false, nachDruck: () => DatenSpeicher.Speichern(Daten)) { Owner = this }.ShowDialog();
     }
 
     /// <summary>

@@ -246,10 +246,10 @@ public partial class AufgabenFenster : Window
         bool darf = Dienste.Sitzung.IstLeitung || Dienste.Sitzung.Rolle == "Verwaltung";
         // Disabling the controls only affects what users can do in the window.
         // RegelnSpeichern_Click checks the same roles again before writing anything.
-        foreach (var dings in new System.Windows.Controls.Control[]
+        foreach (var steuerelement in new System.Windows.Controls.Control[]
             { RegelVerordnung, RegelGenehmigung, RegelBeratung, RegelEvaluation,
               ZustVerordnung, ZustGenehmigung, ZustBeratung, ZustEvaluation, VorlaufFeld })
-            dings.IsEnabled = darf;
+            steuerelement.IsEnabled = darf;
         RegelnHinweis.Text = darf ? "" : "Ändern dürfen Leitung und Verwaltung.";
     }
 

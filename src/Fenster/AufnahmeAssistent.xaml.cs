@@ -259,11 +259,11 @@ public partial class AufnahmeAssistent : Window
         _patient.Nachname = _patient.Nachname.Trim();
 
         // Bei Verdacht auf eine Dublette warnen, ohne zu blockieren.
-        Patient? vorhanden = _daten.Patienten.FirstOrDefault(vorhanden =>
-            string.Equals(vorhanden.Nachname.Trim(), _patient.Nachname, StringComparison.OrdinalIgnoreCase)
-            && string.Equals(vorhanden.Vorname.Trim(), _patient.Vorname, StringComparison.OrdinalIgnoreCase)
-            && (vorhanden.Geburtsdatum == null || _patient.Geburtsdatum == null
-                || vorhanden.Geburtsdatum.Value.Date == _patient.Geburtsdatum.Value.Date));
+        Patient? vorhanden = _daten.Patienten.FirstOrDefault(p =>
+            string.Equals(p.Nachname.Trim(), _patient.Nachname, StringComparison.OrdinalIgnoreCase)
+            && string.Equals(p.Vorname.Trim(), _patient.Vorname, StringComparison.OrdinalIgnoreCase)
+            && (p.Geburtsdatum == null || _patient.Geburtsdatum == null
+                || p.Geburtsdatum.Value.Date == _patient.Geburtsdatum.Value.Date));
         // A match needs equal first and last names, ignoring case and spaces around stored names,
         // plus the same birth day or a missing birth date on either side. A new entry with no
         // birth date therefore matches every stored namesake.

@@ -786,17 +786,17 @@ namespace PflegeApp.Fenster
 
             // Letters give their own name. Top-row digits count only without Shift, because
             // Shift+7 is the separator. Numpad digits always count.
-            string ziffer = null;
-            if (e.Key >= Key.A && e.Key <= Key.Z) ziffer = e.Key.ToString();
-            else if (e.Key >= Key.D0 && e.Key <= Key.D9 && Keyboard.Modifiers == 0) ziffer = ((int)(e.Key - Key.D0)).ToString(CultureInfo.InvariantCulture);
-            else if (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9) ziffer = ((int)(e.Key - Key.NumPad0)).ToString(CultureInfo.InvariantCulture);
+            string zeichen = null;
+            if (e.Key >= Key.A && e.Key <= Key.Z) zeichen = e.Key.ToString();
+            else if (e.Key >= Key.D0 && e.Key <= Key.D9 && Keyboard.Modifiers == 0) zeichen = (e.Key - Key.D0).ToString(CultureInfo.InvariantCulture);
+            else if (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9) zeichen = (e.Key - Key.NumPad0).ToString(CultureInfo.InvariantCulture);
             // Any other key, such as an arrow key, applies what was typed and is then handled by
             // the grid as usual.
-            if (ziffer == null) { if (_tastenPuffer.Length > 0) TastenAuswerten(); return; }
+            if (zeichen == null) { if (_tastenPuffer.Length > 0) TastenAuswerten(); return; }
 
             e.Handled = true;
             _tastenUhr.Stop();
-            _tastenPuffer += ziffer;
+            _tastenPuffer += zeichen;
             // While the buffer can still grow into a known code, input waits for more keys or the
             // timer. Otherwise it is applied at once.
             if (_daten.Dienstplanung.KannNochWerden(_tastenPuffer))
@@ -941,9 +941,9 @@ namespace PflegeApp.Fenster
         {
             // Among the gaps of the day, the one with the most missing staff decides the shift.
             // Without gaps, the current choice stays.
-            var lueckenAm = Dienstplanpruefer.Luecken(_index, _daten.Mitarbeiter, tag, tag).OrderByDescending(l => l.Fehlen).FirstOrDefault();
-            if (lueckenAm == null) return;
-            var art = _daten.Dienstplanung.Art(lueckenAm.Schicht);
+            var groessteLuecke = Dienstplanpruefer.Luecken(_index, _daten.Mitarbeiter, tag, tag).OrderByDescending(l => l.Fehlen).FirstOrDefault();
+            if (groessteLuecke == null) return;
+            var art = _daten.Dienstplanung.Art(groessteLuecke.Schicht);
             if (art != null) EinspringSchicht.SelectedItem = art;
         }
 
@@ -960,11 +960,10 @@ namespace PflegeApp.Fenster
             EinspringTitel.Text = $"{tag:dddd, dd.MM.yyyy}" + (feiertag != null ? " – " + feiertag : "");
 
             if (EinspringSchicht.SelectedItem is not Schichtart schicht) { KandidatenListe.ItemsSource = null; EinspringBesetzung.Text = ""; return; }
-            // land here holds whether the day is a holiday, and it is passed to BedarfAm as the
-            // holiday flag.
-            var land = feiertag != null;
-            var soll = _daten.Dienstplanung.BedarfAm(tag, schicht.Name, false, land);              // insgesamt Pflegekräfte
-            var sollFachkraefte = _daten.Dienstplanung.BedarfAm(tag, schicht.Name, true, land);     // davon Fachkräfte
+            // Whether the day is a holiday is passed to BedarfAm as the holiday flag.
+            var istFeiertag = feiertag != null;
+            var soll = _daten.Dienstplanung.BedarfAm(tag, schicht.Name, false, istFeiertag);              // insgesamt Pflegekräfte
+            var sollFachkraefte = _daten.Dienstplanung.BedarfAm(tag, schicht.Name, true, istFeiertag);     // davon Fachkräfte
             // Counts active employees whose duty that day has this shift's name. Nursing staff and
             // skilled staff are counted separately from that list.
             var im = _daten.Mitarbeiter.Where(m => m.Aktiv && _index.Dienst(m, tag)?.Name == schicht.Name).ToList();

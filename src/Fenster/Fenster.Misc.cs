@@ -58,7 +58,7 @@ public partial class LeistungAuswahlFenster : Window
     {
         InitializeComponent();
         if (!string.IsNullOrWhiteSpace(titel)) TitelText.Text = titel;
-        _alterKostentraeger = string.IsNullOrWhiteSpace(kostentraeger) ? Kostentraeger_Einstellungen : kostentraeger;
+        _alterKostentraeger = string.IsNullOrWhiteSpace(kostentraeger) ? StandardKostentraeger : kostentraeger;
         _daten = daten;
         // The settings object is created on the shared Datenbestand if missing, so _einstellungen
         // and daten.Abrechnung refer to the same instance.
@@ -77,7 +77,7 @@ public partial class LeistungAuswahlFenster : Window
         Loaded += (_, _) => SuchFeld.Focus();
     }
 
-    private const string Kostentraeger_Einstellungen = "Pflegekasse (SGB XI)";
+    private const string StandardKostentraeger = "Pflegekasse (SGB XI)";
 
     private void ListeAufbauen(string abrechnung)
     {
@@ -116,8 +116,7 @@ public partial class LeistungAuswahlFenster : Window
         // _unbekannt.
         Aktualisieren();
         var abrechnung = Abrechnung;
-        var ok = new KatalogFenster(_daten, () => Dienste.DatenSpeicher.Speichern(_daten)) { Owner = this }.ShowDialog();
-        if (ok != true) return;
+        if (new KatalogFenster(_daten, () => Dienste.DatenSpeicher.Speichern(_daten)) { Owner = this }.ShowDialog() != true) return;
         // The settings are read again from _daten after the catalogue dialog returns.
         _einstellungen = _daten.Abrechnung ?? new AbrechnungsEinstellungen();
         _einstellungen.Katalog ??= new();

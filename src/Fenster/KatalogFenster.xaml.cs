@@ -159,9 +159,8 @@ public partial class KatalogFenster : Window
         var kopie = Kopieren(_kopie);   // Vorschau nutzt die gerade eingetragenen Preise, ohne schon zu speichern
         // Needed because _kopie.Punktwert still holds the value from opening until save.
         kopie.Punktwert = _punktwert;
-        var fenster = new DruckVorschauFenster(Vorlagen.Preisliste(kopie, _daten.Einrichtung), "Preisliste",
-                                               null, _daten, _speichern, false) { Owner = this };
-        fenster.ShowDialog();
+        new DruckVorschauFenster(Vorlagen.Preisliste(kopie, _daten.Einrichtung), "Preisliste",
+                                 null, _daten, _speichern, false) { Owner = this }.ShowDialog();
     }
 
     private void TabelleUebernehmen()
@@ -292,8 +291,8 @@ public partial class KatalogFenster : Window
             // Takes the part after the last '-'. Numbers without '-' or with a non-numeric tail
             // are ignored, and no invoices give 0.
             var nr = r.Nummer ?? "";
-            int punkt = nr.LastIndexOf('-');
-            if (punkt >= 0 && int.TryParse(nr[(punkt + 1)..], out int zahl)) hoechste = Math.Max(hoechste, zahl);
+            int strich = nr.LastIndexOf('-');
+            if (strich >= 0 && int.TryParse(nr[(strich + 1)..], out int zahl)) hoechste = Math.Max(hoechste, zahl);
         }
         return hoechste;
     }

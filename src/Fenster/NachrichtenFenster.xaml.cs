@@ -78,9 +78,8 @@ public partial class NachrichtenFenster : Window
         // FilterAlle is checked in XAML, so Checked fires while InitializeComponent runs, before
         // Liste exists and before _daten is assigned.
         if (Liste == null || _daten == null) return;
-        var jetzt = DateTime.Now;
         // int.MaxValue means the list is not capped.
-        IEnumerable<NachrichtZeile> zeilen = Buero.Zeilen(_daten, _ich, jetzt, int.MaxValue);
+        IEnumerable<NachrichtZeile> zeilen = Buero.Zeilen(_daten, _ich, DateTime.Now, int.MaxValue);
         // "An mich" drops the user's own messages and keeps those sent to everyone or to the user
         // alone.
         if (FilterAnMich.IsChecked == true)

@@ -16,7 +16,7 @@ using PflegeApp.Modelle;
 namespace PflegeApp.Fenster;
 
 /// <summary>
-/// Die Übersicht – die erste Seite, die jeden Morgen aufgeht (Liste 5.12 / 5.9).
+/// Die Übersicht – die erste Seite, die jeden Morgen aufgeht.
 /// Begrüßung, heute wichtig, Kennzahlen, wichtigste Hinweise und fällige Fristen.
 /// </summary>
 public partial class PdlUebersicht : UserControl
@@ -50,7 +50,7 @@ public partial class PdlUebersicht : UserControl
     public event Action? DruckenGewuenscht;
     public event Action? AktualisierenGewuenscht;
 
-    /// <summary>Startseite umschalten (Liste 5.10) – meldet den gewählten Wert.</summary>
+    /// <summary>Startseite umschalten – meldet den gewählten Wert.</summary>
     public event Action<string>? SchwerpunktGewaehlt;
 
     /// <summary>
@@ -60,7 +60,7 @@ public partial class PdlUebersicht : UserControl
     public UebersichtDaten? Daten { get; private set; }
     public ArbeitsplatzDaten? Persoenlich { get; private set; }
 
-    /// <summary>Die gewählte Startseite ("" = alles; Liste 5.10.C).</summary>
+    /// <summary>Die gewählte Startseite ("" = alles).</summary>
     private string _schwerpunkt = "";
 
     public PdlUebersicht()
@@ -123,7 +123,7 @@ public partial class PdlUebersicht : UserControl
         SchwerpunktAnwenden();
     }
 
-    /// <summary>Liste 5.10.A3: je Startseite Karten ein- oder ausblenden und die
+    /// <summary>Je Startseite Karten ein- oder ausblenden und die
     /// Kennzahlen filtern. Touren ohne Fahrer erscheinen außerhalb der
     /// Tourenplanung als Knopf.</summary>
     private void SchwerpunktAnwenden()
@@ -171,7 +171,7 @@ public partial class PdlUebersicht : UserControl
             : Daten.Kennzahlen.Where(k => ziele.Contains(k.Ziel)).ToList();
     }
 
-    // ----- Startseite umschalten (Liste 5.10) -----
+    // ----- Startseite umschalten -----
 
     public sealed class SchwerpunktEintrag
     {
@@ -335,7 +335,7 @@ public partial class PdlUebersicht : UserControl
     private void AbwesendPatient_Click(object sender, RoutedEventArgs e)
     {
         if (Eintrag<AbwesendEintrag>(sender) is { Patient: { } p })
-            PatientGewaehlt?.Invoke(p, 7);
+            PatientGewaehlt?.Invoke(p, Pruefer.ReiterAbwesenheiten);
     }
 
     private void Punkt_Click(object sender, RoutedEventArgs e)

@@ -251,7 +251,7 @@ public partial class PlantafelFenster : Window
             {
                 // Continuing the example: 5 visits with 200 minutes give 200 + 5 * 10 = 250, and
                 // 250 / 390 rounds to 64 %.
-                double ausgelastet = minuten + besuche.Count * 10;   // je Einsatz pauschal 10 Min. Anfahrt
+                double ausgelastet = minuten + besuche.Count * Tourenplaner.Fahrzeit;   // je Einsatz pauschal 10 Min. Anfahrt
                 s += $" · ausgelastet {Math.Round(100 * ausgelastet / verfuegbar):0} %";
             }
         }
@@ -401,11 +401,11 @@ public partial class PlantafelFenster : Window
         // Counts the weekdays the visit takes place on; only with a chosen day and more than one
         // weekday is there anything to split.
         int anzahlTage = Tourenverwaltung.Woche.Count(besuch.GiltAm);
-        bool nurDenenEinen = false;
+        bool nurAmGewaehltenTag = false;
         if (tag != null && anzahlTage > 1)
         {
             // A caller can pass the answer directly and skip the question.
-            if (nurDieserTag != null) nurDenenEinen = nurDieserTag.Value;
+            if (nurDieserTag != null) nurAmGewaehltenTag = nurDieserTag.Value;
             else
             {
                 string wohin = ziel.Tour == null ? "aus der Tour nehmen" : "in Tour " + ziel.Kuerzel + " legen";
@@ -416,10 +416,10 @@ public partial class PlantafelFenster : Window
                 // A negative result means the dialog was dismissed and nothing is changed; 0 is
                 // the first button, "Nur am …".
                 if (frage < 0) return;
-                nurDenenEinen = frage == 0;
+                nurAmGewaehltenTag = frage == 0;
             }
         }
-        if (nurDenenEinen)
+        if (nurAmGewaehltenTag)
         {
             // A deep copy through a JSON round trip, with a new Id, so the copy and the original
             // do not share state.

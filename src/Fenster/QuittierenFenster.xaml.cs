@@ -32,7 +32,7 @@ public partial class QuittierenFenster : Window
     /// The first element holds the row's number or text line, not the catalog description, so
     /// messages and remarks show that value.
     /// </summary>
-    private readonly List<(string Bezeichnung, CheckBox Haken, TextBox Grund)> _punkte = [];
+    private readonly List<(string Nummer, CheckBox Haken, TextBox Grund)> _punkte = [];
     /// <summary>
     /// True when rows came from billing codes; only then is the billing field filtered on save.
     /// </summary>
@@ -178,7 +178,7 @@ public partial class QuittierenFenster : Window
         {
             MessageBox.Show(this,
                 "Bitte für jede nicht erbrachte Leistung den Grund eintragen:\n\n" +
-                string.Join("\n", ohneGrund.Select(p => "• " + p.Bezeichnung)),
+                string.Join("\n", ohneGrund.Select(p => "• " + p.Nummer)),
                 "Grund fehlt", MessageBoxButton.OK, MessageBoxImage.Information);
             ohneGrund[0].Grund.Focus();
             return;
@@ -200,12 +200,12 @@ public partial class QuittierenFenster : Window
         // Nicht erbrachte Leistungen mit Grund in die Bemerkung – so ist
         // später sofort klar, warum eine Position weniger gekommen ist.
         var nichtErbrachtTexte = nichtErbracht
-            .Select(p => $"{p.Bezeichnung} ({p.Grund.Text.Trim()})")
+            .Select(p => $"{p.Nummer} ({p.Grund.Text.Trim()})")
             .ToList();
 
         // Abrechnung nur noch für das, was auch wirklich stattfand.
         var nichtErbrachtSchluessel = new HashSet<string>(
-            nichtErbracht.Select(p => Leistungskatalog.Schluessel(p.Bezeichnung)));
+            nichtErbracht.Select(p => Leistungskatalog.Schluessel(p.Nummer)));
 
         var abrechnung = (AbrechnungFeld.Text ?? "").Trim();
         // Filters the field as currently edited, not the original codes, and rejoins with " + ":

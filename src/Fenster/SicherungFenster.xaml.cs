@@ -147,8 +147,8 @@ namespace PflegeApp.Fenster
             var laufwerk = Path.GetPathRoot(ordner) ?? "";
             // Compares drive roots: a folder "C:\Sicherung" has root "C:\", and if Windows is also
             // on "C:\", the user must confirm with Yes or the choice is dropped.
-            var wind = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) ?? "";
-            if (string.Equals(laufwerk, wind, StringComparison.OrdinalIgnoreCase) &&
+            var windowsLaufwerk = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) ?? "";
+            if (string.Equals(laufwerk, windowsLaufwerk, StringComparison.OrdinalIgnoreCase) &&
                 MessageBox.Show(
                     this,
                     "Der Ordner liegt auf demselben Laufwerk wie Windows (" + laufwerk + "). Geht dieser PC kaputt, ist auch die Sicherung weg.\n\nTrotzdem diesen Ordner verwenden?",

@@ -142,8 +142,8 @@ public partial class TerminFenster : Window
         var t = vorlage ?? new Termin { Art = "Aufgabe", Datum = DateTime.Today };
         // This runs before the dialog opens, so a cancelled template keeps the name as well.
         if (string.IsNullOrWhiteSpace(t.ErstelltVon)) t.ErstelltVon = Sitzung.Name;
-        var wahl = new TerminFenster(daten, t, neu: true) { Owner = owner };
-        if (wahl.ShowDialog() != true) return null;
+        var fenster = new TerminFenster(daten, t, neu: true) { Owner = owner };
+        if (fenster.ShowDialog() != true) return null;
         (daten.Termine ??= new List<Termin>()).Add(t);
         return t;
     }
@@ -152,11 +152,11 @@ public partial class TerminFenster : Window
     public static bool Bearbeiten(Window? owner, Datenbestand daten, Termin? termin)
     {
         if (termin == null) return false;
-        var wahl = new TerminFenster(daten, termin, neu: false) { Owner = owner };
-        if (wahl.ShowDialog() != true) return false;
+        var fenster = new TerminFenster(daten, termin, neu: false) { Owner = owner };
+        if (fenster.ShowDialog() != true) return false;
         // An automatic entry never sets Geloescht, so a discarded deadline stays in the list,
         // marked done.
-        if (wahl.Geloescht) daten.Termine?.Remove(termin);
+        if (fenster.Geloescht) daten.Termine?.Remove(termin);
         return true;
     }
 

@@ -177,7 +177,7 @@ namespace PflegeApp.Fenster
             // that drives with nobody assigned gets a red border in ZelleAnzeigen, but only cells
             // with warnings add to this problem counter.
             int offen = 0, problem = 0, besetzt = 0;
-            var zeilen2 = new List<ZeileVm>();
+            var tourZeilen = new List<ZeileVm>();
             foreach (var tour in touren)
             {
                 // Matches by Id so the open tour stays highlighted even if _tour holds a different
@@ -201,9 +201,9 @@ namespace PflegeApp.Fenster
                     if (z.Warnungen.Count > 0) problem++;
                     vm.Zellen.Add(ZelleAnzeigen(z));
                 }
-                zeilen2.Add(vm);
+                tourZeilen.Add(vm);
             }
-            Zeilen.ItemsSource = zeilen2;
+            Zeilen.ItemsSource = tourZeilen;
 
             // Springer-Zeile: wer kann an welchem Tag einspringen
             SpringerZeile.ItemsSource = tage.Select(tag =>
@@ -396,11 +396,11 @@ namespace PflegeApp.Fenster
             ZellWarnung.Text = string.Join("\n", zelle.Warnungen);
             FreigebenKnopf.IsEnabled = zelle.Fahrer.Count > 0;
 
-            var zuteilen = TourBesetzung.Kandidaten(_daten, tour, tag);
-            KandidatenListe.ItemsSource = zuteilen;
+            var kandidaten = TourBesetzung.Kandidaten(_daten, tour, tag);
+            KandidatenListe.ItemsSource = kandidaten;
             // Preselects the first candidate who can drive, so Zuteilen is ready at once; if
             // nobody can, nothing is selected and the button is disabled.
-            KandidatenListe.SelectedItem = zuteilen.FirstOrDefault(k => k.Moeglich);
+            KandidatenListe.SelectedItem = kandidaten.FirstOrDefault(k => k.Moeglich);
             KandidatAnzeigen();
         }
 

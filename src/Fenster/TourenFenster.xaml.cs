@@ -163,12 +163,11 @@ public partial class TourenFenster : Window
         {
             FehlerText.Text = leer ? "Jede Tour braucht ein Kürzel (z. B. F1)." : $"Das Kürzel {tour.Kuerzel} gibt es schon – bitte ein anderes nehmen.";
             // Nach Abschluss der Bindungen zurück auf das alte Kürzel
-            var zurueck = alt;
             // Queued at background priority so the reset runs after the binding has finished
             // writing. The reset raises this handler again with the old code, which passes.
             // Example: tours F1 and F2 exist and F2 is renamed to "f1"; the message is shown and
             // F2 returns.
-            Dispatcher.BeginInvoke(new Action(() => tour.Kuerzel = zurueck), DispatcherPriority.Background);
+            Dispatcher.BeginInvoke(new Action(() => tour.Kuerzel = alt), DispatcherPriority.Background);
             return;
         }
         // Umbenannt: die Zuteilungen der Einsätze mitziehen – bei „Speichern" schreibt
@@ -274,7 +273,7 @@ public partial class TourenFenster : Window
         var anforderung = Tourenverwaltung.AnforderungWoche(_daten, tour);
         // Counts by the code at opening, because the roster is renamed only on Save; new tours
         // have no such entry and use their current code.
-        var anzahl = Tourenverwaltung.ImDienstplan(_daten, _alteKuerzel.TryGetValue(tour.Id, out var alt2) ? alt2 : tour.Kuerzel);
+        var anzahl = Tourenverwaltung.ImDienstplan(_daten, _alteKuerzel.TryGetValue(tour.Id, out var altesKuerzel) ? altesKuerzel : tour.Kuerzel);
         // Stunden wie im Dienstplan: Zeiten (Nacht läuft über 24 Uhr) abzüglich Pause
         var stunden = _alteEinstellungen.Art(tour.Kuerzel)?.Stunden ?? 0;
         if (Zeit.Lesen(tour.Beginn, out var beginn) && Zeit.Lesen(tour.Ende, out var ende))
@@ -374,10 +373,10 @@ public partial class TourenFenster : Window
         // taken, "F" gives F3.
         for (var i = 1; i < 100; i++)
         {
-            var alt = buchstabe + i;
-            if (!_touren.Any(t => string.Equals(t.Kuerzel, alt, StringComparison.OrdinalIgnoreCase)))
+            var kuerzel = buchstabe + i;
+            if (!_touren.Any(t => string.Equals(t.Kuerzel, kuerzel, StringComparison.OrdinalIgnoreCase)))
             {
-                return alt;
+                return kuerzel;
             }
         }
         // Only when all 99 are taken: the letter plus three upper-case hex characters from a new
@@ -589,21 +588,21 @@ public partial class TourenFenster : Window
     private void NeuKatalog_Click(object sender, RoutedEventArgs e)
     {
         // Opens prefilled with the current choice; cancelling keeps it unchanged.
-        var eintrag = new LeistungAuswahlFenster(_daten, _neuAbrechnung, _neuLeistung)
+        var auswahl = new LeistungAuswahlFenster(_daten, _neuAbrechnung, _neuLeistung)
         {
             Owner = this
         };
-        if (eintrag.ShowDialog() != true)
+        if (auswahl.ShowDialog() != true)
         {
             return;
         }
-        _neuAbrechnung = eintrag.Abrechnung;
-        _neuLeistung = eintrag.Leistung;
+        _neuAbrechnung = auswahl.Abrechnung;
+        _neuLeistung = auswahl.Leistung;
         // Dauer und Besetzungswunsch aus dem Katalog als Vorschlag – geändert ist schnell
-        if (eintrag.Minuten > 0)
+        if (auswahl.Minuten > 0)
         {
-            NeuDauer.Text = eintrag.Minuten.ToString();
-            NeuAnforderung.SelectedItem = eintrag.Anforderung;
+            NeuDauer.Text = auswahl.Minuten.ToString();
+            NeuAnforderung.SelectedItem = auswahl.Anforderung;
         }
         NeuLeistungAnzeigen();
     }

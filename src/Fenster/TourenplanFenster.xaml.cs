@@ -680,10 +680,10 @@ namespace PflegeApp.Fenster
                     MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            var person = einsatz.Mitarbeiter.Id;
+            var personId = einsatz.Mitarbeiter.Id;
             // Stops are every visit of the same employee on this day that still takes place, in
             // order of start time, taken from the full plan whatever the sidebar filter shows.
-            var stopps = _plan.Where(x => x.Mitarbeiter != null && x.Mitarbeiter.Id == person &&
+            var stopps = _plan.Where(x => x.Mitarbeiter != null && x.Mitarbeiter.Id == personId &&
                     x.Status != EinsatzStatus.FaelltAus)
                 .OrderBy(x => x.Beginn).Select(x => x.Adresse);
             // The start is the facility address with empty parts left out; with no street it is

@@ -52,7 +52,7 @@ public class VerbundAbruf
     public long Hoechste { get; set; }
     public bool Mehr { get; set; }
     /// <summary>
-    /// Einschalten checks whether this list is empty and probes only its first element.
+    /// Einschalten checks whether this list is empty and probes its first record that is not deleted.
     /// </summary>
     public List<VerbundSatzRoh> Saetze { get; set; } = new();
     public List<VerbundAnwesendRoh> Anwesend { get; set; } = new();

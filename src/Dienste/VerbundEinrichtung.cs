@@ -46,18 +46,20 @@ public static class VerbundEinrichtung
         // sent as a blob packed with the local key.
         (pcId, token) = await fabrik("", bueroSchluessel).PcRegistrieren(Verbund.NameBlob(schluessel, pcName));
         var server = fabrik(pcId, token);
-        // This first exchange is used only to see whether the server already holds records, and to
-        // inspect the first one.
-        roh = await server.Abgleich(0, "", null, 1);
+        // These first exchanges are used only to see whether the server already holds records, and
+        // to find the first one that is not deleted, paging on past pages of deleted ones.
+        roh = await server.Abgleich(0, "", null, 500);
+        while (roh.Mehr && roh.Saetze.All(s => s.Geloescht))
+            roh = await server.Abgleich(roh.Bis, "", null, 500);
         if (roh.Saetze.Count > 0)
         {
-            // Der Server hat schon Büroinhalt. Lässt sich der erste Satz mit diesem Schlüssel
-            // nicht öffnen, gehört er zu einem fremden Verbund → zu, und die eben angelegte
+            // Der Server hat schon Büroinhalt. Lässt sich der erste nicht gelöschte Satz mit diesem
+            // Schlüssel nicht öffnen, gehört er zu einem fremden Verbund → zu, und die eben angelegte
             // Anmeldung wird wieder gesperrt.
-            var kopf = roh.Saetze[0];
-            // A deleted record counts as readable without unpacking. Otherwise Auspacken with the
-            // local key decides, and any exception is taken to mean the data belongs to another
-            // link's key.
+            var kopf = roh.Saetze.FirstOrDefault(s => !s.Geloescht) ?? roh.Saetze[0];
+            // A deleted record (only when the server holds nothing else) counts as readable
+            // without unpacking. Otherwise Auspacken with the local key decides, and any exception
+            // is taken to mean the data belongs to another link's key.
             bool lesbar = kopf.Geloescht;
             if (!lesbar)
                 try { Verbund.Auspacken(schluessel, kopf.Art, kopf.Sid, kopf.Daten); lesbar = true; }

@@ -102,6 +102,25 @@ public class VerbundTests
         Assert.Equal(2, versuche);
         Assert.Equal("Muster, Eva", Assert.Single(daten.Mitarbeiter).Name);
     }
+
+    [Fact]
+    public async Task Einschalten_prueft_den_ersten_nicht_geloeschten_Satz_des_Servers()
+    {
+        var speicher = new SpeicherVerbund();
+        var (anderer, _) = await new SpeicherVerbundServer(speicher).PcRegistrieren("");
+        var fremd = new SpeicherVerbundServer(speicher, anderer);
+        var fremderSchluessel = RandomNumberGenerator.GetBytes(32);
+        string alt = Guid.NewGuid().ToString("N"), sid = Guid.NewGuid().ToString("N");
+        await fremd.Schreiben([new VerbundAusgang { Art = "Mitarbeiter", Sid = alt,
+            Daten = Verbund.Einpacken(fremderSchluessel, "Mitarbeiter", alt, "{}", "") }]);
+        await fremd.Schreiben([new VerbundAusgang { Art = "Mitarbeiter", Sid = alt, Basis = 1, Geloescht = true },
+            new VerbundAusgang { Art = "Mitarbeiter", Sid = sid, Daten = Verbund.Einpacken(fremderSchluessel, "Mitarbeiter", sid, "{}", "") }]);
+
+        var f = await Assert.ThrowsAsync<HandyFehler>(() => VerbundEinrichtung.Einschalten(new Datenbestand(), new Tresordatei(),
+            RandomNumberGenerator.GetBytes(32), "", "Büro", "PC Ost", () => "Anna",
+            (pcId, token) => new SpeicherVerbundServer(speicher, pcId), null));
+        Assert.Contains("anderen Mehrplatz-Verbunds", f.Message);
+    }
 }
 
 /// <summary>Mehrplatz über <see cref="HttpVerbundServer"/> gegen den Ersatz-Server.</summary>
